@@ -44,7 +44,7 @@ namespace TalraNix.Client.WPF.Controls
             TxtDate.Text = DateTime.Now.ToString("yyyy-MM-dd");
             // The selector is told whether this is an existing document and is given a callback
             // reporting whether any rows exist.
-            _stores = new TalraNix.Client.WPF.Services.BackendOrderStoreSelector(CmbStore, id > 0, () => _items.Count > 0);
+            _stores = new TalraNix.Client.WPF.Services.BackendOrderStoreSelector(CmbStore, id > 0, () => _items.Count > 0, null, null);
             _stores.SetEnabled(!readOnly);
             Loaded += async (s, e) => await _stores.LoadAsync();
 

@@ -65,9 +65,9 @@ namespace TalraNix.Client.WPF.Controls
             GridData.Columns.Add(MakeColumn(_partyLabel, "PartyName", 140));
             GridData.Columns.Add(MakeColumn("门店", "StoreName", 100));
             GridData.Columns.Add(MakeColumn("业务日期", "BizDate", 95));
-            GridData.Columns.Add(MakeColumn("金额", "AmountText", 100, isNumber: true));
-            GridData.Columns.Add(MakeColumn("已用金额", "UsedAmountText", 100, isNumber: true));
-            GridData.Columns.Add(MakeColumn("可用金额", "AvailableText", 100, isNumber: true));
+            GridData.Columns.Add(MakeColumn("金额", "AmountText", 100, alignRight: true));
+            GridData.Columns.Add(MakeColumn("已用金额", "UsedAmountText", 100, alignRight: true));
+            GridData.Columns.Add(MakeColumn("可用金额", "AvailableText", 100, alignRight: true));
             GridData.Columns.Add(MakeColumn("付款方式", "PaymentMethodName", 100));
             GridData.Columns.Add(MakeColumn("状态", "StatusText", 70));
             GridData.Columns.Add(MakeColumn("操作人", "OperatorName", 80));

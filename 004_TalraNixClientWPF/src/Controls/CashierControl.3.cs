@@ -12,9 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using TalraNix.Client.WPF.Dialogs;
-using TalraNix.Client.WPF.HardwarePanels;
 using TalraNix.Client.WPF.Services;
-using TalraNix.Client.WPF.Services.Payment;
 using Path = System.IO.Path;
 
 namespace TalraNix.Client.WPF.Controls

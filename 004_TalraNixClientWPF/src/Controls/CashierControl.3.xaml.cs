@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Newtonsoft.Json.Linq;
-using TalraNix.Client.WPF.Printing;
 using TalraNix.Client.WPF.Services;
 using TalraNix.Shared.Models;
 
@@ -87,7 +86,7 @@ namespace TalraNix.Client.WPF.Controls
         /// <summary>
         /// 按分类请求联网门店价格（categoryIds 含子类 / 二级分类），合并后刷新当前列表
         /// </summary>
-        private async Task LoadCategoryProductsAsync(int? topId, int? subId)
+        private async Task LoadCategoryProductsAsync(int? topId, int? subId = null)
         {
             if (OfflineMode.IsOffline) return;
 

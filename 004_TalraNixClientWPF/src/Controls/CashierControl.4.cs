@@ -399,7 +399,7 @@ namespace TalraNix.Client.WPF.Controls
                     // falls through and is matched again as a whole barcode.
                     if (weighProduct != null && weighProduct.PricingType == 2)
                     {
-                        AddToCart(weighProduct, weighResult.Value.weight, null);
+                        AddToCart(weighProduct, weighResult.Value.weightKg, null);
                         return;
                     }
                 }

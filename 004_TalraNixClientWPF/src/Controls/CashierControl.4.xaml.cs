@@ -10,7 +10,6 @@ using System.Windows.Media;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TalraNix.Client.WPF.Views;
-using TalraNix.Client.WPF.Services.Printing;
 using TalraNix.Client.WPF.Services;
 using TalraNix.Client.WPF.Themes;
 using TalraNix.Client.WPF.Controls;

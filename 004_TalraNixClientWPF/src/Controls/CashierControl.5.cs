@@ -103,8 +103,10 @@ namespace TalraNix.Client.WPF.Controls
             /// Entries starts as an empty list and PrintCart starts as null. The amounts are zero
             /// until they are filled.
             /// </summary>
-            public List<ComboScanEntry> Entries = new List<ComboScanEntry>();
-            public JArray PrintCart;
+            public List<ComboPayEntry> Entries = new List<ComboPayEntry>();
+            public List<CartItem> PrintCart;
+            public int MemberId;
+            public List<int> CartCategoryIds = new List<int>();
             public decimal TotalAmount;
             public decimal ActualAmount;
             public decimal Rounding;

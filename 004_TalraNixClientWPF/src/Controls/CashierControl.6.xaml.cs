@@ -357,7 +357,7 @@ namespace TalraNix.Client.WPF.Controls
                 _selectedCartIndex = -1;
                 ClearMember();
                 RenderCart();
-                RenderProducts(preservePage: true);
+                RenderProducts(resetPage: false);
 
                 if (_selectedPayMethod == "cash")
                 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using TalraNix.Client.WPF.Models;
 using TalraNix.Client.WPF.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -31,8 +31,8 @@ namespace TalraNix.Client.WPF.Controls
 
             // 明细不分页，attach仅做客户端切片
             Pager.Attach(
-                loadData: () => Math.Max(0, _details.Count - 1),
-                refreshPage: (page, size) =>
+                total: () => Math.Max(0, _details.Count - 1),
+                load: (page, size) =>
                 {
                     // 客户端切片（不分页）
                     int dataCount = Math.Max(0, _details.Count - 1);
@@ -80,7 +80,7 @@ namespace TalraNix.Client.WPF.Controls
                     CmbStore.Items.Add(new { Id = 0, Name = "全部门店" });
                     // The store items come from the permission-filtered list, not from the raw
                     // array. The array check only decides whether the list is rebuilt.
-                    foreach (var s in StorePermissionHelper.ParseAndFilter(storeResponse, "view", includeAll: false))
+                    foreach (var s in StorePermissionHelper.ParseAndFilter(storeResponse, "view"))
                         CmbStore.Items.Add(new { Id = ApiHelper.SafeGetInt(s, "id"), Name = s.Value<string>("name") ?? "" });
                     CmbStore.SelectedIndex = 0;
                     // The store list stays editable only when there is more than one real store

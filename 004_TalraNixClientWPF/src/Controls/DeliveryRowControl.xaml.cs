@@ -8,7 +8,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using Newtonsoft.Json.Linq;
 using TalraNix.Client.WPF.Services;
-using TalraNix.Client.WPF.Services.SearchMatch;
 using TalraNix.Client.WPF.Views;
 
 namespace TalraNix.Client.WPF.Controls

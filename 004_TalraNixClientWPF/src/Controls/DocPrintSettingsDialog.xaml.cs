@@ -453,10 +453,10 @@ namespace TalraNix.Client.WPF.Controls
 
             // Every config file except the current one is a target; with none, nothing is
             // collected beyond the shared fields.
-            var others = DocPrintConfig.AllConfigFiles.Where(x => x.File != _cfg.FileName).ToList();
+            var others = DocPrintConfig.AllConfigFiles.Where(x => x.fileName != _cfg.FileName).ToList();
             if (others.Count == 0) { ShowWarn("本机没有其它单据的打印配置。"); return; }
 
-            string names = string.Join("、", others.Select(x => x.Title));
+            string names = string.Join("、", others.Select(x => x.displayName));
             if (MessageBox.Show(this,
                     "将把当前「打印机 / 纸张方向与尺寸 / 份数 / 字号 / 页边距 / 打印缩放」应用到：\n\n" + names
                     + "\n\n各单据自己的打印列、表头字段、表尾条款不受影响。是否继续？",
@@ -471,14 +471,14 @@ namespace TalraNix.Client.WPF.Controls
             {
                 try
                 {
-                    var target = DocPrintConfig.Load(x.File);
+                    var target = DocPrintConfig.Load(x.fileName);
                     _cfg.CopySharedPrintSettingsTo(target);
                     target.Save();
                     ok++;
                 }
                 catch
                 {
-                    failed.Add(x.Title);
+                    failed.Add(x.displayName);
                 }
             }
             MessageBox.Show(this,

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using TalraNix.Client.WPF.Dialogs;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
-using TalraNix.Client.WPF.Printing;
 using TalraNix.Client.WPF.Services;
 
 namespace TalraNix.Client.WPF.Controls

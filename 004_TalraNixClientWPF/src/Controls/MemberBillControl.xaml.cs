@@ -53,7 +53,7 @@ namespace TalraNix.Client.WPF.Controls
             try
             {
                 var json = await ApiHelper.GetAsync("/api/stores?scope=view", 10000);
-                var list = BuyOrderControl.ReadStores(json, "view", forceAll: false);
+                var list = BuyOrderControl.ReadStores(json, "view");
                 // The entry with Id 0 sends no storeId, because BuildBillQuery only adds storeId
                 // when it is above 0.
                 list.Insert(0, new IdName { Id = 0, Name = "全部门店" });

@@ -61,7 +61,7 @@ namespace TalraNix.Client.WPF.Controls
                     // Id 0 stands for "all"; the query adds a store, category or brand filter only
                     // for Id above 0.
                     CbStore.Items.Add(new { Id = 0, Name = "全部门店" });
-                    foreach (var s in StorePermissionHelper.ParseAndFilter(storeJson, "view")) CbStore.Items.Add(new { Id = s.SafeGetInt("id"), Name = s.Value<string>("name") ?? "" });
+                    foreach (var s in StorePermissionHelper.ParseAndFilter(storeJson, "view")) CbStore.Items.Add(new { Id = ApiHelper.SafeGetInt(s, "id"), Name = s.Value<string>("name") ?? "" });
                     CbStore.SelectedIndex = 0;
 
                     // Count > 2 means at least two real stores besides the "all" entry; with one
@@ -76,7 +76,7 @@ namespace TalraNix.Client.WPF.Controls
                 {
                     CbCategory.Items.Clear();
                     CbCategory.Items.Add(new { Id = 0, Name = "全部分类" });
-                    foreach (var c in catArr) CbCategory.Items.Add(new { Id = c.SafeGetInt("id"), Name = c.Value<string>("name") ?? "" });
+                    foreach (var c in catArr) CbCategory.Items.Add(new { Id = ApiHelper.SafeGetInt(c, "id"), Name = c.Value<string>("name") ?? "" });
                     CbCategory.SelectedIndex = 0;
                 }
 
@@ -87,7 +87,7 @@ namespace TalraNix.Client.WPF.Controls
                 {
                     CbBrand.Items.Clear();
                     CbBrand.Items.Add(new { Id = 0, Name = "全部品牌" });
-                    foreach (var b in brandArr) CbBrand.Items.Add(new { Id = b.SafeGetInt("id"), Name = b.Value<string>("name") ?? "" });
+                    foreach (var b in brandArr) CbBrand.Items.Add(new { Id = ApiHelper.SafeGetInt(b, "id"), Name = b.Value<string>("name") ?? "" });
                     CbBrand.SelectedIndex = 0;
                 }
             }
@@ -160,7 +160,7 @@ namespace TalraNix.Client.WPF.Controls
                 {
                     var row = new DetailRow
                     {
-                        Id = d.SafeGetInt("id"),
+                        Id = ApiHelper.SafeGetInt(d, "id"),
                         OrderNo = d.Value<string>("orderNo") ?? "",
                         MemberName = d.Value<string>("memberName") ?? "",
                         ProductName = d.Value<string>("productName") ?? "",

@@ -603,7 +603,7 @@ namespace TalraNix.Client.WPF.Controls
             try
             {
                 var responseJson = await ApiHelper.GetAsync("/api/stores");
-                var arr = StorePermissionHelper.ParseAndFilter(responseJson, "all", includeVirtual: false);
+                var arr = StorePermissionHelper.ParseAndFilter(responseJson, "all");
                 foreach (JObject t in arr)
                 {
                     var id = t.Value<int>("id");

@@ -191,8 +191,8 @@ namespace TalraNix.Client.WPF.Controls
             {
                 // The three requests run one after another. If one throws, the lists after it are
                 // not replaced and the earlier ones stay assigned.
-                _store.ItemsSource = BuyOrderControl.ReadStores(await ApiHelper.GetAsync("/api/stores?scope=view"), "view", all: true);
-                _pay.ItemsSource = BuyOrderControl.ReadBackOfficePayMethods(await ApiHelper.GetAsync("/api/payment-methods"), withBalance: true, withReserveBack: false);
+                _store.ItemsSource = BuyOrderControl.ReadStores(await ApiHelper.GetAsync("/api/stores?scope=view"), "view");
+                _pay.ItemsSource = BuyOrderControl.ReadBackOfficePayMethods(await ApiHelper.GetAsync("/api/payment-methods"));
                 _category.ItemsSource = BuyOrderControl.ReadNames(await ApiHelper.GetAsync("/api/other-finance/categories"));
                     // A store is picked automatically only when exactly one is returned and the
                     // result is a List<IdName>.

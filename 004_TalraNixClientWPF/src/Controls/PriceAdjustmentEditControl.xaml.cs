@@ -821,7 +821,7 @@ namespace TalraNix.Client.WPF.Controls
                 // The local page index starts at 0 and the server page starts at 1. Example: index
                 // 0 is sent as page=1.
                 p.Add("page=" + (page + 1));
-                p.Add(SearchSettings.QuerySuffix());
+                p.Add(SearchSettings.QuerySuffix("price_adjustment"));
                 if (CmbStore.SelectedValue is int storeId && storeId > 0) p.Add("storeId=" + storeId);
 
                 var json = await ApiHelper.GetAsync("/api/products?" + string.Join("&", p));

@@ -13,7 +13,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TalraNix.Client.WPF.Services;
 using TalraNix.Client.WPF.Themes;
-using TalraNix.Client.WPF.Windows;
 
 namespace TalraNix.Client.WPF.Controls
 {

@@ -10,7 +10,6 @@ using System.Windows.Threading;
 using TalraNix.Client.WPF.Services;
 using TalraNix.Client.WPF.Themes;
 using TalraNix.Client.WPF.Helpers;
-using TalraNix.Client.WPF.Windows;
 using Newtonsoft.Json.Linq;
 
 namespace TalraNix.Client.WPF.Controls

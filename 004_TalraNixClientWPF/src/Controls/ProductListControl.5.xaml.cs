@@ -15,7 +15,6 @@ using Newtonsoft.Json.Linq;
 using TalraNix.Client.WPF.Dialogs;
 using TalraNix.Client.WPF.Services;
 using TalraNix.Client.WPF.Themes;
-using TalraNix.Client.WPF.ViewModels;
 using TalraNix.Client.WPF.Views;
 
 namespace TalraNix.Client.WPF.Controls

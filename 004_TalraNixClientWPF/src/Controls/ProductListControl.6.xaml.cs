@@ -271,7 +271,7 @@ namespace TalraNix.Client.WPF.Controls
             try
             {
                 var exportUrl = "/api/products";
-                var exportParams = BuildProductQueryParams(paginated: true);
+                var exportParams = BuildProductQueryParams(includeStatus: true);
                 if (exportParams.Count > 0) exportUrl += "?" + string.Join("&", exportParams);
 
                 var json = await ApiHelper.GetAsync(exportUrl, 10000);

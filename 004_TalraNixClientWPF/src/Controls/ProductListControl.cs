@@ -19,7 +19,7 @@ namespace TalraNix.Client.WPF.Controls
     public partial class ProductListControl : System.Windows.Controls.UserControl
     {
         // ========== 编辑/添加商品页面 ==========
-        private async void ShowEditDialog(ProductItem existing)
+        private async void ShowEditDialog(ProductItem existing = null)
         {
             // 防止重入：极快双击或连点两下"商品管理"时，可能排队两次 ShowEditDialog，
             // 导致连续弹出两个编辑页面（同一 tabKey 重复打开）。这里在方法入口加重入标记，
@@ -101,7 +101,7 @@ namespace TalraNix.Client.WPF.Controls
                 cmbCategory.SelectedValue = existing.CategoryId;
             else
                 cmbCategory.SelectedIndex = 0;
-            MakeSearchable(cmbCategory, rebuild: true);
+            MakeSearchable(cmbCategory, revertOnClose: true);
 
             var cmbUnit = new ComboBox { Style = comboStyle };
             cmbUnit.DisplayMemberPath = "Name";
@@ -114,7 +114,7 @@ namespace TalraNix.Client.WPF.Controls
             {
                 foreach (var u in _units) { if (u.Id == existing.UnitId) { cmbUnit.SelectedItem = u; break; } }
             }
-            MakeSearchable(cmbUnit, rebuild: true);
+            MakeSearchable(cmbUnit, revertOnClose: true);
 
             // "F2" and the decimal.TryParse calls on save both use the current culture, so the
             // shown text parses back in the same format.
@@ -134,9 +134,9 @@ namespace TalraNix.Client.WPF.Controls
             {
                 decimal v = 0;
                 // Slots absent from ExtraPrices show 0.00.
-                if (isEdit && existing != null && existing.ExtraPrices.ContainsKey(s.Column))
-                    v = existing.ExtraPrices[s.Column];
-                extraPriceBoxes[s.Column] = new TextBox { Text = v.ToString("F2"), Style = inputStyle };
+                if (isEdit && existing != null && existing.ExtraPrices.ContainsKey(s.Key))
+                    v = existing.ExtraPrices[s.Key];
+                extraPriceBoxes[s.Key] = new TextBox { Text = v.ToString("F2"), Style = inputStyle };
             }
 
             var txtSort = new TextBox { Text = isEdit && existing != null ? existing.SortOrder.ToString() : "0", Style = inputStyle };
@@ -153,7 +153,7 @@ namespace TalraNix.Client.WPF.Controls
             // Key 0 ("无品牌") is selected when the product has no brand.
             if (isEdit && existing != null && existing.BrandId > 0) cmbBrand.SelectedValue = existing.BrandId;
             else cmbBrand.SelectedIndex = 0;
-            MakeSearchable(cmbBrand, rebuild: true);
+            MakeSearchable(cmbBrand, revertOnClose: true);
 
             var cmbSupplier = new ComboBox { Style = comboStyle };
             cmbSupplier.DisplayMemberPath = "Value"; cmbSupplier.SelectedValuePath = "Key";
@@ -166,7 +166,7 @@ namespace TalraNix.Client.WPF.Controls
             cmbSupplier.DisplayMemberPath = "Value"; cmbSupplier.SelectedValuePath = "Key";
             if (isEdit && existing != null && existing.SupplierId > 0) cmbSupplier.SelectedValue = existing.SupplierId;
             else cmbSupplier.SelectedIndex = 0;
-            MakeSearchable(cmbSupplier, rebuild: true);
+            MakeSearchable(cmbSupplier, revertOnClose: true);
 
             var txtBarcodes = new TextBox { FontSize = 13, Padding = new System.Windows.Thickness(10, 8, 10, 8), AcceptsReturn = true, Height = 80, VerticalContentAlignment = System.Windows.VerticalAlignment.Top, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             txtBarcodes.SetResourceReference(System.Windows.Controls.Control.BorderBrushProperty, "InputBorder");
@@ -555,19 +555,19 @@ namespace TalraNix.Client.WPF.Controls
                 // The boxes already hold the loaded values formatted with "F2", so the expander
                 // opens only when an existing product has a non-zero extra price. A new product
                 // shows all "0.00", so it starts collapsed.
-                if (decimal.TryParse(extraPriceBoxes[s1.Column].Text, out v1) && v1 != 0) extraAnyNonZero = true;
+                if (decimal.TryParse(extraPriceBoxes[s1.Key].Text, out v1) && v1 != 0) extraAnyNonZero = true;
                 if (ei + 1 < extraList.Length)
                 {
                     var s2 = extraList[ei + 1];
                     decimal v2;
-                    if (decimal.TryParse(extraPriceBoxes[s2.Column].Text, out v2) && v2 != 0) extraAnyNonZero = true;
-                    AddFormFieldPair(extraGrid, erow, s1.Label, false, extraPriceBoxes[s1.Column],
-                                     s2.Label, false, extraPriceBoxes[s2.Column]);
+                    if (decimal.TryParse(extraPriceBoxes[s2.Key].Text, out v2) && v2 != 0) extraAnyNonZero = true;
+                    AddFormFieldPair(extraGrid, erow, s1.Name, false, extraPriceBoxes[s1.Key],
+                                     s2.Name, false, extraPriceBoxes[s2.Key]);
                 }
                 else
                 {
                     // 奇数个：最后一行只放一个控件，右侧用空 TextBlock 占位
-                    AddFormFieldPair(extraGrid, erow, s1.Label, false, extraPriceBoxes[s1.Column],
+                    AddFormFieldPair(extraGrid, erow, s1.Name, false, extraPriceBoxes[s1.Key],
                                      "", false, new System.Windows.Controls.TextBlock());
                 }
             }
@@ -816,8 +816,8 @@ namespace TalraNix.Client.WPF.Controls
                 foreach (var slot in PriceSlotList.Extra)
                 {
                     decimal v = 0;
-                    decimal.TryParse(extraPriceBoxes[slot.Column].Text, out v);
-                    bodyObj[slot.Column] = v;
+                    decimal.TryParse(extraPriceBoxes[slot.Key].Text, out v);
+                    bodyObj[slot.Key] = v;
                 }
                 bodyObj["sortOrder"] = sortOrder;
                 // Same fallback as the SelectionChanged handler: pricing type 1 when the value is

@@ -656,6 +656,9 @@ namespace TalraNix.Client.WPF.Controls
             _ = LoadProducts();
         }
 
+        // 旧版列选择器（ApiHelper 服务端配置 + 拖拽排序）不参与编译：同一功能由 ProductListControl.5/.6 的
+        // 新版（本地 product_columns.json，含列宽/星号宽/顺序）实现，两份同名成员会冲突。
+#if PRODUCT_COLUMN_PICKER_V1
         // DataGrid 可见列开关 + 排序（Popup 列选择器）
         private void InitColumnPicker()
         {
@@ -718,6 +721,7 @@ namespace TalraNix.Client.WPF.Controls
             var col = ProductGrid.Columns.FirstOrDefault(x => x.Header is string h && h == key);
             if (col != null) col.Visibility = cb.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
         }
+#endif
         static readonly System.Text.RegularExpressions.Regex SelfCellRegex = new System.Text.RegularExpressions.Regex(@"自编码\s*(\d{4,6})\s*(.*)", System.Text.RegularExpressions.RegexOptions.Compiled);
         /// <summary>
         /// Row headers show the 1-based position within the current page, so the third row reads
@@ -725,6 +729,7 @@ namespace TalraNix.Client.WPF.Controls
         /// </summary>
         private void DataGrid_LoadingRow(object sender, DataGridRowEventArgs e) { e.Row.Header = (e.Row.GetIndex() + 1).ToString(); e.Row.Tag = e.Row.GetIndex(); }
 
+#if PRODUCT_COLUMN_PICKER_V1
         internal void ColumnUp_Click(object sender, RoutedEventArgs e)
         {
             var item = ColumnPickerList.SelectedItem as ColumnItem; if (item == null) return;
@@ -833,5 +838,6 @@ namespace TalraNix.Client.WPF.Controls
             ColumnPickerList.SelectedIndex = targetIdx;
             ApplyColumnOrder();
         }
+#endif
     }
 }

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using TalraNix.Client.WPF.Datapanel.Views.Controls;
 using TalraNix.Client.WPF.Dialogs;
 using TalraNix.Client.WPF.Services;
 using TalraNix.Client.WPF.Themes;
@@ -479,7 +478,7 @@ namespace TalraNix.Client.WPF.Controls
                 // real store (Id > 0). Existing documents keep their store.
                 CmbStore.IsEnabled = !_readOnly && _id <= 0 && _stores.Count(s => s.Id > 0) > 1;
                 if (CmbStore.IsEnabled)
-                    Services.SearchableCombo.MakeSearchable(CmbStore, restrictToOptions: true);
+                    Services.SearchableCombo.MakeSearchable(CmbStore, revertOnClose: true);
             }
             catch { }
         }

@@ -172,7 +172,7 @@ namespace TalraNix.Client.WPF.Controls
                     // A package unit must match on both barcode and conversion rate. The rate is
                     // compared as a double within 0.000001 because the line stores it as a
                     // decimal.
-                    var unit = (await MultiUnitHelper.GetUnitsForProductAsync(line.ProductId, product.Value<string>("unit"), product.Value<string>("barcode"), basePrice, -1, store, purchase: true))
+                    var unit = (await MultiUnitHelper.GetUnitsForProductAsync(line.ProductId, product.Value<string>("unit"), product.Value<string>("barcode"), basePrice, -1, store, strict: true))
                         .FirstOrDefault(u => u.IsPackage && u.Barcode == line.Barcode && Math.Abs(u.ConversionRate - (double)line.ConversionRate) < 0.000001);
                     if (unit == null) throw new InvalidOperationException($"「{line.ProductName}」的包装单位已变化，请重新选商品");
                     basePrice = unit.Price;

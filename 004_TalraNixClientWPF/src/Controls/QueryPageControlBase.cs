@@ -212,11 +212,11 @@ namespace TalraNix.Client.WPF.Controls {
             return idn == null ? 0 : idn.Id;
         }
 
-        protected System.Windows.Controls.DataGridTextColumn MakeColumn(string header, string path, double width, bool alignRight = false) {
+        protected System.Windows.Controls.DataGridTextColumn MakeColumn(string header, string path, double width, bool alignRight = false, bool centered = false) {
             var col = new System.Windows.Controls.DataGridTextColumn() { Header = header, Binding = new System.Windows.Data.Binding(path), Width = width };
-            if (alignRight) {
+            if (alignRight || centered) {
                 var style = new System.Windows.Style(typeof(System.Windows.Controls.TextBlock));
-                style.Setters.Add(new System.Windows.Setter(FrameworkElement.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Right));
+                style.Setters.Add(new System.Windows.Setter(FrameworkElement.HorizontalAlignmentProperty, alignRight ? System.Windows.HorizontalAlignment.Right : System.Windows.HorizontalAlignment.Center));
                 col.ElementStyle = style;
             }
             return col;

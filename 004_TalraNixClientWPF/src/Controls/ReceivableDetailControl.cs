@@ -26,8 +26,8 @@ namespace TalraNix.Client.WPF.Controls
             GridData.Columns.Add(MakeColumn("日期", "Date", width: 140));
             GridData.Columns.Add(MakeColumn("类型", "TypeName", width: 110));
             GridData.Columns.Add(MakeColumn("单号", "DocNo", width: 150));
-            GridData.Columns.Add(MakeColumn("金额", "AmountText", width: 110, isNum: true));
-            GridData.Columns.Add(MakeColumn("余额", "BalanceText", width: 110, isNum: true));
+            GridData.Columns.Add(MakeColumn("金额", "AmountText", width: 110, alignRight: true));
+            GridData.Columns.Add(MakeColumn("余额", "BalanceText", width: 110, alignRight: true));
             // Fire-and-forget. On failure the picker stays empty and no error is shown.
             LoadCustomers();
         }

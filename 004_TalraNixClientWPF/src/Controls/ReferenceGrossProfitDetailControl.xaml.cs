@@ -76,7 +76,7 @@ namespace TalraNix.Client.WPF.Controls
                     CmbStore.Items.Add(new { Id = 0, Name = "全部门店" });
                     // The data array above is only a presence check. The listed stores come from
                     // the permission helper's view-filtered set.
-                    foreach (JToken s in StorePermissionHelper.ParseAndFilter(storesJson, "view", includeAllOption: false))
+                    foreach (JToken s in StorePermissionHelper.ParseAndFilter(storesJson, "view"))
                         CmbStore.Items.Add(new { Id = ApiHelper.SafeGetInt(s, "id"), Name = s.Value<string>("name") ?? "" });
                     CmbStore.SelectedIndex = 0;
                     // With the placeholder and at most one store, the combo is disabled and stays

@@ -92,7 +92,7 @@ namespace TalraNix.Client.WPF.Controls
             try
             {
                 var json = await ApiHelper.GetAsync("/api/stores?scope=order", 10000);
-                _stores = BuyOrderControl.ReadStores(json, "order", addAll: false);
+                _stores = BuyOrderControl.ReadStores(json, "order");
                 // A placeholder with Id 0 is inserted only for a new order with no stores or
                 // several stores. With exactly one store that store sits at index 0 and is picked
                 // automatically. Save rejects Id 0, so the user must choose.

@@ -44,7 +44,7 @@ namespace TalraNix.Client.WPF.Controls
     /// </summary>
     public static class SpecPickerWindow
     {
-        public static SpecSkuInfo Pick(Window owner, SpecGroupInfo group, int defaultProductId)
+        public static SpecSkuInfo Pick(Window owner, SpecGroupInfo group, int defaultProductId = 0)
         {
             // No SKUs means no dialog. The caller gets null, the same as a cancel.
             if (group == null || group.Skus == null || group.Skus.Count == 0) return null;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Newtonsoft.Json.Linq;
-using TalraNix.Client.WPF.ModernDialogs;
 using TalraNix.Client.WPF.Services;
 using TalraNix.Client.WPF.Utils;
 using TalraNix.Client.WPF.Views;
@@ -197,7 +196,7 @@ namespace TalraNix.Client.WPF.Controls
                     _ = LoadData();
                 }
             };
-            mainWin.OpenCustomTab("special_bal_edit_new", "新增专项余额调整单", editControl, childPage: "member");
+            mainWin.OpenCustomTab("special_bal_edit_new", "新增专项余额调整单", editControl, parentNav: "member");
         }
 
         private async void BtnAudit_Click(object sender, RoutedEventArgs e)

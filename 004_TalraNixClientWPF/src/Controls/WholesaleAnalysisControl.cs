@@ -34,12 +34,12 @@ namespace TalraNix.Client.WPF.Controls
 
             GridData.Columns.Add(MakeColumn("商品名称", "ProductName", 190));
             GridData.Columns.Add(MakeColumn("条码", "Barcode", 115));
-            GridData.Columns.Add(MakeColumn("单数", "OrderCountText", 65, right: true));
-            GridData.Columns.Add(MakeColumn("数量", "TotalQuantityText", 85, right: true));
-            GridData.Columns.Add(MakeColumn("销售额", "TotalAmountText", 95, right: true));
-            GridData.Columns.Add(MakeColumn("成本额", "CostAmountText", 95, right: true));
-            GridData.Columns.Add(MakeColumn("毛利额", "GrossProfitText", 95, right: true));
-            GridData.Columns.Add(MakeColumn("毛利率", "GrossRateText", 80, right: true));
+            GridData.Columns.Add(MakeColumn("单数", "OrderCountText", 65, alignRight: true));
+            GridData.Columns.Add(MakeColumn("数量", "TotalQuantityText", 85, alignRight: true));
+            GridData.Columns.Add(MakeColumn("销售额", "TotalAmountText", 95, alignRight: true));
+            GridData.Columns.Add(MakeColumn("成本额", "CostAmountText", 95, alignRight: true));
+            GridData.Columns.Add(MakeColumn("毛利额", "GrossProfitText", 95, alignRight: true));
+            GridData.Columns.Add(MakeColumn("毛利率", "GrossRateText", 80, alignRight: true));
             // This is fire-and-forget, and its errors are swallowed. If the load fails, the picker
             // stays empty but the page still works.
             LoadCustomers();

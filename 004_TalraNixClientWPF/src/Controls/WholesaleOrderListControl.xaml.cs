@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using Microsoft.Win32;
 using System.Drawing.Printing;
 using System.Net.Http;
-using TalraNix.Client.WPF.Models;
 using TalraNix.Client.WPF.Services;
 
 namespace TalraNix.Client.WPF.Controls

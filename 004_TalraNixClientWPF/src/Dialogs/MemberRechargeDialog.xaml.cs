@@ -467,11 +467,11 @@ namespace TalraNix.Client.WPF.Dialogs
         {
             var dlg = new ScanPayDialog(
                 this,
-                orderNo: documentNo,
-                total: (decimal)amount,
-                description: "会员充值 · " + _memberName,
+                documentNo: documentNo,
+                amount: (decimal)amount,
+                subject: "会员充值 · " + _memberName,
                 storeId: CurrentSession.StoreId,
-                requestPayment: async (string authCode) =>
+                payAsync: async (string authCode) =>
                 {
                     // 由服务端向收款通道下单/扣款
                     var body = new JObject
@@ -484,7 +484,7 @@ namespace TalraNix.Client.WPF.Dialogs
                         "/api/balance-adjustments/" + orderId + "/pay", body.ToString());
                     return JObject.Parse(resp);
                 },
-                cancelOrder: async () =>
+                cancelDocAsync: async () =>
                 {
                     try
                     {

@@ -21,6 +21,7 @@ namespace TalraNix.Client.WPF.Dialogs
         private bool _isDefaultCleared = false;
         private bool _isDiscountMode = false;
         private bool _allowZero = false;
+        private bool _allowDecimal = true;
 
         /// <summary>
         /// 创建数字输入对话框
@@ -29,14 +30,20 @@ namespace TalraNix.Client.WPF.Dialogs
         /// <param name="hintText">提示文本（如：库房、折扣）</param>
         /// <param name="defaultValue">默认值</param>
         /// <param name="isDiscountMode">是否为折扣模式（影响验证规则）</param>
-        public NumPadDialog(string title, string hintText, string defaultValue = "", bool isDiscountMode = false, bool allowZero = false)
+        /// <param name="disablePercent">收银台用：折扣率输入（同折扣模式，1-100 校验）</param>
+        /// <param name="allowDecimal">收银台用：是否允许输入小数点</param>
+        /// <param name="allowCash">收银台用：金额允许为 0（改价赠送、数量 0 删除、整单优惠 0 取消）</param>
+        public NumPadDialog(string title, string hintText, string defaultValue = "", bool isDiscountMode = false, bool allowZero = false,
+            bool disablePercent = false, bool allowDecimal = true, bool allowCash = true)
         {
             InitializeComponent();
             
             TitleText.Text = title;
             HintLabel.Text = hintText;
+            if (disablePercent) isDiscountMode = true;
             _isDiscountMode = isDiscountMode;
-            _allowZero = allowZero;
+            _allowZero = allowZero || allowCash;
+            _allowDecimal = allowDecimal;
             
             // Discount mode swaps the currency prefix for a trailing percent sign.
             if (isDiscountMode)
@@ -146,7 +153,7 @@ namespace TalraNix.Client.WPF.Dialogs
             if (digit == ".")
             {
                 // 小数点只能有一个
-                if (_hasDot) return;
+                if (_hasDot || !_allowDecimal) return;
                 // A leading dot becomes "0.".
                 if (_inputValue == "") _inputValue = "0";
                 _inputValue += ".";

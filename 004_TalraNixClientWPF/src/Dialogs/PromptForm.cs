@@ -29,7 +29,7 @@ namespace TalraNix.Client.WPF.Dialogs
         }
 
         /// <summary>返回输入值数组（顺序与入参一致）；用户取消返回 null。</summary>
-        public static string[] Show(Window owner, string title, string tip, Field[] fields)
+        public static string[] Show(Window owner, string title, string tip, params Field[] fields)
         {
             // 内容面板：说明文字 + 标签 + 输入框
             var panel = new StackPanel { Width = 360 };

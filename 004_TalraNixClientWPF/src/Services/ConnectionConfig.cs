@@ -40,6 +40,7 @@ namespace TalraNix.Client.WPF.Services
         public int RelayPort { get; set; } = 9876;
         public string RelayCustomerId { get; set; } = "";
         public bool AutoTheme { get; set; } = true;
+        public bool DarkTheme { get; set; } = false;   // 关闭自动时的手动选择
 
         [JsonIgnore]
         public static ConnectionConfig Instance => _instance ?? (_instance = Load());

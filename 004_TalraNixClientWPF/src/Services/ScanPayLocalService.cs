@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Timers;
-using ChnCharInfo;
 using Newtonsoft.Json.Linq;
 
 namespace TalraNix.Client.WPF.Services

@@ -173,7 +173,7 @@ namespace TalraNix.Client.WPF.Views
         private void EnsureLandingView()
         {
             if (_tabs.Count > 0) return; // 已有标签，保留用户原有选择
-            string[] navKeys = { "dashboard", "cashier", "retail", "mp_ops", "archive", "member", "management", "purchase", "wholesale", "chain", "document", "stock", "price", "promotion", "report", "tools" };
+            string[] navKeys = { "dashboard", "cashier", "retail", "mp_ops", "archive", "member", "management", "purchase", "wholesale", "chain", "document", "stock", "expiry", "price", "promotion", "report", "tools" };
             // navKeys must list keys in the same order as _navButtons. The index pairs a button
             // with its key, and the loop stops at the shorter of the two.
             for (int i = 0; i < _navButtons.Count && i < navKeys.Length; i++)
@@ -582,13 +582,13 @@ namespace TalraNix.Client.WPF.Views
             var navGroups = new Dictionary<string, string[]>
             {
                 { "cashier", new[] { "cashier", "product" } },
-                { "retail", new[] { "retail_orders", "retail_detail", "retail_return", "retail_report", "retail_cashier_report", "retail_payment_report", "shift_detail", "shift_summary", "payment_methods", "retail_settings", "cashier_cart", "cashier_display", "cashier_device", "cashier_search", "cashier_member", "peripheral_config", "ai_scale", "receipt_config", "weigh_config" } },
+                { "retail", new[] { "retail_orders", "retail_detail", "retail_return", "retail_report", "retail_cashier_report", "retail_payment_report", "shift_detail", "shift_summary", "payment_methods", "retail_settings", "cashier_cart", "cashier_display", "cashier_device", "cashier_search", "cashier_member", "peripheral_config", "ai_scale", "receipt_config", "weigh_config", "receipt_printer", "scale_config", "cash_drawer", "yeepay_config", "scanpay_config", "gross_profit_detail", "gross_profit_summary" } },
                 { "mp_ops", new[] { "mp_ops_dashboard", "mp_shop_products", "shop_orders", "shop_settings", "shop_order_payment", "mp_ticket_products", "ticket_orders", "ticket_settings", "mp_jzbj_services", "mp_jzbj_orders", "mp_recycle_categories", "mp_recycle_orders", "mp_laundry_services", "mp_laundry_orders", "mp_secondhand_posts", "mp_zones", "mp_point_mall_settings", "mp_point_mall_products", "mp_point_mall_categories", "mp_point_mall_orders", "miniprogram_settings", "mp_member_settings" } },
-                { "archive", new[] { "product", "category", "brand", "supplier", "supplier_category", "wholesale_category", "wholesale_customer", "product_settings", "sku_manage", "product_combo", "product_spec_group" } },
-                { "member", new[] { "member_category", "member", "point_rule_settings", "product_point_matrix", "point_matrix_log", "balance_adjustment", "member_recharge_rule", "points_adjustment", "member_consumption_flow", "member_consumption_detail", "member_points_log", "member_balance_log", "special_balance_settings", "special_balance_adjustment", "special_balance_log", "cashier_topup", "recharge_receipt_config" } },
-                { "management", new[] { "account", "menu_permission", "data_maintenance", "retail_data_cleanup" } },
+                { "archive", new[] { "product", "category", "brand", "supplier", "supplier_category", "wholesale_category", "wholesale_customer", "product_settings", "sku_manage", "product_combo", "product_spec_group", "data_import" } },
+                { "member", new[] { "member_category", "member", "point_rule_settings", "product_point_matrix", "point_matrix_log", "balance_adjustment", "member_recharge_rule", "points_adjustment", "member_consumption_flow", "member_consumption_detail", "member_points_log", "member_balance_log", "special_balance_settings", "special_balance_adjustment", "special_balance_log", "cashier_topup", "recharge_receipt_config", "member_bill", "member_login" } },
+                { "management", new[] { "account", "menu_permission", "data_maintenance", "retail_data_cleanup", "system_setting", "system_info", "cloud_status", "document_setting", "doc_search_setting", "doc_font_setting", "express_config", "access_control" } },
                 // 业务单据菜单：单据目录生成的 key 再加上固定的 key
-                { "chain", DocumentCatalog.Keys(DocumentCatalog.Family.ChainNormal, DocumentCatalog.Family.ChainFund).Concat(new[] { "store", "commission" }).ToArray() },
+                { "chain", DocumentCatalog.Keys(DocumentCatalog.Family.ChainNormal, DocumentCatalog.Family.ChainFund).Concat(new[] { "store", "commission", "replenish_summary", "pick_summary" }).ToArray() },
                 { "purchase", DocumentCatalog.Keys(DocumentCatalog.Family.PurchaseNormal, DocumentCatalog.Family.PurchaseFund).Concat(new[] { "purchase_detail", "purchase_summary", "purchase_report", "purchase_analysis", "supplier_bill_query", "payable_ledger", "payable_detail" }).ToArray() },
                 { "wholesale", DocumentCatalog.Keys(DocumentCatalog.Family.WholesaleNormal, DocumentCatalog.Family.WholesaleFund).Concat(new[] { "wholesale_detail", "wholesale_summary", "wholesale_purchase_summary", "wholesale_report", "wholesale_analysis", "customer_bill", "receivable_ledger", "receivable_detail" }).ToArray() },
                 { "document", DocumentCatalog.Keys(DocumentCatalog.Family.DocumentNormal, DocumentCatalog.Family.DocumentFund).Concat(new[] { "batch_stocktake" }).ToArray() },

@@ -490,7 +490,7 @@ namespace TalraNix.Client.WPF.Views
             // Title lookup by exact key. A key without an entry here is shown as its own raw text,
             // so a new section needs both a branch above and a title entry here. An entry here on
             // its own sets only the title and builds no cards.
-            TitleText.Text = navKey == "mp_ops" ? "小程序" : navKey == "retail" ? "零售" : navKey == "archive" ? "档案" : navKey == "member" ? "会员" : navKey == "management" ? "管理" : navKey == "chain" ? "连锁" : navKey == "document" ? "单据" : navKey == "stock" ? "查询" : navKey == "price" ? "价格" : navKey == "purchase" ? "采购" : navKey == "wholesale" ? "批发" : navKey == "report" ? "报表" : navKey == "promotion" ? "促销" : navKey;
+            TitleText.Text = navKey == "mp_ops" ? "小程序" : navKey == "retail" ? "零售" : navKey == "archive" ? "档案" : navKey == "member" ? "会员" : navKey == "management" ? "管理" : navKey == "chain" ? "连锁" : navKey == "document" ? "单据" : navKey == "stock" ? "查询" : navKey == "price" ? "价格" : navKey == "purchase" ? "采购" : navKey == "wholesale" ? "批发" : navKey == "report" ? "报表" : navKey == "promotion" ? "促销" : navKey == "expiry" ? "效期" : navKey == "tools" ? "工具" : navKey;
         }
     }
 }

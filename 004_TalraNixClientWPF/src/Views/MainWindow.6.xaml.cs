@@ -18,7 +18,6 @@ using TalraNix.Client.WPF.Controls;
 using TalraNix.Client.WPF.Dialogs;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using TalraNix.Client.WPF.Database;
 using TalraNix.Client.WPF.Services;
 using RetailConfigControl = TalraNix.Client.WPF.Controls.RetailConfigControl;
 using TalraNix.Client.WPF.Themes;

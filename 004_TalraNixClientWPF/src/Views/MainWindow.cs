@@ -44,6 +44,12 @@ public partial class MainWindow : Window
         content.SizeChanged += (_, __) => SetNavScrollWidth();
         SetNavScrollWidth();
         return scroll;
+
+        // 内容宽度不超过视口宽度：卡片在视口内折行，只留纵向滚动。
+        void SetNavScrollWidth()
+        {
+            if (scroll.ViewportWidth > 0) content.MaxWidth = scroll.ViewportWidth;
+        }
     }
 
     /// <summary>
@@ -267,6 +273,7 @@ public partial class MainWindow : Window
         // Each call wraps whatever Content is current, so calling it again on the same button
         // nests another grid and badge.
         var original = nav.Content as System.Windows.UIElement;
+        nav.Content = null; // 先从按钮上摘下原内容（解除逻辑父级），才能放进 Grid
         var grid = new System.Windows.Controls.Grid();
         if (original != null) grid.Children.Add(original);
         grid.Children.Add(new System.Windows.Controls.Border

@@ -1,6 +1,12 @@
+using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using Newtonsoft.Json.Linq;
+using TalraNix.Client.WPF.Services;
+using TalraNix.Client.WPF.Themes;
+using TalraNix.Client.WPF.Views;
 
 namespace TalraNix.Client
 {
@@ -28,5 +34,81 @@ namespace TalraNix.Client
         public static string TrialExpiresAt { get; set; } = "";
         public static int TrialRemainingDays { get; set; } = 0;
         public static string CustomerId { get; set; } = "";
+    }
+
+    /// <summary>
+    /// 启动顺序：主题 → 授权状态（未激活则激活窗口）→ 登录（模态）→ 主窗口。
+    /// 退出登录 / 会话失效走 ReturnToLogin：关主窗口后重新登录。只由 Shutdown() 退出程序。
+    /// </summary>
+    public partial class App : Application
+    {
+        private MainWindow _main;
+        private bool _licensed;
+
+        protected override async void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            // 品牌外观（logo / 图标）随程序落到 brand 目录
+            try { TalraNix.Shared.Brand.BrandVisualSync.SyncBundledToBrandDir(AppDomain.CurrentDomain.BaseDirectory, typeof(App).Assembly); } catch { }
+            ThemeManager.Apply(ThemeManager.IsDark);
+
+            // 授权：服务端明确未激活时必须激活；连不上服务端时先进登录（离线收银），登录成功后再查
+            var licensed = await CheckLicenseAsync();
+            if (licensed == false) { Shutdown(); return; }
+            _licensed = licensed == true;
+            ShowLoginThenMain();
+        }
+
+        /// <summary>
+        /// 读 /api/license/status，填 CurrentSession 的试用信息；未激活时弹激活窗口。
+        /// 返回 true=已授权，false=未激活且未完成激活，null=服务端不可达。
+        /// </summary>
+        private static async Task<bool?> CheckLicenseAsync()
+        {
+            JObject j;
+            try { j = JObject.Parse(await ApiHelper.GetAsync("/api/license/status", 5000)); }
+            catch { return null; }
+            if (j["success"]?.Value<bool>() != true) return null;
+
+            CurrentSession.IsTrial = j["isTrial"]?.Value<bool>() == true;
+            CurrentSession.TrialRemainingDays = j["trialRemainingDays"] != null ? j["trialRemainingDays"].Value<int>() : 0;
+            CurrentSession.TrialExpiresAt = j["trialExpiresAt"]?.ToString() ?? "";
+            if (j["activated"]?.Value<bool>() == true) return true;
+
+            var act = new ActivationWindow();
+            return act.ShowDialog() == true && act.Activated;
+        }
+
+        private async void ShowLoginThenMain()
+        {
+            var login = new LoginWindow();
+            if (login.ShowDialog() != true) { Shutdown(); return; }
+
+            // 启动时服务端不可达：在线登录成功后补查授权（离线登录无从查询）
+            if (!_licensed && !OfflineMode.IsOffline)
+            {
+                var ok = await CheckLicenseAsync();
+                if (ok == false) { Shutdown(); return; }
+                _licensed = ok == true;
+            }
+
+            _main = new MainWindow(login.LoggedInUser, login.LoggedInRole);
+            MainWindow = _main;
+            _main.Show();
+        }
+
+        /// <summary>退出登录 / 会话失效：关闭主窗口（有未保存标签时用户可取消），再回到登录。</summary>
+        public void ReturnToLogin()
+        {
+            var old = _main;
+            if (old == null) return;
+            bool closed = false;
+            old.Closed += (s, e) => closed = true;
+            old.Close();
+            if (!closed) return;
+            _main = null;
+            MainWindow = null;
+            Dispatcher.BeginInvoke(new Action(() => ShowLoginThenMain()));
+        }
     }
 }

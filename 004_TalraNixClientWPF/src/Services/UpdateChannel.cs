@@ -1,0 +1,8 @@
+namespace TalraNix.Client.WPF.Services
+{
+    /// <summary>升级通道（UpdateService.CheckUpdateAsync）</summary>
+    public enum UpdateChannel
+    {
+        Production
+    }
+}
