@@ -2,7 +2,7 @@ using Newtonsoft.Json.Linq;
 
 namespace TalraNix.Client.WPF.Services
 {
-    public enum ReceiptFieldKind { Text, TextBox, Toggle }
+    public enum ReceiptFieldKind { Text, TextBox, Toggle, Paper, Number }
 
     /// <summary>
     /// Data only: no defaults are set, so unset strings stay null.
