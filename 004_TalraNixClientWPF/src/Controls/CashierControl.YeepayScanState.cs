@@ -48,8 +48,7 @@ namespace TalraNix.Client.WPF.Controls
             public bool payConfirmed;
             public int remainingSeconds;
 
-            // 倒计时初值（与 DoYeepayPay 里 countdownText 的初始文字一致）
-            private const int CountdownSeconds = 30;
+            private int countdownStart;         // 倒计时初值：取 DoYeepayPay 给的 remainingSeconds
             private string tradeNo = "";        // 通道流水号，查询时优先使用
             private bool uncertain;             // 超时等原因没确认到结果
             private bool queryBusy;
@@ -117,7 +116,8 @@ namespace TalraNix.Client.WPF.Controls
             private void StartCountdown()
             {
                 countdownTimer?.Stop();
-                remainingSeconds = CountdownSeconds;
+                if (countdownStart <= 0) countdownStart = remainingSeconds;
+                remainingSeconds = countdownStart;
                 countdownText.Text = remainingSeconds.ToString();
                 countdownTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
                 countdownTimer.Tick += CountdownTimer_Tick;

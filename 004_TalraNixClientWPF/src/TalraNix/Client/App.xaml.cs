@@ -68,12 +68,13 @@ namespace TalraNix.Client
             JObject j;
             try { j = JObject.Parse(await ApiHelper.GetAsync("/api/license/status", 5000)); }
             catch { return null; }
-            if (j["success"]?.Value<bool>() != true) return null;
-
-            CurrentSession.IsTrial = j["isTrial"]?.Value<bool>() == true;
-            CurrentSession.TrialRemainingDays = j["trialRemainingDays"] != null ? j["trialRemainingDays"].Value<int>() : 0;
-            CurrentSession.TrialExpiresAt = j["trialExpiresAt"]?.ToString() ?? "";
-            if (j["activated"]?.Value<bool>() == true) return true;
+            if (j["success"]?.Value<bool>() == true)
+            {
+                CurrentSession.IsTrial = j["isTrial"]?.Value<bool>() == true;
+                CurrentSession.TrialRemainingDays = j["trialRemainingDays"] != null ? j["trialRemainingDays"].Value<int>() : 0;
+                CurrentSession.TrialExpiresAt = j["trialExpiresAt"]?.ToString() ?? "";
+                if (j["activated"]?.Value<bool>() == true) return true;
+            }
 
             var act = new ActivationWindow();
             return act.ShowDialog() == true && act.Activated;
