@@ -10,6 +10,9 @@ using TalraNix.Shared.License;
 using TalraNix.Shared.Security;
 using Xunit;
 
+// The client's services keep their settings (server address, session, %APPDATA%) in static state: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TalraNix.Tests
 {
     // One class: the brand folder beside the test assembly and OemConfig's instance are shared state.
