@@ -85,8 +85,8 @@ namespace TalraNix.Client.WPF.Controls
         public string ItemLabel { get; set; } = "";
         public string StatusLabel { get; set; } = "";
         public bool HasItems { get; set; }
-        /// <summary>状态是"审核"而不是"上下架"。</summary>
-        public bool IsAudit { get; set; }
+        /// <summary>状态是"审核"而不是"上下架"（StatusLabel 为「审核」的模块，如二手集市）。</summary>
+        public bool IsAudit => StatusLabel == "审核";
         public List<MpField> VendorFields { get; set; } = new List<MpField>();
         public List<MpField> CatFields { get; set; } = new List<MpField>();
         public List<MpField> ItemFields { get; set; } = new List<MpField>();

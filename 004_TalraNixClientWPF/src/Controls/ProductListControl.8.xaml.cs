@@ -80,6 +80,13 @@ namespace TalraNix.Client.WPF.Controls
             return root;
         }
 
+        /// <summary>列表"✓"列勾选：与全选/取消全选一样刷新行色和批量操作栏（已选数、批量操作按钮）。</summary>
+        private void RowSelectCheck_Click(object sender, RoutedEventArgs e)
+        {
+            RefreshBatchRowColors();
+            UpdateBatchToolbar();
+        }
+
         private static DataGridTextColumn TextCol(string header, string path, double width)
         {
             return new DataGridTextColumn

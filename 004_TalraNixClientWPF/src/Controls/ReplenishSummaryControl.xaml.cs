@@ -54,7 +54,7 @@ namespace TalraNix.Client.WPF.Controls
             _controlsReady = true;
             DpStart.SelectedDate = null;
             DpEnd.SelectedDate = null;
-						_pager = PagerBar.PlaceUnder(GridRows);
+						_pager = Pager;
 						// Paging is done over the rows already in memory, and page is 1-based:
 						// page 3 with size 50 skips 100 rows.
 						_pager.Attach(() => _rows.Count, (page, size) => {

@@ -284,8 +284,9 @@ namespace TalraNix.Client.WPF.Controls
 
                 // Only ints and yyyy-MM-dd dates go into the query string, so no URL escaping is
                 // applied.
-                string url = string.Format("/api/reports/retail/product?startDate={0}&endDate={1}&storeId={2}&categoryId={3}&brandId={4}&supplierId={5}",
-                    startDate, endDate, storeId, categoryId, brandId, supplierId);
+                int cashierId = ((OperatorComboBox.SelectedItem as ComboBoxItem)?.Tag as int?).GetValueOrDefault();
+                string url = string.Format("/api/reports/retail/product?startDate={0}&endDate={1}&storeId={2}&categoryId={3}&brandId={4}&supplierId={5}&cashierId={6}",
+                    startDate, endDate, storeId, categoryId, brandId, supplierId, cashierId);
                 string json = await ApiHelper.GetAsync(url, 10000);
                 if (string.IsNullOrEmpty(json))
                 {

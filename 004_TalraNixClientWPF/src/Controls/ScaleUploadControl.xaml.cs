@@ -348,7 +348,7 @@ namespace TalraNix.Client.WPF.Controls
                 return;
             }
 
-            if (ModernMessageBox.Show(
+            if (ModernMessageBox.ShowYesNo(
                     "将向条码秤下发 " + targets.Count + " 条商品，秤上同 PLU 的商品会被覆盖。\n\n" +
                     "确认继续？", "确认下发", ModernMessageBox.MsgBoxType.Warning, Window.GetWindow(this)) != true)
                 return;

@@ -34,7 +34,7 @@ namespace TalraNix.Client.WPF.Controls
             // Start with no date range, so the first query carries no date filter.
             DpStart.SelectedDate = null;
             DpEnd.SelectedDate = null;
-            _pager = PagerBar.PlaceUnder(GridRows);
+            _pager = Pager;
             // Pages are 1-based slices of the loaded rows: page 2 with size 50 shows rows 50–99.
             _pager.Attach(() => _rows.Count, (page, size) =>
             {

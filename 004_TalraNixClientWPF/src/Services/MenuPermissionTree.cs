@@ -148,6 +148,8 @@ namespace TalraNix.Client.WPF.Services
             { "brand", "品牌管理" },
             { "supplier_category", "供应商类别" },
             { "supplier", "供应商档案" },
+            { "wholesale_category", "客户类别" },
+            { "wholesale_customer", "客户档案" },
             { "product_settings", "商品设置" },
             { "sku_manage", "SKU管理" },
             { "product_combo", "组合商品" },
@@ -330,6 +332,8 @@ namespace TalraNix.Client.WPF.Services
                 Keys = new[] { "category", "brand", "product", "product_combo", "product_settings", "sku_manage", "product_spec_group" } },
             new GroupDef { Module = "商品与档案", Label = "档案-供应商", Ops = OpSet.Archive,
                 Keys = new[] { "supplier_category", "supplier" } },
+            new GroupDef { Module = "商品与档案", Label = "档案-客户", Ops = OpSet.Archive,
+                Keys = new[] { "wholesale_category", "wholesale_customer" } },
             new GroupDef { Module = "商品与档案", Label = "档案-数据导入", Ops = OpSet.Edit,
                 Keys = new[] { "data_import" } },
 

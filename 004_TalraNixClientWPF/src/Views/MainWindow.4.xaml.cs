@@ -449,9 +449,9 @@ namespace TalraNix.Client.WPF.Views
 
                 var wsSummaryCards = new List<Border>();
                 if (IsMenuVisible("wholesale_detail")) wsSummaryCards.Add(CreateSubMenuCard("批发明细", "明细", "#3B82F6", "wholesale_detail", "wholesale"));
-                // Visible with either wholesale_summary or wholesale_purchase_summary. In both
-                // cases the card opens wholesale_summary.
-                if (IsMenuVisible("wholesale_summary") || IsMenuVisible("wholesale_purchase_summary")) wsSummaryCards.Add(CreateSubMenuCard("批发汇总", "汇总", "#8B5CF6", "wholesale_summary", "wholesale"));
+                // Visible with either wholesale_summary or wholesale_purchase_summary. Without
+                // wholesale_summary the card opens wholesale_purchase_summary (hub tab 1).
+                if (IsMenuVisible("wholesale_summary") || IsMenuVisible("wholesale_purchase_summary")) wsSummaryCards.Add(CreateSubMenuCard("批发汇总", "汇总", "#8B5CF6", IsMenuVisible("wholesale_summary") ? "wholesale_summary" : "wholesale_purchase_summary", "wholesale"));
                 if (IsMenuVisible("wholesale_report")) wsSummaryCards.Add(CreateSubMenuCard("批发门店汇总", "门店", "#10B981", "wholesale_report", "wholesale"));
                 if (IsMenuVisible("wholesale_analysis")) wsSummaryCards.Add(CreateSubMenuCard("批发分析", "分析", "#F59E0B", "wholesale_analysis", "wholesale"));
                 if (wsSummaryCards.Count > 0) wsGroup.Children.Add(CreateSubMenuGroup("查询", wsSummaryCards));

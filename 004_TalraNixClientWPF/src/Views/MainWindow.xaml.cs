@@ -475,7 +475,7 @@ namespace TalraNix.Client.WPF.Views
             // above covers the first run.
             _updateCheckTimer = new System.Threading.Timer(_ =>
             {
-                CheckForUpdateAsync();
+                Dispatcher.BeginInvoke(new Action(CheckForUpdateAsync));
             }, null, TimeSpan.FromHours(24), TimeSpan.FromHours(24));
 
             // The offline guard is attached on the Preview event, so it runs before any Click
@@ -730,6 +730,9 @@ namespace TalraNix.Client.WPF.Views
                         UpdateNavVisibility();
                         return;
                     }
+
+                // 离线登录连不上服务端：不查权限（查询必败会把收银台也关掉），菜单由安装方式与离线约束限定为收银台
+                if (OfflineMode.IsOffline) return;
 
                 // 非管理员用户（店长和员工）：从当前客户端会话获取账号ID并加载权限
                 if (CurrentSession.UserId > 0)

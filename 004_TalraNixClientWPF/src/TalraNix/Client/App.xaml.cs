@@ -44,6 +44,7 @@ namespace TalraNix.Client
     {
         private MainWindow _main;
         private bool _licensed;
+        private bool _rechecking;
 
         protected override async void OnStartup(StartupEventArgs e)
         {
@@ -53,22 +54,24 @@ namespace TalraNix.Client
             ThemeManager.Apply(ThemeManager.IsDark);
 
             // 授权：服务端明确未激活时必须激活；连不上服务端时先进登录（离线收银），登录成功后再查
-            var licensed = await CheckLicenseAsync();
+            var licensed = await CheckLicenseAsync(true);
             if (licensed == false) { Shutdown(); return; }
             _licensed = licensed == true;
+            // 离线登录进来的主窗口：回到在线时补查授权
+            OfflineMode.Changed += off => { if (!off && !_licensed && _main != null) Dispatcher.BeginInvoke(new Action(RecheckLicenseOnline)); };
             ShowLoginThenMain();
         }
 
         /// <summary>
         /// 读 /api/license/status，填 CurrentSession 的试用信息；未激活时弹激活窗口。
-        /// 返回 true=已授权，false=未激活且未完成激活，null=服务端不可达。
+        /// 返回 true=已授权，false=未激活且未完成激活，null=服务端不可达（仅 allowUnreachable 时；否则同样弹激活窗口）。
         /// </summary>
-        private static async Task<bool?> CheckLicenseAsync()
+        private static async Task<bool?> CheckLicenseAsync(bool allowUnreachable)
         {
-            JObject j;
+            JObject j = null;
             try { j = JObject.Parse(await ApiHelper.GetAsync("/api/license/status", 5000)); }
-            catch { return null; }
-            if (j["success"]?.Value<bool>() == true)
+            catch { if (allowUnreachable) return null; }
+            if (j?["success"]?.Value<bool>() == true)
             {
                 CurrentSession.IsTrial = j["isTrial"]?.Value<bool>() == true;
                 CurrentSession.TrialRemainingDays = j["trialRemainingDays"] != null ? j["trialRemainingDays"].Value<int>() : 0;
@@ -85,17 +88,32 @@ namespace TalraNix.Client
             var login = new LoginWindow();
             if (login.ShowDialog() != true) { Shutdown(); return; }
 
-            // 启动时服务端不可达：在线登录成功后补查授权（离线登录无从查询）
+            // 启动时服务端不可达：在线登录成功后补查授权，查不到同样不放行（离线登录无从查询）
             if (!_licensed && !OfflineMode.IsOffline)
             {
-                var ok = await CheckLicenseAsync();
-                if (ok == false) { Shutdown(); return; }
-                _licensed = ok == true;
+                if (await CheckLicenseAsync(false) != true) { Shutdown(); return; }
+                _licensed = true;
             }
 
             _main = new MainWindow(login.LoggedInUser, login.LoggedInRole);
             MainWindow = _main;
+            // 不是退出登录而关掉主窗口（Alt+F4、任务栏、升级程序请求关闭）即退出程序
+            _main.Closed += (s, e) => { if (ReferenceEquals(_main, s)) Shutdown(); };
             _main.Show();
+        }
+
+        /// <summary>离线登录的会话回到在线：补查授权，未激活且未完成激活即退出。</summary>
+        private async void RecheckLicenseOnline()
+        {
+            if (_licensed || _rechecking || _main == null) return;
+            _rechecking = true;
+            try
+            {
+                var ok = await CheckLicenseAsync(true);
+                if (ok == false) { Shutdown(); return; }
+                _licensed = ok == true;
+            }
+            finally { _rechecking = false; }
         }
 
         /// <summary>退出登录 / 会话失效：关闭主窗口（有未保存标签时用户可取消），再回到登录。</summary>
@@ -105,9 +123,9 @@ namespace TalraNix.Client
             if (old == null) return;
             bool closed = false;
             old.Closed += (s, e) => closed = true;
-            old.Close();
-            if (!closed) return;
             _main = null;
+            old.Close();
+            if (!closed) { _main = old; return; }
             MainWindow = null;
             Dispatcher.BeginInvoke(new Action(() => ShowLoginThenMain()));
         }
