@@ -476,11 +476,12 @@ namespace TalraNix.Client.WPF.Controls
                     if (await Task.WhenAny(weighTask, Task.Delay(3000)) == weighTask)
                     {
                         var wcResp = JObject.Parse(await weighTask);
-                        // The top-level "prefix" is preferred, then data.weighBarcodePrefix. An
+                        // The top-level "prefix" is preferred, then data.weighBarcodePrefix, then
+                        // data.prefix (the key the weigh-config page saves and reads). An
                         // empty value never clears an existing prefix.
                         var weighPrefix = wcResp.Value<string>("prefix");
                         if (string.IsNullOrEmpty(weighPrefix))
-                            weighPrefix = wcResp["data"]?.Value<string>("weighBarcodePrefix");
+                            weighPrefix = wcResp["data"]?.Value<string>("weighBarcodePrefix") ?? wcResp["data"]?.Value<string>("prefix");
                         if (!string.IsNullOrEmpty(weighPrefix))
                             _weighBarcodePrefix = weighPrefix;
                     }

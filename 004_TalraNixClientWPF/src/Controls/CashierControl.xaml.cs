@@ -352,6 +352,7 @@ namespace TalraNix.Client.WPF.Controls
 
             try { await LoadAutoPrintSetting(); }
             catch (Exception ex) { ModernMessageBox.Show("加载打印设置失败：" + ex.Message, "错误", ModernMessageBox.MsgBoxType.Error); }
+            NotifyMainWindowEngineAvailable(IsAiAvailable(), _aiScaleEnabled);
             await RefreshGroupPromotionsAsync();
             // The flag is set only after every load step above has been attempted, and before the
             // first render of the cart.

@@ -984,6 +984,8 @@ namespace TalraNix.Client.WPF.Controls
             // from.
             _orders.Clear();
             foreach (var r in sorted) _orders.Add(r);
+            // 表格显示的是分页切片副本，排序后按当前页重取切片，否则表格不变
+            Pager.Refresh();
             e.Handled = true;
         }
 

@@ -26,6 +26,9 @@ namespace TalraNix.Client.WPF.Controls
 
         private async System.Threading.Tasks.Task LoadFiltersAsync()
         {
+            // 每次 Loaded（切回本标签）都会重填下拉，先清空，避免「全部」和门店/类别重复叠加。
+            CmbStore.Items.Clear();
+            CmbCategory.Items.Clear();
             // Id 0 is the "all" entry. The search sends a filter only for ids above 0, so this
             // choice leaves that parameter out of the URL.
             CmbStore.Items.Add(new IdName(0, "全部"));

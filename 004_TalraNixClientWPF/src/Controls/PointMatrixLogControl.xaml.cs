@@ -54,6 +54,9 @@ namespace TalraNix.Client.WPF.Controls
 
         private async System.Threading.Tasks.Task LoadFiltersAsync()
         {
+            // 每次 Loaded（切回本标签）都会重填下拉，先清空，避免「全部」和门店/类别重复叠加。
+            CmbStore.Items.Clear();
+            CmbCategory.Items.Clear();
             CmbStore.Items.Add(new IdName(0, "全部"));
             CmbCategory.Items.Add(new IdName(0, "全部"));
             CmbStore.SelectedIndex = 0;

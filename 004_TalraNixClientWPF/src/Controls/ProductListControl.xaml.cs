@@ -500,6 +500,18 @@ namespace TalraNix.Client.WPF.Controls
             }), DispatcherPriority.Background);
         }
 
+        /// <summary>
+        /// 选中项在整张下拉表（"全部"项 + 档案顺序）里的位置。下拉框键入检索时 ItemsSource 是过滤后的视图，
+        /// 这时 SelectedIndex 只是过滤结果里的位置。
+        /// </summary>
+        private static int FullListIndex(ComboBox cmb)
+        {
+            var view = cmb.ItemsSource as System.ComponentModel.ICollectionView;
+            if (view == null || view.Filter == null || cmb.SelectedItem == null) return cmb.SelectedIndex;
+            var list = view.SourceCollection as System.Collections.IList;
+            return list != null ? list.IndexOf(cmb.SelectedItem) : cmb.SelectedIndex;
+        }
+
         private List<string> BuildProductQueryParams(bool includeStatus, int? categoryIdOverride = null, int? brandIdOverride = null, int? supplierIdOverride = null)
         {
             var list = new List<string>();
@@ -507,7 +519,7 @@ namespace TalraNix.Client.WPF.Controls
             var categoryId = categoryIdOverride;
             if (!categoryId.HasValue)
             {
-                int idx = FilterCategory.SelectedIndex;
+                int idx = FullListIndex(FilterCategory);
                 // Index 0 means no filter, and index idx reads _allCategories[idx - 1]. This
                 // relies on the combo listing the categories in _allCategories order after one
                 // leading entry.
@@ -520,7 +532,7 @@ namespace TalraNix.Client.WPF.Controls
             var brandId = brandIdOverride;
             if (!brandId.HasValue)
             {
-                int idx = FilterBrand.SelectedIndex;
+                int idx = FullListIndex(FilterBrand);
                 // This follows the layout built by LoadFilterBrands: the "all" entry at index 0,
                 // then one name per brand in _allBrands order. So combo index 3 reads
                 // _allBrands[2], and index 0 means no brand filter.
@@ -533,7 +545,7 @@ namespace TalraNix.Client.WPF.Controls
             var supplierId = supplierIdOverride;
             if (!supplierId.HasValue)
             {
-                int idx = FilterSupplier.SelectedIndex;
+                int idx = FullListIndex(FilterSupplier);
                 if (idx > 0 && _allSuppliers.Count > 0 && idx - 1 < _allSuppliers.Count)
                     supplierId = ApiHelper.SafeGetInt(_allSuppliers[idx - 1], "id", 0);
             }

@@ -115,9 +115,10 @@ namespace TalraNix.Client.WPF.Controls
 
         private void BtnAdd_Click(object sender, RoutedEventArgs e)
         {
+            // 先清列表选中：它触发的 SelectionChanged 会把 _isNewMode 复位并收起表单
+            GroupList.SelectedItem = null;
             _selectedGroup = null;
             _isNewMode = true;
-            GroupList.SelectedItem = null;
             DetailTitle.Text = "新增规格组";
             EditForm.Visibility = Visibility.Visible;
             EditNameBox.Text = "";

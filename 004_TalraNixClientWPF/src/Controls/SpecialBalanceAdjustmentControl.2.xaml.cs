@@ -29,7 +29,12 @@ public partial class SpecialBalanceAdjustmentEditControl : UserControl
         MfbMember.SelectionChanged += MfbMember_SelectionChanged;
         // PreviewKeyDown tunnels from the control down to the focused child, so Escape still
         // cancels while a text box has focus.
-        this.PreviewKeyDown += (s, e) => { if (e.Key == Key.Escape) { OnEditDone?.Invoke(false); } };
+        this.PreviewKeyDown += (s, e) =>
+        {
+            if (e.Key == Key.Escape) { OnEditDone?.Invoke(false); }
+            // 「保存(F2)」按钮的快捷键
+            else if (e.Key == Key.F2) { e.Handled = true; BtnSave_Click(this, new RoutedEventArgs()); }
+        };
     }
 
     private void MfbMember_SelectionChanged()

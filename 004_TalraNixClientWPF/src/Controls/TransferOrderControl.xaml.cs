@@ -24,6 +24,7 @@ namespace TalraNix.Client.WPF.Controls
         private string ApiBase() => TalraNix.Client.WPF.Services.ApiHelper.GetBaseUrl();
         private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         private PagerBar _pager;
+        private TalraNix.Client.WPF.Services.BackendStoreFilter _storeFilter;
 
         public ObservableCollection<TransferOrderRow> _orders = new ObservableCollection<TransferOrderRow>();
 
@@ -43,6 +44,7 @@ namespace TalraNix.Client.WPF.Controls
                 GridOrders.ItemsSource = _orders.Skip((page - 1) * size).Take(size).ToList();
             });
 
+            _storeFilter = new TalraNix.Client.WPF.Services.BackendStoreFilter(CmbStore, () => _ = LoadOrders());
             // Loaded fires again each time the control re-enters the visual tree, so the list
             // reloads whenever the tab is shown again.
             this.Loaded += async (s, e) =>
@@ -72,6 +74,12 @@ namespace TalraNix.Client.WPF.Controls
                     url += $"{(url.Contains("?") ? "&" : "?")}startDate={DpStart.SelectedDate.Value:yyyy-MM-dd}";
                 if (DpEnd.SelectedDate.HasValue)
                     url += $"{(url.Contains("?") ? "&" : "?")}endDate={DpEnd.SelectedDate.Value:yyyy-MM-dd}";
+                await _storeFilter.EnsureLoadedAsync();
+                if (_storeFilter.StoreId > 0)
+                    url += $"{(url.Contains("?") ? "&" : "?")}storeId={_storeFilter.StoreId}";
+                string kw = TxtKeyword.Text?.Trim();
+                if (!string.IsNullOrEmpty(kw))
+                    url += $"{(url.Contains("?") ? "&" : "?")}keyword={Uri.EscapeDataString(kw)}";
 
                 string resultJson = await TalraNix.Client.WPF.Services.ApiHelper.GetAsync(url, 10000);
                 JObject result = JObject.Parse(resultJson);

@@ -78,7 +78,7 @@ namespace TalraNix.Client.WPF.Views
         private static readonly HashSet<string> HubNavKeys = new HashSet<string>
         {
             "retail", "mp_ops", "archive", "member", "management", "chain",
-            "document", "price", "stock", "report", "purchase", "wholesale", "promotion", "tools"
+            "document", "price", "stock", "expiry", "report", "purchase", "wholesale", "promotion", "tools"
         };
     }
 }
