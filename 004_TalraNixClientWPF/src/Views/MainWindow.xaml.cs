@@ -114,6 +114,10 @@ namespace TalraNix.Client.WPF.Views
         /// </summary>
         public static bool CurrentIsDarkMode { get; private set; }
 
+        /// <summary>页面绑定用（MemberControl 的 DataTrigger 经 AncestorType=Window 读取），随 ApplyTheme 更新。</summary>
+        public static readonly DependencyProperty IsDarkThemeProperty = DependencyProperty.Register(nameof(IsDarkTheme), typeof(bool), typeof(MainWindow));
+        public bool IsDarkTheme { get => (bool)GetValue(IsDarkThemeProperty); private set => SetValue(IsDarkThemeProperty, value); }
+
         private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
             if (msg == WM_SYSCOMMAND)
@@ -591,6 +595,7 @@ namespace TalraNix.Client.WPF.Views
                 _isDarkMode = isDark;
                 // Static copy so code without a window reference can read the current theme.
                 CurrentIsDarkMode = isDark;
+                IsDarkTheme = isDark;
 
                 // 主题切换按钮图标
                 ThemeIcon.Text = isDark ? "☀\uFE0F" : "🌙";
