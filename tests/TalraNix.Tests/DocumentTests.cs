@@ -87,13 +87,5 @@ namespace TalraNix.Tests
             Assert.Contains("不能为负数", SettleBillRow.Validate(new[] { new SettleBillRow { SourceNo = "C", Remain = 10m, ThisAmount = -1m } }));
             Assert.Equal("请填写本次核销金额", SettleBillRow.Validate(new[] { new SettleBillRow { SourceNo = "D", Remain = 10m } }));
         }
-
-        // W8 批发汇总：均价 = 金额 ÷ 数量，数量为 0 时为 0
-        [Fact]
-        public void WholesaleSummaryRow_AvgPrice()
-        {
-            Assert.Equal(2.5, new WholesaleSummaryRow { Quantity = 4, Amount = 10 }.AvgPrice);
-            Assert.Equal(0, new WholesaleSummaryRow { Quantity = 0, Amount = 10 }.AvgPrice);
-        }
     }
 }

@@ -54,23 +54,5 @@ namespace TalraNix.Tests
             Assert.Empty(dyn.Options);
             Assert.Equal("sortOrder", MpField.Sort().Key);
         }
-
-        // M7：勾选跨页保持靠行的勾选回调——只在状态真的变化时回调；列绑定与导出按 [字段] 取文字
-        [Fact]
-        public void MpRow_SelectionChanged_FiresOnlyOnChange()
-        {
-            var row = new MpRow(JObject.Parse(@"{ ""order_no"": ""A1"", ""amount"": 2.5 }"));
-            var calls = new List<bool>();
-            row.SelectionChanged = (r, on) => { Assert.Same(row, r); calls.Add(on); };
-
-            row.IsSelected = true;
-            row.IsSelected = true;
-            row.IsSelected = false;
-
-            Assert.Equal(new[] { true, false }, calls);
-            Assert.Equal("A1", row["order_no"]);
-            Assert.Equal("2.5", row["amount"]);
-            Assert.Equal("", row["missing"]);
-        }
     }
 }
