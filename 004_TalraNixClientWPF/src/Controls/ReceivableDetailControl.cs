@@ -8,17 +8,23 @@ using TalraNix.Client.WPF.Services;
 
 namespace TalraNix.Client.WPF.Controls
 {
-    /// <summary>应收明细账：按客户（可选门店、日期范围）列出应收发生额与余额。</summary>
+    /// <summary>应收明细账：按客户（可选门店、日期范围）列出应收发生额与余额；应付明细账（PayableDetailControl）按供应商用同一页面。</summary>
     public class ReceivableDetailControl : QueryPageControlBase
     {
-        /// <summary>
-        /// _pickerCustomer is usable here because field initializers run before the base
-        /// constructor. _cmbStore is only assigned in this body.
-        /// </summary>
-        public ReceivableDetailControl() : base("应收明细账")
+        public ReceivableDetailControl()
+            : this("应收明细账", "客户", new WholesaleCustomerPickerBox(), "/api/wholesale-customers", "customerId", "/api/finance/receivable-detail")
         {
+        }
+
+        /// <summary>party 是往来方的称呼（客户 / 供应商），idParam 是它在查询串里的参数名。</summary>
+        protected ReceivableDetailControl(string title, string party, SupplierPickerBox picker, string partiesPath, string idParam, string detailPath)
+            : base(title)
+        {
+            _title = title; _party = party; _partiesPath = partiesPath; _idParam = idParam; _detailPath = detailPath;
+            picker.Width = 150; picker.VerticalAlignment = VerticalAlignment.Center; picker.Margin = new Thickness(6, 0, 6, 0);
+            _pickerCustomer = picker;
             _cmbStore = MakeStoreCombo(true);
-            FilterSlot.Children.Add(MakeLabel("客户:"));
+            FilterSlot.Children.Add(MakeLabel(party + ":"));
             FilterSlot.Children.Add(_pickerCustomer);
             FilterSlot.Children.Add(MakeLabel("门店:"));
             FilterSlot.Children.Add(_cmbStore);
@@ -33,17 +39,15 @@ namespace TalraNix.Client.WPF.Controls
         }
 
         private readonly ComboBox _cmbStore;
-        private readonly WholesaleCustomerPickerBox _pickerCustomer = new WholesaleCustomerPickerBox
-        {
-            Width = 150, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 6, 0),
-        };
+        private readonly SupplierPickerBox _pickerCustomer;
+        private readonly string _title, _party, _partiesPath, _idParam, _detailPath;
 
         private async void LoadCustomers()
         {
             try
             {
                 _pickerCustomer.ItemsSource = BuyOrderControl.ReadNames(
-                    await ApiHelper.GetAsync("/api/wholesale-customers"));
+                    await ApiHelper.GetAsync(_partiesPath));
             }
             catch { }
         }
@@ -54,15 +58,15 @@ namespace TalraNix.Client.WPF.Controls
             {
                 int cid = _pickerCustomer.SelectedId;
                 // With no customer selected, no request is sent and the grid is cleared.
-                if (cid <= 0) { SetRows(new List<ReceivableDetailRow>()); LblSummary.Text = "请先选择客户，再点查询"; return; }
-                var qs = new List<string> { "customerId=" + cid };
+                if (cid <= 0) { SetRows(new List<ReceivableDetailRow>()); LblSummary.Text = "请先选择" + _party + "，再点查询"; return; }
+                var qs = new List<string> { _idParam + "=" + cid };
                 if (!string.IsNullOrEmpty(StartDateParam)) qs.Add("startDate=" + StartDateParam);
                 if (!string.IsNullOrEmpty(EndDateParam)) qs.Add("endDate=" + EndDateParam);
                 int sid = SelectedIdOf(_cmbStore);
                 // The store filter is sent only for a positive id. Otherwise the server decides
                 // the store range.
                 if (sid > 0) qs.Add("storeId=" + sid);
-                var body = await ApiHelper.GetAsync("/api/finance/receivable-detail?" + string.Join("&", qs));
+                var body = await ApiHelper.GetAsync(_detailPath + "?" + string.Join("&", qs));
                 var list = new List<ReceivableDetailRow>();
                 double opening = 0;
                 var jo = JObject.Parse(body);
@@ -89,7 +93,7 @@ namespace TalraNix.Client.WPF.Controls
                 // no rows, closing equals opening.
                 LblSummary.Text = $"{name}　期初 ¥{opening:N2}　共 {list.Count} 笔　期末 ¥{(list.Count > 0 ? list[list.Count - 1].Balance : opening):N2}";
             }
-            catch (Exception ex) { ErrorReportDialog.ShowForError(Window.GetWindow(this), "加载失败：应收明细账", ex); }
+            catch (Exception ex) { ErrorReportDialog.ShowForError(Window.GetWindow(this), "加载失败：" + _title, ex); }
         }
     }
 

@@ -12,23 +12,31 @@ namespace TalraNix.Client.WPF.Controls
 {
     /// <summary>
     /// 应收总账 — 每客户：期初 / 本期增加 / 本期减少 / 期末
-    /// 数据来源 GET /api/finance/receivable-ledger
+    /// 数据来源 GET /api/finance/receivable-ledger；应付总账（PayableLedgerControl）按供应商用同一页面。
     /// </summary>
     public class ReceivableLedgerControl : QueryPageControlBase
     {
         private readonly TextBox _txtKeyword;
-        private readonly WholesaleCustomerPickerBox _pickerCustomer = new WholesaleCustomerPickerBox
-        {
-            Width = 150,
-            VerticalAlignment = System.Windows.VerticalAlignment.Center,
-            Margin = new System.Windows.Thickness(6, 0, 6, 0)
-        };
+        private readonly SupplierPickerBox _pickerCustomer;
+        private readonly string _title, _party, _partiesPath, _idParam, _ledgerPath;
 
-        public ReceivableLedgerControl() : base("应收总账")
+        public ReceivableLedgerControl()
+            : this("应收总账", "客户", new WholesaleCustomerPickerBox(), "/api/wholesale-customers", "customerId", "/api/finance/receivable-ledger")
         {
-            _txtKeyword = MakeKeywordBox("客户名称 / 编码", 150);
+        }
 
-            FilterSlot.Children.Add(MakeLabel("客户:"));
+        /// <summary>party 是往来方的称呼（客户 / 供应商），idParam 是它在查询串里的参数名。</summary>
+        protected ReceivableLedgerControl(string title, string party, SupplierPickerBox picker, string partiesPath, string idParam, string ledgerPath)
+            : base(title)
+        {
+            _title = title; _party = party; _partiesPath = partiesPath; _idParam = idParam; _ledgerPath = ledgerPath;
+            picker.Width = 150;
+            picker.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            picker.Margin = new System.Windows.Thickness(6, 0, 6, 0);
+            _pickerCustomer = picker;
+            _txtKeyword = MakeKeywordBox(party + "名称 / 编码", 150);
+
+            FilterSlot.Children.Add(MakeLabel(party + ":"));
             FilterSlot.Children.Add(_pickerCustomer);
             FilterSlot.Children.Add(MakeLabel("关键字:"));
             FilterSlot.Children.Add(_txtKeyword);
@@ -37,7 +45,7 @@ namespace TalraNix.Client.WPF.Controls
             // its text only applies on the next query.
             _pickerCustomer.SelectionChanged += (s, e) => Query();
 
-            GridData.Columns.Add(MakeColumn("客户", "PartyName", 200));
+            GridData.Columns.Add(MakeColumn(party, "PartyName", 200));
             GridData.Columns.Add(MakeColumn("期初", "OpeningText", 110, true));
             GridData.Columns.Add(MakeColumn("本期增加", "IncreaseText", 110, true));
             GridData.Columns.Add(MakeColumn("本期减少", "DecreaseText", 110, true));
@@ -54,7 +62,7 @@ namespace TalraNix.Client.WPF.Controls
         {
             try
             {
-                var json = await ApiHelper.GetAsync("/api/wholesale-customers");
+                var json = await ApiHelper.GetAsync(_partiesPath);
                 _pickerCustomer.ItemsSource = BuyOrderControl.ReadNames(json);
             }
             catch { }
@@ -70,7 +78,7 @@ namespace TalraNix.Client.WPF.Controls
 
                 int customerId = _pickerCustomer.SelectedId;
                 // Only a positive id is sent. Zero or below means every customer is included.
-                if (customerId > 0) qs.Add("customerId=" + customerId);
+                if (customerId > 0) qs.Add(_idParam + "=" + customerId);
 
                 string kw = _txtKeyword.Text?.Trim() ?? "";
                 // The keyword is free text, so it is escaped. The date parameters are appended as
@@ -80,7 +88,7 @@ namespace TalraNix.Client.WPF.Controls
                 // For example, customer 12 with keyword "A B" gives
                 // "/api/finance/receivable-ledger?customerId=12&keyword=A%20B". With no filters
                 // there is no "?" at all.
-                string url = "/api/finance/receivable-ledger" + (qs.Count > 0 ? "?" + string.Join("&", qs) : "");
+                string url = _ledgerPath + (qs.Count > 0 ? "?" + string.Join("&", qs) : "");
                 var json = await ApiHelper.GetAsync(url);
 
                 var rows = new List<ReceivableLedgerRow>();
@@ -106,7 +114,7 @@ namespace TalraNix.Client.WPF.Controls
                 SetRows(rows);
 
                 // Totals are summed over the rows just returned and are recomputed on every fetch.
-                LblSummary.Text = string.Format("共 {0} 个客户　期初 ¥{1:N2}　本期增加 ¥{2:N2}　本期减少 ¥{3:N2}　期末 ¥{4:N2}",
+                LblSummary.Text = string.Format("共 {0} 个" + _party + "　期初 ¥{1:N2}　本期增加 ¥{2:N2}　本期减少 ¥{3:N2}　期末 ¥{4:N2}",
                     rows.Count,
                     rows.Sum(x => x.Opening),
                     rows.Sum(x => x.Increase),
@@ -117,7 +125,7 @@ namespace TalraNix.Client.WPF.Controls
             {
                 // A JSON parse failure also lands here. SetRows has not run by then, so the grid
                 // keeps the previous rows.
-                ErrorReportDialog.ShowForError(System.Windows.Window.GetWindow(this), "加载失败：应收总账", ex);
+                ErrorReportDialog.ShowForError(System.Windows.Window.GetWindow(this), "加载失败：" + _title, ex);
             }
         }
     }
