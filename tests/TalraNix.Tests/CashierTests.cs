@@ -71,6 +71,23 @@ namespace TalraNix.Tests
             }
         }
 
+        // C7 联网扫码收款：门店 resolve 回复里的通道与商户号（旧字段 yeepayMerchantNo 亦可）填进本地收款服务，收款直达通道
+        [Fact]
+        public void ScanPayLocal_OnlineResolveFillsMerchantNo()
+        {
+            try
+            {
+                Assert.True(ScanPayLocalService.ApplyResolve(JObject.Parse("{success:true,configured:true,channel:' YeePay ',yeepayMerchantNo:'10080000002'}")));
+                var pay = ScanPayLocalService.Pay("ORD" + DateTime.Now.Ticks + "R", 8m, "134567890123456789");
+                Assert.True(pay.Value<bool>("paying"), pay.Value<string>("errorMsg"));
+            }
+            finally
+            {
+                ScanPayLocalService.MerchantNo = "";
+                ScanPayLocalService.Channel = "yeepay";
+            }
+        }
+
         // C10 退款：按原单实收/商品小计比例折算退货金额，超过实收按实收封顶
         [Fact]
         public void Refund_AmountSpreadsOrderDiscount_CappedAtReceivable()

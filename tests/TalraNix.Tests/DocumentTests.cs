@@ -87,5 +87,20 @@ namespace TalraNix.Tests
             Assert.Contains("不能为负数", SettleBillRow.Validate(new[] { new SettleBillRow { SourceNo = "C", Remain = 10m, ThisAmount = -1m } }));
             Assert.Equal("请填写本次核销金额", SettleBillRow.Validate(new[] { new SettleBillRow { SourceNo = "D", Remain = 10m } }));
         }
+
+        // 退货账单未结为负（同往来账的符号规则）：分配时整笔计入与销售相抵，校验不因负的未结拦下
+        [Fact]
+        public void SettleBills_ReturnBill_NetsAgainstSales()
+        {
+            var rows = new List<SettleBillRow>
+            {
+                new SettleBillRow { SourceNo = "S1", Remain = 100m },
+                new SettleBillRow { SourceNo = "R1", Remain = -30m },
+            };
+
+            Assert.Equal(0m, SettleBillRow.Allocate(rows, 70m));
+            Assert.Equal(new[] { 100m, -30m }, new[] { rows[0].ThisAmount, rows[1].ThisAmount });
+            Assert.Null(SettleBillRow.Validate(rows));
+        }
     }
 }

@@ -113,8 +113,8 @@ namespace TalraNix.Tests
                 OfflineStore.SetMeta(k, "");
             using (var api = new FakeBackend((m, p, b) =>
                 p == "/api/sync/versions" ? "{success:true,products:'p1',prices:'r1',payments:'m1',customerId:'C001'}"
-                : p == "/api/store-prices?storeId=7&page=1&pageSize=500" ? "{total:3,data:[{id:1,name:'可乐',barcode:'690',price:3.5},{id:2,name:'雪碧',price:3}]}"
-                : p == "/api/store-prices?storeId=7&page=2&pageSize=500" ? "{total:3,data:[{id:3,name:'芬达',price:'3.2'}]}"
+                : p == "/api/store-prices?storeId=7&page=1&pageSize=500" ? "{total:3,data:[{product_id:1,name:'可乐',barcode:'690',category_id:4,retail_price:3.5},{product_id:2,name:'雪碧',retail_price:3}]}"
+                : p == "/api/store-prices?storeId=7&page=2&pageSize=500" ? "{total:3,data:[{product_id:3,name:'芬达',retail_price:'3.2'}]}"
                 : p == "/api/sync/store-prices?page=1&pageSize=5000" ? "{success:true,total:2,rows:[{productId:1,storeId:7,retailPrice:3.8},{productId:1,storeId:8,retailPrice:4}]}"
                 : p == "/api/payment-methods" ? "[{code:'cash',name:'现金'},{code:'wechat',name:'微信',isEnabled:'0'}]"
                 : p == "/api/scan-pay/resolve?storeId=7" ? "{success:true,channel:' YeePay ',merchantNo:'10086001234'}"
@@ -125,7 +125,9 @@ namespace TalraNix.Tests
                 Assert.True(r.Ok, r.Message);
                 Assert.Equal("交换完成：商品 3 条，零售价 2 行，付款方式 2 条", r.Message);
                 Assert.Equal(100, progress.Last());
-                Assert.Equal(new[] { "可乐", "雪碧", "芬达" }, OfflineStore.GetProducts().Select(j => j.Value<string>("name")));
+                // 离线收银读回的正是 product_id / category_id / retail_price
+                Assert.Equal(new[] { "1 可乐 4 3.5", "2 雪碧 0 3", "3 芬达 0 3.2" }, OfflineStore.GetProducts().Select(j =>
+                    $"{ApiHelper.SafeGetInt(j, "product_id")} {j["name"]} {ApiHelper.SafeGetInt(j, "category_id")} {ApiHelper.SafeGetDecimal(j, "retail_price")}"));
                 Assert.Equal(3.8m, OfflineStore.GetStorePriceMap(7)[1]);
                 Assert.Equal(2, OfflineStore.GetPaymentMethods().Count);
                 Assert.Equal("C001", OfflineStore.GetMeta("locked_customer_id"));
@@ -147,7 +149,7 @@ namespace TalraNix.Tests
         public async Task Exchange_StopsOnMerchantMismatchOrEmptyProducts()
         {
             await DrainPending();
-            OfflineStore.ReplaceProducts(new[] { JObject.Parse("{id:5,name:'旧货'}") });
+            OfflineStore.ReplaceProducts(new[] { JObject.Parse("{product_id:5,name:'旧货'}") });
             OfflineStore.SetMeta("sync_ver_products", "old");
             OfflineStore.SetMeta("locked_customer_id", "C001");
             using (new FakeBackend((m, p, b) => p.StartsWith("/api/sync/versions") ? "{success:true,products:'new',customerId:'C999'}" : "{total:0,data:[]}"))

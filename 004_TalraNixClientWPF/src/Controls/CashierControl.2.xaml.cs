@@ -202,6 +202,7 @@ namespace TalraNix.Client.WPF.Controls
                         {
                             _resolvedScanPayChannel = resolveResp.Value<string>("channel") ?? "yeepay";
                             _scanPayConfigured = resolveResp.Value<bool>("configured");
+                            ScanPayLocalService.ApplyResolve(resolveResp);
                         }
                     }
                 }

@@ -104,7 +104,7 @@ namespace TalraNix.Client.WPF.Controls
                 btnRetry.Visibility = Visibility.Collapsed;
                 StartCountdown();
 
-                // 通道商户号来自本机缓存（联网登录/交换数据时同步）
+                // 通道商户号联网时由加载付款方式的 resolve 回复填入，否则取本机缓存（交换数据时同步）
                 if (!ScanPayLocalService.Configured)
                     OfflineSyncService.LoadScanPayConfigIntoLocalService();
                 string orderNo = payOrderNo;

@@ -466,7 +466,6 @@ namespace TalraNix.Client.WPF.Controls
             var dir = e.Column.SortDirection == System.ComponentModel.ListSortDirection.Ascending
                 ? System.ComponentModel.ListSortDirection.Descending
                 : System.ComponentModel.ListSortDirection.Ascending;
-            e.Column.SortDirection = dir;
 
             // Sorts the whole result set, not only the visible page. It then refills _details in
             // place so the pager's count and slice closures keep reading the same collection.
@@ -480,6 +479,10 @@ namespace TalraNix.Client.WPF.Controls
             foreach (var item in sorted)
                 _details.Add(item);
             Pager.Refresh();
+            // 换数据源会清掉各列的排序箭头，所以在刷新之后再设
+            e.Column.SortDirection = dir;
+            foreach (var c in dg.Columns)
+                if (c != e.Column) c.SortDirection = null;
             // Marking the event handled stops the DataGrid's built-in sort, which would reorder
             // only the current page slice.
             e.Handled = true;

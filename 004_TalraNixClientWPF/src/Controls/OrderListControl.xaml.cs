@@ -973,9 +973,6 @@ namespace TalraNix.Client.WPF.Controls
             // The first click sorts ascending, and each later click flips the direction.
             ListSortDirection dir = e.Column.SortDirection != ListSortDirection.Ascending
                 ? ListSortDirection.Ascending : ListSortDirection.Descending;
-            e.Column.SortDirection = dir;
-            foreach (var c in OrderGrid.Columns)
-                if (c != e.Column) c.SortDirection = null;
 
             var sorted = dir == ListSortDirection.Ascending
                 ? _orders.OrderBy(r => GetSortValue(r, sortProp)).ToList()
@@ -986,6 +983,10 @@ namespace TalraNix.Client.WPF.Controls
             foreach (var r in sorted) _orders.Add(r);
             // 表格显示的是分页切片副本，排序后按当前页重取切片，否则表格不变
             Pager.Refresh();
+            // 换数据源会清掉各列的排序箭头，所以在刷新之后再设
+            e.Column.SortDirection = dir;
+            foreach (var c in OrderGrid.Columns)
+                if (c != e.Column) c.SortDirection = null;
             e.Handled = true;
         }
 

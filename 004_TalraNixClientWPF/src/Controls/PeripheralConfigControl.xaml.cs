@@ -671,9 +671,11 @@ namespace TalraNix.Client.WPF.Controls
         {
             try
             {
-                // Replaces the whole file with exactly this dictionary. Keys not in it, such as
-                // receipt_format_config written by SyncEffectiveToLocalAsync, are not kept.
-                var json = JsonConvert.SerializeObject(settings, Formatting.Indented);
+                // Merges these keys into the existing file, as SaveScaleConfigLocal does, so keys
+                // not in it, such as ai_activated and receipt_format_config, are kept.
+                var local = LoadLocalConfig() ?? new JObject();
+                foreach (var kv in settings) local[kv.Key] = kv.Value;
+                var json = JsonConvert.SerializeObject(local, Formatting.Indented);
                 File.WriteAllText(LocalConfigPath, json, System.Text.Encoding.UTF8);
             }
             catch { }

@@ -18,14 +18,14 @@ namespace TalraNix.Client.WPF.Controls
     {
         /// <summary>
         /// Flattens the category tree depth-first, placing each parent before its children. For
-        /// example, "Food" (id 1, parent_id 0) with child "Drinks" (parent_id 1) yields "Food",
+        /// example, "Food" (id 1, parentId 0) with child "Drinks" (parentId 1) yields "Food",
         /// then "Food &gt; Drinks".
         /// </summary>
         private void BuildCategoryFlatList(List<ComboItem> list, int parentId, string prefix)
         {
-            // A missing parent_id is read as 0, so such categories are listed under the root call
+            // A missing parentId is read as 0, so such categories are listed under the root call
             // (parentId 0).
-            var children = _allCategories.Where(c => ApiHelper.SafeGetInt(c, "parent_id", 0) == parentId).ToList();
+            var children = _allCategories.Where(c => ApiHelper.SafeGetInt(c, "parentId", 0) == parentId).ToList();
             foreach (var child in children)
             {
                 int catId = ApiHelper.SafeGetInt(child, "id", 0);

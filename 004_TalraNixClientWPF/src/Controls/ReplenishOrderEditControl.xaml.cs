@@ -23,7 +23,7 @@ namespace TalraNix.Client.WPF.Controls
         private readonly string _docKey;   // replenish_order / replenish_return
         private readonly string _apiBase;  // /api/replenish/orders / /api/replenish/returns
         private readonly string _title;    // 补货单 / 补货退货单
-        private readonly int _id;
+        private int _id;
         private bool _readOnly;
         private bool _ready;
 
@@ -382,7 +382,7 @@ namespace TalraNix.Client.WPF.Controls
                     ? await ApiHelper.PutAsync(_apiBase + "/" + _id, payload)
                     : await ApiHelper.PostAsync(_apiBase, payload);
                 var r = JObject.Parse(json);
-                if (r.Value<bool?>("success") == true) OnEditDone?.Invoke(true);
+                if (r.Value<bool?>("success") == true) { if (_id <= 0) _id = ApiHelper.SafeGetInt(r["id"], 0); OnEditDone?.Invoke(true); }
                 else MessageBox.Show("保存失败：" + (r.Value<string>("error") ?? r.Value<string>("message") ?? "未知错误"), "错误", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             catch (Exception ex)

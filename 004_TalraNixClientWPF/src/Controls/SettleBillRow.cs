@@ -34,22 +34,22 @@ namespace TalraNix.Client.WPF.Controls
 
         /// <summary>
         /// 按账单先后顺序（先入先出）把 total 分到各行，每行不超过未结金额；返回未分完的余额。
-        /// 已有的本次金额先清零。
+        /// 退货账单（未结为负）整笔计入，与其余账单相抵。已有的本次金额先清零。
         /// </summary>
         public static decimal Allocate(IList<SettleBillRow> rows, decimal total)
         {
-            decimal left = total < 0 ? 0 : total;
+            decimal left = (total < 0 ? 0 : total) - rows.Where(r => r.Remain < 0).Sum(r => r.Remain);
             foreach (var r in rows)
             {
                 decimal take = r.Remain > 0 ? (left < r.Remain ? left : r.Remain) : 0;
-                r.ThisAmount = take;
+                r.ThisAmount = r.Remain < 0 ? r.Remain : take;
                 left -= take;
             }
             return left;
         }
 
         /// <summary>
-        /// 校验本次金额：每行 0 ≤ 本次 ≤ 未结，合计须大于 0；limit &gt;= 0 时合计不得超过 limit
+        /// 校验本次金额：每行本次与未结同号且不超过未结（退货账单未结为负），合计须大于 0；limit &gt;= 0 时合计不得超过 limit
         /// （预付/预收冲销时为可用余额）。通过返回 null，否则返回提示文字。
         /// </summary>
         public static string Validate(IEnumerable<SettleBillRow> rows, decimal limit = -1)
@@ -57,8 +57,9 @@ namespace TalraNix.Client.WPF.Controls
             var list = rows.ToList();
             foreach (var r in list)
             {
-                if (r.ThisAmount < 0) return "单据「" + r.SourceNo + "」本次金额不能为负数";
-                if (r.ThisAmount > r.Remain) return "单据「" + r.SourceNo + "」本次金额不能超过未结金额 " + r.Remain.ToString("N2");
+                int sign = r.Remain < 0 ? -1 : 1;
+                if (r.ThisAmount * sign < 0) return "单据「" + r.SourceNo + "」本次金额不能为" + (sign < 0 ? "正数" : "负数");
+                if (r.ThisAmount * sign > r.Remain * sign) return "单据「" + r.SourceNo + "」本次金额不能超过未结金额 " + r.Remain.ToString("N2");
             }
             decimal sum = list.Sum(r => r.ThisAmount);
             if (sum <= 0) return "请填写本次核销金额";

@@ -175,7 +175,7 @@ namespace TalraNix.Client.WPF.Controls
                     var waybillNo = s["waybillNo"]?.ToString() ?? "";
                     var statusText = s["statusText"]?.ToString() ?? "";
                     it.ExpressText = string.IsNullOrEmpty(waybillNo) ? statusText : $"{waybillNo} {statusText}";
-                    it.ExpressShipmentId = Services.ApiHelper.SafeGetInt(s["shipmentId"], 0);
+                    it.ExpressShipmentId = Services.ApiHelper.SafeGetInt(s["shipmentId"] ?? s["id"], 0);
                     // Status 4 hides both reprint and cancel. Status 0 hides reprint. Reprint also
                     // needs a waybill number. The ship button depends only on approval, even when
                     // a shipment exists.

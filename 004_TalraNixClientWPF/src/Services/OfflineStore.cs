@@ -325,16 +325,18 @@ VALUES(@u,@h,@s,@dn,@r,@uid,@sid,@sn,@sp,@cid,@t)";
             {
                 try
                 {
-                    // Duplicate ids overwrite each other and the last one wins. A missing or
-                    // unconvertible id becomes 0, so all such rows collapse into product 0.
+                    // Rows are /api/store-prices rows: product_id, category_id and retail_price,
+                    // falling back to id, categoryId and price. Duplicate ids overwrite each other
+                    // and the last one wins. A missing or unconvertible id becomes 0, so all such
+                    // rows collapse into product 0.
                     ReplaceAll("offline_products", rows, (cmd, r) =>
                     {
                         cmd.CommandText = "INSERT OR REPLACE INTO offline_products (product_id,name,barcode,category_id,price,payload) VALUES (@id,@n,@b,@c,@p,@pl)";
-                        cmd.Parameters.AddWithValue("@id", Val(r, "id"));
+                        cmd.Parameters.AddWithValue("@id", Val(r, r["product_id"] != null ? "product_id" : "id"));
                         cmd.Parameters.AddWithValue("@n", Str(r, "name"));
                         cmd.Parameters.AddWithValue("@b", Str(r, "barcode"));
-                        cmd.Parameters.AddWithValue("@c", Val(r, "categoryId"));
-                        cmd.Parameters.AddWithValue("@p", Dec(r, "price"));
+                        cmd.Parameters.AddWithValue("@c", Val(r, r["category_id"] != null ? "category_id" : "categoryId"));
+                        cmd.Parameters.AddWithValue("@p", Dec(r, r["retail_price"] != null ? "retail_price" : "price"));
                         // The full source object is kept, and GetProducts returns this payload
                         // rather than the separate columns.
                         cmd.Parameters.AddWithValue("@pl", r.ToString(Formatting.None));

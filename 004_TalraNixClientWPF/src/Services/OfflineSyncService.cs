@@ -365,13 +365,8 @@ namespace TalraNix.Client.WPF.Services
                         step.Fail(e);
                         return new SyncResult { Ok = false, Error = e };
                     }
-                    // A missing channel defaults to yeepay. The value is lower-cased before it is
-                    // stored.
-                    string channel = (jo.Value<string>("channel") ?? "yeepay").Trim().ToLower();
-                    string merchantNo = (jo.Value<string>("merchantNo") ?? "").Trim();
-                    // The old field is read only when merchantNo is empty. The whitespace check
-                    // below still rejects a blank value.
-                    if (string.IsNullOrEmpty(merchantNo)) merchantNo = jo.Value<string>("yeepayMerchantNo") ?? ""; // 兼容旧字段
+                    // The whitespace check below still rejects a blank merchant number.
+                    string merchantNo = ScanPayLocalService.ReadResolve(jo, out string channel);
                     if (string.IsNullOrWhiteSpace(merchantNo))
                     {
                         step.Fail("服务端未配置收款商户号");

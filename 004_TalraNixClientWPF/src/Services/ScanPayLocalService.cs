@@ -29,6 +29,24 @@ namespace TalraNix.Client.WPF.Services
         /// <summary>是否已经拿到商户号（用于本地直连）</summary>
         public static bool Configured => !string.IsNullOrWhiteSpace(MerchantNo);
 
+        /// <summary>读门店 /api/scan-pay/resolve 回复的通道与商户号：缺通道按易宝并转小写；商户号为空时读旧字段 yeepayMerchantNo。</summary>
+        public static string ReadResolve(Newtonsoft.Json.Linq.JObject jo, out string channel)
+        {
+            channel = (jo.Value<string>("channel") ?? "yeepay").Trim().ToLower();
+            string merchantNo = (jo.Value<string>("merchantNo") ?? "").Trim();
+            return string.IsNullOrEmpty(merchantNo) ? jo.Value<string>("yeepayMerchantNo") ?? "" : merchantNo; // 兼容旧字段
+        }
+
+        /// <summary>联网时用门店 resolve 回复填通道与商户号；回复里没有商户号则不动。</summary>
+        public static bool ApplyResolve(Newtonsoft.Json.Linq.JObject jo)
+        {
+            string merchantNo = ReadResolve(jo, out string channel);
+            if (string.IsNullOrWhiteSpace(merchantNo)) return false;
+            Channel = channel;
+            MerchantNo = merchantNo;
+            return true;
+        }
+
         #region 收款（易宝 SDK 直连）
 
         /// <summary>直连收款。返回结果对象</summary>

@@ -1152,7 +1152,7 @@ namespace TalraNix.Client.WPF.Views
             return sb.Append('"').ToString();
         }
 
-        private void BtnThemeToggle_Click(object sender, RoutedEventArgs e) { TalraNix.Client.WPF.Themes.ThemeManager.NoteManualToggle(); ApplyTheme(!_isDarkMode); }
+        private void BtnThemeToggle_Click(object sender, RoutedEventArgs e) { TalraNix.Client.WPF.Themes.ThemeManager.NoteManualToggle(); ChkAutoTheme.IsChecked = false; ApplyTheme(!_isDarkMode); }
 
         private void ChkAutoTheme_Changed(object sender, RoutedEventArgs e)
         {

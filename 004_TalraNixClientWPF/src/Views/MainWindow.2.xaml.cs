@@ -199,6 +199,8 @@ namespace TalraNix.Client.WPF.Views
             // A null permission set means permissions are not loaded yet, and every key is
             // allowed.
             if (_visibleMenuKeys == null) return true; // 未加载权限时不限制
+            // 帮助 / 使用手册是内置说明页，不进权限树，登录用户都可打开
+            if (menuKey == "system_help" || menuKey == "system_manual") return true;
             if (_visibleMenuKeys.Contains(menuKey)) return true;
             string[] aliases;
             // A key also passes if any of its aliases is granted.

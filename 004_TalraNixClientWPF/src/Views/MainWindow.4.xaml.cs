@@ -481,6 +481,15 @@ namespace TalraNix.Client.WPF.Views
                 if (proCards.Count > 0) promGroup.Children.Add(CreateSubMenuGroup("促销", proCards));
                 ContentArea.Children.Add(WrapNavScroll(promGroup));
             }
+            else if (navKey == "report")
+            {
+                var repCards = new List<Border>();
+                if (IsMenuVisible("gross_profit_detail")) repCards.Add(CreateSubMenuCard("参考明细", "明细", "#10B981", "gross_profit_detail", "report"));
+                if (IsMenuVisible("gross_profit_summary")) repCards.Add(CreateSubMenuCard("参考汇总", "汇总", "#3B82F6", "gross_profit_summary", "report"));
+                var repGroup = CreateNavGroupPanel();
+                if (repCards.Count > 0) repGroup.Children.Add(CreateSubMenuGroup("参考", repCards));
+                ContentArea.Children.Add(WrapNavScroll(repGroup));
+            }
 
             // Leaving a tab for a section page unhighlights every tab. _activeTab is cleared so
             // tab-switch logic sees no current tab.

@@ -28,6 +28,10 @@ namespace TalraNix.Client.WPF.Views
             ["expiry_register"] = new[] { "expiry_report" },
             ["expiry_flow"] = new[] { "expiry_report" },
             ["mp_member_settings"] = new[] { "miniprogram_settings" },
+            ["receipt_printer"] = new[] { "peripheral_config" },
+            ["scale_config"] = new[] { "peripheral_config" },
+            ["cash_drawer"] = new[] { "peripheral_config" },
+            ["retail_data_cleanup"] = new[] { "data_maintenance" },
         };
         /// <summary>
         /// Per nav button, the permission keys that unlock it. Static, so the entries are shared by

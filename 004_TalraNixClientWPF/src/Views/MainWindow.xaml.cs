@@ -695,6 +695,8 @@ namespace TalraNix.Client.WPF.Views
         {
             // 用户显式点击:关自动,按用户选择切一次(语义:之后一直主动选,跳过系统自动切)
             ThemeManager.NoteManualToggle();
+            // 自动已关，复选框跟着取消勾选；ChkAutoTheme_Changed 见与配置一致直接返回
+            ChkAutoTheme.IsChecked = false;
             // Recorded as manual before applying, so automatic switching does not immediately
             // override the user's choice.
             ApplyTheme(!_isDarkMode);

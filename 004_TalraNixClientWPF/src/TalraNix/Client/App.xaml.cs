@@ -52,6 +52,10 @@ namespace TalraNix.Client
             // 品牌外观（logo / 图标）随程序落到 brand 目录
             try { TalraNix.Shared.Brand.BrandVisualSync.SyncBundledToBrandDir(AppDomain.CurrentDomain.BaseDirectory, typeof(App).Assembly); } catch { }
             ThemeManager.Apply(ThemeManager.IsDark);
+            // 表格：先挂列宽自动调整，再挂列设置 / 导出CSV / 列宽保存（其 Loaded 在后，保存的列宽盖过自动宽）；
+            // TableExportService.Register 同时读入并同步页面布局（PageLayoutStore）
+            TalraNix.Client.WPF.Helpers.TableAutoFit.Register();
+            TableExportService.Register();
 
             // 授权：服务端明确未激活时必须激活；连不上服务端时先进登录（离线收银），登录成功后再查
             var licensed = await CheckLicenseAsync(true);
