@@ -383,6 +383,7 @@ namespace TalraNix.Client.WPF.Controls
             // made up only of such lines is refused.
             var products = _items.Where(i => i.ProductId > 0).ToList();
             if (products.Count == 0) { MessageBox.Show("请添加商品明细"); return; }
+            BtnSave.IsEnabled = false;
 
             try
             {
@@ -435,6 +436,7 @@ namespace TalraNix.Client.WPF.Controls
                 else MessageBox.Show("保存失败: " + (root["error"]?.ToString() ?? "未知错误"));
             }
             catch (Exception ex) { MessageBox.Show("保存失败: " + ex.Message); }
+            finally { BtnSave.IsEnabled = true; }
         }
 
         private void BtnCancel_Click(object sender, RoutedEventArgs e) { DialogResult = false; Close(); }
