@@ -364,10 +364,23 @@ namespace TalraNix.Client.WPF.Controls
             // 编辑条码时锁定更新，避免触发查询
             _isUpdatingBarcode = true;
 
-            var units = await MultiUnitHelper.GetUnitsForPageStoreAsync(
-                item.Id, item.Unit, item.Barcode, 0, -1, (_parent as IStoreScopedEditor)?.StoreId ?? 0);
+            List<UnitSelection> units;
+            try
+            {
+                units = await MultiUnitHelper.GetUnitsForPageStoreAsync(
+                    item.Id, item.Unit, item.Barcode, 0, -1, (_parent as IStoreScopedEditor)?.StoreId ?? 0);
+            }
+            catch
+            {
+                _isUpdatingBarcode = false;
+                return;
+            }
             // With no units the product is not applied and the popup stays open.
-            if (units.Count == 0) return;
+            if (units.Count == 0)
+            {
+                _isUpdatingBarcode = false;
+                return;
+            }
 
             var baseUnit = units.FirstOrDefault();
 
