@@ -194,6 +194,7 @@ namespace TalraNix.Client.WPF.Controls
                 _cmbStore.ItemsSource = null;
                 _cmbStore.ItemsSource = _stores;
                 ApplyStoreSelection();
+                ApplyReadOnly();
             }
             catch (Exception ex)
             {
@@ -313,12 +314,22 @@ namespace TalraNix.Client.WPF.Controls
                 if (_supPicker != null)
                 {
                     var ls = _supPicker.ItemsSource as List<IdName>;
-                    if (ls != null && ls.Count > 0) _supPicker.Select(_pendingPartyId);
+                    if (ls != null && ls.Count > 0)
+                    {
+                        if (_pendingPartyId > 0 && !ls.Any(x => x.Id == _pendingPartyId) && !string.IsNullOrEmpty(_pendingPartyName))
+                            ls.Add(new IdName { Id = _pendingPartyId, Name = _pendingPartyName });
+                        _supPicker.Select(_pendingPartyId);
+                    }
                 }
                 if (_custPicker != null)
                 {
                     var ls = _custPicker.ItemsSource as List<IdName>;
-                    if (ls != null && ls.Count > 0) _custPicker.Select(_pendingPartyId);
+                    if (ls != null && ls.Count > 0)
+                    {
+                        if (_pendingPartyId > 0 && !ls.Any(x => x.Id == _pendingPartyId) && !string.IsNullOrEmpty(_pendingPartyName))
+                            ls.Add(new IdName { Id = _pendingPartyId, Name = _pendingPartyName });
+                        _custPicker.Select(_pendingPartyId);
+                    }
                 }
                 ApplyStoreSelection();
                 // Same rule for payment methods: an empty or unloaded list leaves the choice to
