@@ -591,6 +591,15 @@ namespace TalraNix.Client.WPF.Controls
                     var baseDir = AppDomain.CurrentDomain.BaseDirectory;
                     var sfDir = Path.Combine(baseDir, "SFScalePlugin");
 
+                    // 覆盖前先停止正在运行的 AI 引擎，避免文件被占用
+                    EnsureSFAIService(Path.Combine(sfDir, "SFScalePlugin.exe"));
+                    if (_sfAiService != null && _sfAiService.IsRunning)
+                    {
+                        string stopError;
+                        if (!_sfAiService.StopPlugin(out stopError))
+                            throw new InvalidOperationException("AI引擎正在运行且停止失败，请先停止服务后重试：" + stopError);
+                    }
+
                     await Task.Run(() =>
                     {
                         if (Directory.Exists(sfDir))
