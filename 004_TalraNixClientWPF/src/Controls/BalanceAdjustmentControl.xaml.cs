@@ -262,10 +262,25 @@ namespace TalraNix.Client.WPF.Controls
             {
                 // Formats the amount as "0.00" rather than N2, so thousands separators never add a
                 // comma inside the field.
-                sb.AppendLine($"{r.document_no},{r.store_name},{r.statusText},{r.member_name},{r.member_code},{r.card_no},{r.phone},{r.category_name},{r.adjustment_amount:0.00},{r.pay_method},{r.remark},{r.operator_name},{r.auditor_name},{r.created_at}");
+                sb.AppendLine($"{Csv(r.document_no)},{Csv(r.store_name)},{Csv(r.statusText)},{Csv(r.member_name)},{Csv(r.member_code)},{Csv(r.card_no)},{Csv(r.phone)},{Csv(r.category_name)},{r.adjustment_amount:0.00},{Csv(r.pay_method)},{Csv(r.remark)},{Csv(r.operator_name)},{Csv(r.auditor_name)},{Csv(r.created_at)}");
             }
-            File.WriteAllText(sfd.FileName, sb.ToString(), Encoding.UTF8);
+            try
+            {
+                File.WriteAllText(sfd.FileName, sb.ToString(), Encoding.UTF8);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("导出失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             MessageBox.Show("导出成功！", "提示");
+        }
+
+        private static string Csv(string s)
+        {
+            if (string.IsNullOrEmpty(s)) return "";
+            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
+            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         public void ApplyTheme(bool isDark) { }
