@@ -23,6 +23,7 @@ namespace TalraNix.Client.WPF.Controls
         private bool _storePayLoaded;         // 门店/充值方式只在首次加载（同一次 Loaded 不会 Unloaded）时拉一次
         private readonly DispatcherTimer _giftTimer;   // 充值赠送额「防抖」：用户停止输入后再请求服务端
         private int _giftSeq;                           // 赠送额异步请求序号（只采用最新一次的结果）
+        private bool _saving;                           // 保存进行中（等待服务端期间不再接受第二次保存）
         public Action<double, double> OnRechargeCompleted;
 
         /// <summary>
@@ -121,6 +122,7 @@ namespace TalraNix.Client.WPF.Controls
 
         private async void BtnSave_Click(object sender, RoutedEventArgs e)
 {
+            if (_saving) return;
             // 0 means no member is picked, matching the field's initial value.
             if (_selectedMemberId == 0)
     {
@@ -138,6 +140,7 @@ namespace TalraNix.Client.WPF.Controls
     }
 
     double adjustment = amount;
+    _saving = true;
     try
             {
                 // 充值门店 / 充值方式（会员中心入口：到账要知道钱进了哪家店、哪种支付方式）。
@@ -314,6 +317,10 @@ namespace TalraNix.Client.WPF.Controls
                 var owner = Window.GetWindow(this);
                 Dialogs.ErrorReportDialog.ShowForError(owner, "会员充值保存失败", ex,
                     "请先确认服务端已启动、网络正常；仍失败可点下方「提交反馈给开发人员」。");
+            }
+            finally
+            {
+                _saving = false;
             }
 }
 
