@@ -299,6 +299,7 @@ namespace TalraNix.Client.WPF.Controls
             try
             {
                 var body = await ApiHelper.GetAsync("/api/batch-stocktake/items?orderId=" + order.Id, 10000);
+                if (!ReferenceEquals(GridOrders.SelectedItem, order)) { return; }
                 var json = JObject.Parse(body);
                 // The old lines are cleared before the success check, so a failure never leaves
                 // the previous order's lines on screen.
