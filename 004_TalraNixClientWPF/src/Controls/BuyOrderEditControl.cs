@@ -71,7 +71,8 @@ namespace TalraNix.Client.WPF.Controls
             {
                 if (e.Key == Key.Escape)
                 {
-                    OnEditDone?.Invoke(false);
+                    if (SupplierPopup.IsOpen) { SupplierPopup.IsOpen = false; e.Handled = true; }
+                    else OnEditDone?.Invoke(false);
                 }
                 else if (e.Key == Key.P && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
                 {
@@ -97,6 +98,8 @@ namespace TalraNix.Client.WPF.Controls
                 CmbStore.ItemsSource = _stores;
                 if (_id <= 0)
                     CmbStore.SelectedIndex = 0;
+                else
+                    TrySelectStore(_pendingStoreId);
                 // The store can be changed only on an editable new order that has more than one
                 // real store. The placeholder is not counted.
                 CmbStore.IsEnabled = !_readOnly && _id <= 0 && _stores.Count(s => s.Id > 0) > 1;
