@@ -240,6 +240,8 @@ namespace TalraNix.Client.WPF.Controls
             // default, the deduction is only computed once the quote has arrived.
             await LoadPointQuoteAsync();
             UpdatePointsDeduction();
+            RefreshCheckoutAmounts();
+            TxtReceivedAmount.Text = GetActualAmount().ToString("0.00");
             CheckoutOverlay.Visibility = Visibility.Visible;
             CheckoutPanel.Visibility = Visibility.Visible;
             // A new checkout starts with no pending scan digits.
@@ -671,6 +673,7 @@ namespace TalraNix.Client.WPF.Controls
                 {
                     await LoadPointQuoteAsync();
                     UpdatePointsDeduction();
+                    RefreshCheckoutAmounts();
                 }
                 UpdatePayMethodButtons();
                 UpdateCashInputVisibility();
