@@ -115,6 +115,7 @@ namespace TalraNix.Client.WPF.Controls
 
         private void ClearMember()
         {
+            RemoveMemberDiscount();
             _memberId = null;
             _memberName = "";
             _memberPhone = "";
@@ -134,7 +135,6 @@ namespace TalraNix.Client.WPF.Controls
             _memberCategoryId = 0;
             BtnMember.ToolTip = "选择会员";
             UpdateMemberInfoPanel();
-            RemoveMemberDiscount();
             RenderCart();
             // 异步处理活动刷新和支付方式加载，不阻塞UI
             Dispatcher.BeginInvoke(new Action(async () =>
@@ -423,7 +423,7 @@ namespace TalraNix.Client.WPF.Controls
                 // 钱箱开启且本次支付方式需要弹钱箱
                 bool openDrawerForSale = drawerBindsToPrinter && PayMethodOpensDrawer(payMethod, paidEntries);
                 bool autoCut = true;
-                bool needPrint = (printerMode == "port" || printerMode == "driver");
+                bool needPrint = (printerMode == "port" || printerMode == "driver" || printerMode == "com");
 
                 if (!needPrint && !openDrawerForSale) return;
 
