@@ -429,6 +429,8 @@ namespace TalraNix.Client.WPF.Controls
                     return;
                 }
 
+                if (OfflineMode.IsOffline) { await AddBySearchSettingsAsync(keyword); return; }
+
                 // 3. 服务器条码精确匹配
                 try
                 {
