@@ -326,13 +326,11 @@ namespace TalraNix.Client.WPF.Controls {
 
                 // 查询账号最后交班时间
                 string lastShiftTime = "";
-                // Any failure here is swallowed; lastShiftTime then stays empty and the range
-                // starts at now.
-                try {
-                    var lastJson = await ApiHelper.GetAsync($"/api/shift/last-time?accountId={accountId}", 10000);
-                    var lastObj = Newtonsoft.Json.Linq.JObject.Parse(lastJson);
-                    lastShiftTime = lastObj.Value<string>("lastShiftTime") ?? "";
-                } catch { }
+                // Any failure here is passed to the outer handler, so the panel does not open;
+                // an empty lastShiftTime from the server makes the range start at now.
+                var lastJson = await ApiHelper.GetAsync($"/api/shift/last-time?accountId={accountId}", 10000);
+                var lastObj = Newtonsoft.Json.Linq.JObject.Parse(lastJson);
+                lastShiftTime = lastObj.Value<string>("lastShiftTime") ?? "";
 
                 // 查询交班统计
                 var startTime = !string.IsNullOrEmpty(lastShiftTime) ? lastShiftTime : now;
