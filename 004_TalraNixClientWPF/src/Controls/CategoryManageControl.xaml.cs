@@ -262,13 +262,25 @@ namespace TalraNix.Client.WPF.Controls
                 if (_isNewMode)
                 {
                     var payload = new { name = name, parentId = parentId, code = code };
-                    await ApiHelper.PostAsync("/api/categories", payload);
+                    var respJson = await ApiHelper.PostAsync("/api/categories", payload);
+                    var apiRs = JObject.Parse(respJson);
+                    if (apiRs.Value<bool?>("success") == false)
+                    {
+                        MessageBox.Show($"保存失败：{apiRs.Value<string>("error") ?? apiRs.Value<string>("message") ?? "未知错误"}", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
                     MessageBox.Show("添加成功", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else if (_selectedNode != null)
                 {
                     var payload = new { name = name, parentId = parentId, code = code };
-                    await ApiHelper.PutAsync($"/api/categories/{_selectedNode.Id}", payload);
+                    var respJson = await ApiHelper.PutAsync($"/api/categories/{_selectedNode.Id}", payload);
+                    var apiRs = JObject.Parse(respJson);
+                    if (apiRs.Value<bool?>("success") == false)
+                    {
+                        MessageBox.Show($"保存失败：{apiRs.Value<string>("error") ?? apiRs.Value<string>("message") ?? "未知错误"}", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
                     MessageBox.Show("保存成功", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else { return; }
