@@ -310,9 +310,9 @@ namespace TalraNix.Client.WPF.Controls
             CustomerTitle = o["customerTitle"]?.ToString() ?? "";
             StoreName = o["storeName"]?.ToString() ?? "";
             Commission = o["commission"]?.Value<decimal?>() ?? 0m;
-            // Only a null token becomes false. A present value goes through Value<bool>().
-            IsPay = o["isPay"]?.Value<bool>() ?? false;
-            IsWxPay = o["isWxPay"]?.Value<bool>() ?? false;
+            // A missing field or a JSON null becomes false. Any other value goes through Value<bool?>().
+            IsPay = o["isPay"]?.Value<bool?>() ?? false;
+            IsWxPay = o["isWxPay"]?.Value<bool?>() ?? false;
             Source = o["source"]?.ToString() ?? "";
             SourceNo = o["sourceNo"]?.ToString() ?? "";
             OutOrderNo = o["outOrderNo"]?.ToString() ?? "";
