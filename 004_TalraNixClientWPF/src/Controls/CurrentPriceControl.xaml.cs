@@ -287,7 +287,12 @@ namespace TalraNix.Client.WPF.Controls
                 _totalPages = _totalItems > 0 ? (_totalItems + _pageSize - 1) / _pageSize : 1;
                 // Keeps the page number within range when the new total is smaller, for example
                 // page 5 against 2 pages becomes 2.
-                if (_currentPage > _totalPages) _currentPage = _totalPages;
+                if (_currentPage > _totalPages)
+                {
+                    _currentPage = _totalPages;
+                    await LoadData();
+                    return;
+                }
                 UpdatePaginationUI();
                 // Set after the pager so the label and buttons match the total of this reply.
                 DgPrices.ItemsSource = parsed.Item2;
