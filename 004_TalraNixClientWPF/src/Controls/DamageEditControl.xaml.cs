@@ -169,10 +169,11 @@ namespace TalraNix.Client.WPF.Controls
                 // The store is checked only after the line and expiry checks pass.
                 if (!_stores.CanOrder) { MessageBox.Show(_stores.Error != "" ? _stores.Error : "请选择报损门店"); return; }
                 var data = new Dictionary<string, object> { { "documentNo", TxtDocumentNo.Text }, { "damageType", CmbDamageType.Text }, { "remark", TxtRemark.Text }, { "operatorId", CurrentSession.UserId }, { "operatorName", CurrentSession.DisplayName }, { "storeId", _stores.StoreId }, { "storeName", _stores.StoreName }, { "items", items } };
-                // The PUT response is not inspected, so any call that does not throw counts as
-                // done.
-                if (_orderId > 0) { data["id"] = _orderId; await ApiHelper.PutAsync("/api/damage/orders", data); }
-                else { string resp = await ApiHelper.PostAsync("/api/damage/orders", data); if (!string.IsNullOrEmpty(resp)) { JObject json = JObject.Parse(resp); _orderId = ApiHelper.SafeGetInt(json["data"]?["id"], 0); } }
+                // Both the PUT and the POST reply are checked; on failure the editor stays open.
+                string resp;
+                if (_orderId > 0) { data["id"] = _orderId; resp = await ApiHelper.PutAsync("/api/damage/orders", data); }
+                else resp = await ApiHelper.PostAsync("/api/damage/orders", data);
+                if (!string.IsNullOrEmpty(resp)) { JObject json = JObject.Parse(resp); if (!(json["success"]?.Value<bool>() ?? false)) { MessageBox.Show("保存失败: " + (json["error"]?.ToString() ?? "未知错误")); return; } if (_orderId <= 0) _orderId = ApiHelper.SafeGetInt(json["data"]?["id"], 0); }
                 OnEditDone?.Invoke(true);
             } catch (Exception ex) { MessageBox.Show("保存失败: " + ex.Message); }
         }
@@ -180,7 +181,7 @@ namespace TalraNix.Client.WPF.Controls
             // Auditing needs a saved document id.
             if (_orderId <= 0) return;
             if (MessageBox.Show("确认审核此报损单？审核后库存将扣减。", "审核确认", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
-            try { await ApiHelper.PostAsync("/api/damage/orders/audit", new Dictionary<string, object> { { "id", _orderId }, { "auditorId", CurrentSession.UserId }, { "auditorName", CurrentSession.DisplayName } }); MessageBox.Show("审核成功"); OnEditDone?.Invoke(true); } catch (Exception ex) { MessageBox.Show("审核失败: " + ex.Message); }
+            try { string resp = await ApiHelper.PostAsync("/api/damage/orders/audit", new Dictionary<string, object> { { "id", _orderId }, { "auditorId", CurrentSession.UserId }, { "auditorName", CurrentSession.DisplayName } }); if (!string.IsNullOrEmpty(resp) && !(JObject.Parse(resp)["success"]?.Value<bool>() ?? false)) { MessageBox.Show("审核失败"); return; } MessageBox.Show("审核成功"); OnEditDone?.Invoke(true); } catch (Exception ex) { MessageBox.Show("审核失败: " + ex.Message); }
         }
         private void BtnCancel_Click(object sender, RoutedEventArgs e) { OnEditDone?.Invoke(false); }
         public void ApplyTheme(bool isDark) { }
