@@ -232,18 +232,24 @@ namespace TalraNix.Client.WPF.Controls
                     { "items", items }
                 };
 
+                string resp;
                 if (_orderId > 0)
                 {
                     // A non-zero id marks an update (PUT); otherwise the document is created and
                     // its new id read from data.id.
                     data["id"] = _orderId;
-                    await ApiHelper.PutAsync("/api/damage/orders", data);
+                    resp = await ApiHelper.PutAsync("/api/damage/orders", data);
                 }
                 else
                 {
-                    var resp = await ApiHelper.PostAsync("/api/damage/orders", data);
-                    if (!string.IsNullOrEmpty(resp))
-                    { var json = JObject.Parse(resp); _orderId = ApiHelper.SafeGetInt(json["data"]?["id"]); }
+                    resp = await ApiHelper.PostAsync("/api/damage/orders", data);
+                }
+                if (!string.IsNullOrEmpty(resp))
+                {
+                    var json = JObject.Parse(resp);
+                    if (json["success"]?.Value<bool>() == false)
+                    { MessageBox.Show("保存失败: " + (json["error"]?.ToString() ?? "")); return; }
+                    if (_orderId <= 0) _orderId = ApiHelper.SafeGetInt(json["data"]?["id"]);
                 }
                 // Setting DialogResult closes the window; WPF allows it only when the window was
                 // opened with ShowDialog.
@@ -262,12 +268,18 @@ namespace TalraNix.Client.WPF.Controls
 
             try
             {
-                await ApiHelper.PostAsync("/api/damage/orders/audit", new Dictionary<string, object>
+                var resp = await ApiHelper.PostAsync("/api/damage/orders/audit", new Dictionary<string, object>
                 {
                     { "id", _orderId },
                     { "auditorId", CurrentSession.UserId },
                     { "auditorName", CurrentSession.DisplayName }
                 });
+                if (!string.IsNullOrEmpty(resp))
+                {
+                    var json = JObject.Parse(resp);
+                    if (json["success"]?.Value<bool>() == false)
+                    { MessageBox.Show("审核失败: " + (json["error"]?.ToString() ?? "")); return; }
+                }
                 MessageBox.Show("审核成功");
                 this.DialogResult = true;
             }
