@@ -340,14 +340,21 @@ namespace TalraNix.Client.WPF.Controls
 
         private void BtnExportCsv_Click(object sender, RoutedEventArgs e)
         {
+            var pageItems = DgvOrders.ItemsSource;
             try
             {
-                // DgvOrders holds only the current page's slice of _rows.
+                // DgvOrders normally holds only the current page's slice of _rows, so the whole
+                // loaded list is bound for the export and the page is put back afterwards.
+                DgvOrders.ItemsSource = _rows;
                 TableExportService.ExportGrid(DgvOrders);
             }
             catch (Exception ex)
             {
                 MessageBox.Show("导出失败: " + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                DgvOrders.ItemsSource = pageItems;
             }
         }
     }
