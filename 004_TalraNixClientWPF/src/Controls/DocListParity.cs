@@ -272,9 +272,9 @@ namespace TalraNix.Client.WPF.Controls
             _text.Text = item.Name ?? "";
             _suppressTextChanged = false;
             SetSelected(item, true);
-            ClosePopup();
             _text.Focus();
             _text.CaretIndex = _text.Text.Length;
+            ClosePopup();
         }
 
         /// <summary>按 ID 回显已选供应商。</summary>
@@ -283,7 +283,7 @@ namespace TalraNix.Client.WPF.Controls
             var hit = _all.FirstOrDefault(x => x.Id == id);
             if (hit == null)
             {
-                SetSelected(null, false);
+                Clear();
                 return;
             }
             _suppressTextChanged = true;
