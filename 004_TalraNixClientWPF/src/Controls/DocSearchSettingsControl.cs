@@ -447,8 +447,17 @@ namespace TalraNix.Client.WPF.Controls
             SetDocControlsEnabled(enabled);
             if (enabled)
             {
-                // The document controls already hold the global values that LoadDocSettings
-                // showed, so a new override starts as a copy of the current global settings.
+                // The document controls are refilled from the current global-pane values, so a
+                // new override starts as a copy of the current global settings.
+                var g = CurrentGlobal();
+                _loading = true;
+                SetComboText(_cmbDocPageSize, g.PageSize.ToString());
+                SelectComboByTag(_cmbDocMode, g.Mode);
+                SelectComboByTag(_cmbDocSide, g.Side);
+                SetFields(_docFields, g.Fields);
+                SetDisplayFields(_docDisplay, g.DisplayFields);
+                SetComboText(_cmbDocFont, g.DropdownFontSize.ToString("0"));
+                _loading = false;
                 SaveDocOverride();
             }
             else
