@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -385,24 +386,24 @@ namespace TalraNix.Client.WPF.Controls
                     {
                         // Exactly one of the two change columns is filled, and a zero change
                         // leaves both empty, matching ChangeIn and ChangeOut.
-                        string changeInStr = item.ChangeQuantity > 0 ? item.ChangeQuantity.ToString() : "";
-                        string changeOutStr = item.ChangeQuantity < 0 ? Math.Abs(item.ChangeQuantity).ToString() : "";
+                        string changeInStr = item.ChangeQuantity > 0 ? item.ChangeQuantity.ToString(CultureInfo.InvariantCulture) : "";
+                        string changeOutStr = item.ChangeQuantity < 0 ? Math.Abs(item.ChangeQuantity).ToString(CultureInfo.InvariantCulture) : "";
                         sb.AppendLine(
-                            $"\"{item.DocumentTypeText}\"," +
-                            $"\"{item.DocumentNo}\"," +
-                            $"\"{item.StoreName}\"," +
-                            $"\"{item.CategoryName}\"," +
-                            $"\"{item.BrandName}\"," +
-                            $"\"{item.ProductCode}\"," +
-                            $"\"{item.ProductName}\"," +
-                            $"\"{item.Barcode}\"," +
-                            $"\"{item.Unit}\"," +
-                            $"{item.BeforeQuantity}," +
+                            $"\"{CsvText(item.DocumentTypeText)}\"," +
+                            $"\"{CsvText(item.DocumentNo)}\"," +
+                            $"\"{CsvText(item.StoreName)}\"," +
+                            $"\"{CsvText(item.CategoryName)}\"," +
+                            $"\"{CsvText(item.BrandName)}\"," +
+                            $"\"{CsvText(item.ProductCode)}\"," +
+                            $"\"{CsvText(item.ProductName)}\"," +
+                            $"\"{CsvText(item.Barcode)}\"," +
+                            $"\"{CsvText(item.Unit)}\"," +
+                            $"{item.BeforeQuantity.ToString(CultureInfo.InvariantCulture)}," +
                             $"{changeInStr}," +
                             $"{changeOutStr}," +
-                            $"{item.AfterQuantity}," +
-                            $"\"{item.OperatorName}\"," +
-                            $"\"{item.CreatedAt}\""
+                            $"{item.AfterQuantity.ToString(CultureInfo.InvariantCulture)}," +
+                            $"\"{CsvText(item.OperatorName)}\"," +
+                            $"\"{CsvText(item.CreatedAt)}\""
                         );
                     }
                     System.IO.File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8);
@@ -410,6 +411,11 @@ namespace TalraNix.Client.WPF.Controls
                 }
             }
             catch (Exception ex) { MessageBox.Show("导出失败: " + ex.Message); }
+        }
+
+        private static string CsvText(string s)
+        {
+            return (s ?? "").Replace("\"", "\"\"");
         }
 
         public void ApplyTheme(bool isDark) { }
