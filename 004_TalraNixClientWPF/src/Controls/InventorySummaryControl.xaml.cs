@@ -202,7 +202,7 @@ namespace TalraNix.Client.WPF.Controls
                 {
                     // Text columns are quoted so commas in names stay in one cell. Quantities use
                     // two decimals, matching the grid.
-                    sb.AppendLine($"\"{item.ProductCode}\",\"{item.ProductName}\",\"{item.Barcode}\",\"{item.Unit}\",{item.BeginQuantity:F2},{item.ChangeIn:F2},{item.ChangeOut:F2},{item.EndQuantity:F2}");
+                    sb.AppendLine($"\"{item.ProductCode.Replace("\"", "\"\"")}\",\"{item.ProductName.Replace("\"", "\"\"")}\",\"{item.Barcode.Replace("\"", "\"\"")}\",\"{item.Unit.Replace("\"", "\"\"")}\",{item.BeginQuantity:F2},{item.ChangeIn:F2},{item.ChangeOut:F2},{item.EndQuantity:F2}");
                 }
                 File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
                 MessageBox.Show("导出成功！");
