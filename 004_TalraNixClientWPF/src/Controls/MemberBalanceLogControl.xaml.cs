@@ -185,10 +185,25 @@ namespace TalraNix.Client.WPF.Controls
             sb.AppendLine("\uFEFF时间,会员,会员编码,变动前余额,变动余额,变动后余额,类型,关联单号,备注");
             foreach (var r in _rows)
             {
-                sb.AppendLine($"{r.CreatedAt},{r.MemberName},{r.MemberCode},{r.Before:0.00},{r.Change:0.00},{r.After:0.00},{r.ChangeTypeName},{r.OrderNo},{r.Remark}");
+                sb.AppendLine($"{CsvField(r.CreatedAt)},{CsvField(r.MemberName)},{CsvField(r.MemberCode)},{r.Before:0.00},{r.Change:0.00},{r.After:0.00},{CsvField(r.ChangeTypeName)},{CsvField(r.OrderNo)},{CsvField(r.Remark)}");
             }
-            File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+            try
+            {
+                File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+            }
+            catch (Exception ex)
+            {
+                ErrorReportDialog.ShowForError(Window.GetWindow(this), "导出失败", ex);
+                return;
+            }
             MessageBox.Show("导出成功！", "提示");
+        }
+
+        private static string CsvField(string s)
+        {
+            s ??= "";
+            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
+            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         public void ApplyTheme(bool isDark) { }
