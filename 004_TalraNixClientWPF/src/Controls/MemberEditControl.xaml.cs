@@ -510,16 +510,22 @@ namespace TalraNix.Client.WPF.Controls
                                         showRightAway = true
                                     });
                                     int prepaidMemberId = 0;
-                                    try { prepaidMemberId = JObject.Parse(createRes)?["id"]?.Value<int>() ?? 0; } catch { }
+                                    EnsureSaveSucceeded(createRes);
+                                    prepaidMemberId = JObject.Parse(createRes)?["id"]?.Value<int>() ?? 0;
                                     // The audit call is made only when the creation response
                                     // yields a positive id.
                                     if (prepaidMemberId > 0)
                                     {
-                                        await ApiHelper.PostAsync($"/api/balance-adjustments/{prepaidMemberId}/audit", new
+                                        var auditRes = await ApiHelper.PostAsync($"/api/balance-adjustments/{prepaidMemberId}/audit", new
                                         {
                                             auditorId = CurrentSession.UserId,
                                             auditorName = CurrentSession.DisplayName
                                         });
+                                        EnsureSaveSucceeded(auditRes);
+                                    }
+                                    else
+                                    {
+                                        throw new InvalidOperationException("充值单未返回有效 id");
                                     }
                                 }
                             }
