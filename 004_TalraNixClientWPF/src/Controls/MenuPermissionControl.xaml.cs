@@ -351,7 +351,16 @@ namespace TalraNix.Client.WPF.Controls
                 if (_isAdmin) { BtnSave.Visibility = Visibility.Collapsed; BtnPanel.Visibility = Visibility.Collapsed; GroupPanel.Visibility = Visibility.Collapsed; }
                 else { BtnSave.Visibility = Visibility.Visible; BtnPanel.Visibility = Visibility.Visible; GroupPanel.Visibility = Visibility.Visible; }
             }
-            catch (Exception ex) { MessageBox.Show("加载权限失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error); }
+            catch (Exception ex)
+            {
+                PermissionPanel.Children.Clear();
+                _menuChecks.Clear();
+                _opChecks.Clear();
+                _groupChecks.Clear();
+                _moduleChecks.Clear();
+                BtnSave.Visibility = Visibility.Collapsed; BtnPanel.Visibility = Visibility.Collapsed; GroupPanel.Visibility = Visibility.Collapsed;
+                MessageBox.Show("加载权限失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void BuildPermissionPanel()
