@@ -557,6 +557,9 @@ namespace TalraNix.Client.WPF.Controls
                 // the saved id no longer exists the SelectedValue assignment matches nothing, so
                 // the index is reset to "all".
                 var selected = CboCategory.SelectedValue;
+                // The combo handlers stay idle during the rebuild, so it starts no item loads.
+                var wasReady = _ready;
+                _ready = false;
                 CboCategory.Items.Clear();
                 CboCategory.Items.Add(new KeyValuePair<string, string>("0", "全部分类"));
                 foreach (var c in _cats)
@@ -565,6 +568,7 @@ namespace TalraNix.Client.WPF.Controls
                 // "0" is skipped because 590 already falls back to the "all" entry at index 0.
                 if (selected != null && selected.ToString() != "0") CboCategory.SelectedValue = selected;
                 if (CboCategory.SelectedIndex < 0) CboCategory.SelectedIndex = 0;
+                _ready = wasReady;
 
                 // 分类是一棵树（商城分类自引用），在表格里靠标题前的缩进表达层级
                 var rows = new List<MpRow>();
@@ -574,6 +578,9 @@ namespace TalraNix.Client.WPF.Controls
                 // This pager text stays only on modules without items. LoadItemsAsync overwrites
                 // it with the item count.
                 LblPager.Text = "共 " + _cats.Count + " 个分类";
+                // If the chosen category is gone (deleted) and the box fell back to all, the items reload
+                // under the new filter.
+                if (wasReady && !Equals(CboCategory.SelectedValue, selected)) { _page = 1; await LoadItemsAsync(); }
             }
             catch (Exception ex)
             {
@@ -651,9 +658,14 @@ namespace TalraNix.Client.WPF.Controls
                 // Integer ceiling with at least one page. For example, total 61 gives
                 // ceil(61/30.0)=3 pages, total 60 gives 2, and total 0 gives 1.
                 var pageCount = Math.Max(1, (int)Math.Ceiling(_total / (double)PageSize));
-                // Pulls _page back within range, for example after deletions shrink the list, so
-                // the pager label and the Prev/Next buttons use a page that exists.
-                if (_page > pageCount) _page = pageCount;
+                // Pulls _page back within range, for example after deletions shrink the list, and
+                // reloads that page so the grid, pager label and Prev/Next buttons match it.
+                if (_page > pageCount)
+                {
+                    _page = pageCount;
+                    await LoadItemsAsync();
+                    return;
+                }
                 LblPager.Text = "共 " + _total + " 条，第 " + _page + "/" + pageCount + " 页";
                 BtnPrev.IsEnabled = _page > 1;
                 BtnNext.IsEnabled = _page < pageCount;
