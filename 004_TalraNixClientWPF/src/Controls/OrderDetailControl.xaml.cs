@@ -435,13 +435,13 @@ namespace TalraNix.Client.WPF.Controls
                 sb.AppendLine("时间,订单号,类型,来源,门店,会员,编码,条码,商品,单位,品牌,数量,原价,折扣,单价,成本单价,金额");
                 foreach (DetailRow item in _details)
                 {
-                    // Fields are joined with bare commas. Quantity, original price and discount
-                    // use their display text, while prices and amount use two decimals.
+                    // Fields are joined with commas, and text fields are quoted when needed. Quantity,
+                    // original price and discount use their display text, while prices and amount use two decimals.
                     sb.AppendLine(string.Format("{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11},{12},{13},{14:F2},{15:F2},{16:F2}",
-                        item.CreatedAt, item.OrderNo, item.TypeBadgeText, BadgePalette.GetText(item.Source),
-                        item.StoreName, item.MemberName, item.ProductCode, item.Barcode,
-                        item.ProductName, item.Unit, item.BrandName, item.QuantityText,
-                        item.OriginalPriceText, item.DiscountText, item.Price, item.CostPrice, item.Subtotal));
+                        CsvField(item.CreatedAt), CsvField(item.OrderNo), CsvField(item.TypeBadgeText), CsvField(BadgePalette.GetText(item.Source)),
+                        CsvField(item.StoreName), CsvField(item.MemberName), CsvField(item.ProductCode), CsvField(item.Barcode),
+                        CsvField(item.ProductName), CsvField(item.Unit), CsvField(item.BrandName), CsvField(item.QuantityText),
+                        CsvField(item.OriginalPriceText), CsvField(item.DiscountText), item.Price, item.CostPrice, item.Subtotal));
                 }
                 File.WriteAllText(dlg.FileName, "\uFEFF" + sb.ToString(), Encoding.UTF8);
                 System.Windows.MessageBox.Show("导出成功！");
@@ -450,6 +450,13 @@ namespace TalraNix.Client.WPF.Controls
             {
                 System.Windows.MessageBox.Show("导出失败: " + ex.Message);
             }
+        }
+
+        private static string CsvField(string s)
+        {
+            if (s == null) return "";
+            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
+            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         public void ApplyTheme(bool isDark)
