@@ -106,12 +106,12 @@ namespace TalraNix.Client.WPF.Controls
         private void ReclaimFromFallback()
         {
             if (!_inFallback) return;
+            _inFallback = false;
             if (_fallback != null && _fallback.IsOpen) _fallback.IsOpen = false;
             if (_fallback != null && ReferenceEquals(_fallback.Child, _child)) _fallback.Child = null;
             // The child becomes this element's logical child again once the popup no longer holds
             // it.
             if (_child != null) AddLogicalChild(_child);
-            _inFallback = false;
         }
         private const double ReserveHeight = 250;
         private void Close()
@@ -124,10 +124,10 @@ namespace TalraNix.Client.WPF.Controls
             UnhookFallbackWindow();
             if (_inFallback)
             {
+                _inFallback = false;
                 if (_fallback != null && _fallback.IsOpen) _fallback.IsOpen = false;
                 if (_fallback != null && ReferenceEquals(_fallback.Child, _child)) _fallback.Child = null;
                 if (_child != null) AddLogicalChild(_child);
-                _inFallback = false;
             }
             if (_adorner != null && _layer != null && _added)
             {
@@ -148,7 +148,7 @@ namespace TalraNix.Client.WPF.Controls
                 _fallback.Opened += (s, e) => { var h = Opened; if (h != null) h(this, EventArgs.Empty); };
                 // Keeps IsOpen in step when the popup closes itself, for example through
                 // StaysOpen=false.
-                _fallback.Closed += (s, e) => { if (IsOpen) IsOpen = false; };
+                _fallback.Closed += (s, e) => { if (IsOpen && _inFallback) IsOpen = false; };
             }
             if (!ReferenceEquals(_fallback.Child, _child))
             {
