@@ -400,6 +400,7 @@ namespace TalraNix.Client.WPF.Controls
         {
             // 门店可选
             bool loading = false;
+            bool reloadPending = false;
             var stores = new List<StoreOption>();
             try
             {
@@ -605,6 +606,11 @@ namespace TalraNix.Client.WPF.Controls
                 // cached per channel.
                 ApplyChannelForm();
                 loading = false;
+                if (reloadPending)
+                {
+                    reloadPending = false;
+                    await LoadForStoreAsync();
+                }
             }
 
             cmbScope.SelectionChanged += async (s, ev) =>
@@ -612,9 +618,9 @@ namespace TalraNix.Client.WPF.Controls
                 int si = cmbScope.SelectedItem is ComboBoxItem item ? Convert.ToInt32(item.Tag) : 0;
                 lblStore.Visibility = si == 1 ? Visibility.Visible : Visibility.Collapsed;
                 cmbStore.Visibility = si == 1 ? Visibility.Visible : Visibility.Collapsed;
-                if (!loading) await LoadForStoreAsync();
+                if (loading) reloadPending = true; else await LoadForStoreAsync();
             };
-            cmbStore.SelectionChanged += async (s, ev) => { if (!loading) await LoadForStoreAsync(); };
+            cmbStore.SelectionChanged += async (s, ev) => { if (loading) reloadPending = true; else await LoadForStoreAsync(); };
 
             // 切换通道：先把编辑框里的内容暂存到当前通道，再反选另一通道的暂存值
             cmbChannel.SelectionChanged += (s, ev) =>
@@ -897,14 +903,20 @@ namespace TalraNix.Client.WPF.Controls
                     var hl = await ApiHelper.PostAsync(highlightPath, highlightBody.ToString());
                     return Newtonsoft.Json.Linq.JObject.Parse(hl).Value<bool?>("success") ?? false;
                 }
-                // For scan pay, only the anchor record is written for status and auto-max.
+                // For scan pay, the anchor record is written for auto-max and for turning status
+                // on; turning status off writes every channel record.
                 int sid = item.IsScanPay ? item.ScanPayAnchorId : item.Id;
                 if (sid <= 0) return false;
                 if (field == "enabled")
                 {
                     var body = new Newtonsoft.Json.Linq.JObject { ["status"] = value ? 1 : 0 };
-                    var r = await ApiHelper.PutAsync("/api/payment-methods/" + sid + "/status", body.ToString());
-                    return Newtonsoft.Json.Linq.JObject.Parse(r).Value<bool?>("success") ?? false;
+                    var statusIds = (item.IsScanPay && !value) ? item.ScanPayIds.Where(x => x > 0).ToList() : new List<int> { sid };
+                    foreach (int pid in statusIds)
+                    {
+                        var r = await ApiHelper.PutAsync("/api/payment-methods/" + pid + "/status", body.ToString());
+                        if (!(Newtonsoft.Json.Linq.JObject.Parse(r).Value<bool?>("success") ?? false)) return false;
+                    }
+                    return true;
                 }
                 var abody = new Newtonsoft.Json.Linq.JObject { ["autoMax"] = value };
                 var a = await ApiHelper.PostAsync("/api/payment-methods/" + sid + "/auto-max", abody.ToString());
@@ -1012,7 +1024,10 @@ namespace TalraNix.Client.WPF.Controls
             // The first row cannot move up and the last cannot move down. Indexes count the
             // virtual rows as well.
             if (idx <= 0) return;
-            await MoveMethodAsync(idx, idx - 1);
+            int to = idx - 1;
+            while (to >= 0 && !_methods[to].EffectiveMoveIds.Any(x => x > 0)) to--;
+            if (to < 0) return;
+            await MoveMethodAsync(idx, to);
         }
 
         // 下移（仅全局层）
@@ -1022,7 +1037,10 @@ namespace TalraNix.Client.WPF.Controls
             if (item == null || _scope != "global") return;
             int idx = _methods.IndexOf(item);
             if (idx < 0 || idx >= _methods.Count - 1) return;
-            await MoveMethodAsync(idx, idx + 1);
+            int to = idx + 1;
+            while (to < _methods.Count && !_methods[to].EffectiveMoveIds.Any(x => x > 0)) to++;
+            if (to >= _methods.Count) return;
+            await MoveMethodAsync(idx, to);
         }
 
         /// <summary>本地调整顺序后把全部记录 Id 按新顺序提交；失败时重拉恢复</summary>
