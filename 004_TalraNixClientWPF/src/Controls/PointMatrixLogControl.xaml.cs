@@ -159,7 +159,7 @@ namespace TalraNix.Client.WPF.Controls
         {
             // An absent value gives an empty cell rather than "0", so a missing value is not shown
             // as zero.
-            if (token == null) { return ""; }
+            if (token == null || token.Type == JTokenType.Null) { return ""; }
             return token.Value<double>().ToString(CultureInfo.CurrentCulture);
         }
 
