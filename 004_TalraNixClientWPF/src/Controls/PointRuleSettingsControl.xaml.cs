@@ -100,7 +100,7 @@ namespace TalraNix.Client.WPF.Controls
             if (text.Length == 0) { value = 0; return true; }
             // The current culture is tried first, with invariant as the fallback, so "1.5" still
             // parses on a comma-decimal locale.
-            return double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value)
+            return double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out value)
                 || double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value);
         }
     }
