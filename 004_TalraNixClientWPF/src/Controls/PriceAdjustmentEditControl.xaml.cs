@@ -100,8 +100,8 @@ namespace TalraNix.Client.WPF.Controls
             }
             Loaded += PriceAdjustmentEditControl_Loaded;
             // Preview events tunnel from this control down. So Esc closes the editor without
-            // saving before any child box handles the key.
-            PreviewKeyDown += (s, e) => { if (e.Key == Key.Escape) OnEditDone?.Invoke(false); };
+            // saving before any child box handles the key, unless the search popup is open.
+            PreviewKeyDown += (s, e) => { if (e.Key == Key.Escape && !(_searchPopup?.IsOpen ?? false)) OnEditDone?.Invoke(false); };
         }
 
         private async void PriceAdjustmentEditControl_Loaded(object sender, RoutedEventArgs e)
@@ -119,7 +119,11 @@ namespace TalraNix.Client.WPF.Controls
             await LoadStores();
 
             if (_orderId > 0)
+            {
                 await LoadOrder();
+                // Rows built before later items ticked more price checks are rebuilt to match.
+                RebuildAllRows();
+            }
 
             // The header is built after LoadOrder so it reflects the price checks that the order
             // turned on.
