@@ -174,6 +174,9 @@ namespace TalraNix.Client.WPF.Controls
 
         private void CmbPrintScale_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (!_scaleUiReady) return;
+            var picked = CmbPrintScale.SelectedItem as string;
+            if (picked != null) CmbPrintScale.Text = picked;
             ApplyPrintScaleFromUi();
         }
 
@@ -303,6 +306,7 @@ namespace TalraNix.Client.WPF.Controls
                 }
                 _pageSize = pageSize;
                 _zoom = zoom;
+                AddVisualChild(_holder);
                 IsHitTestVisible = false;
             }
 
