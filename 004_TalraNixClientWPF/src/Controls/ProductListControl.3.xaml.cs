@@ -399,7 +399,7 @@ namespace TalraNix.Client.WPF.Controls
             // These brushes are assigned as plain values rather than resource references, so they
             // are reassigned on every theme change.
             var cmbBg = ThemeManager.Brush("CardBg");
-            var cmbFg = ThemeManager.Brush("AppBg");
+            var cmbFg = ThemeManager.Brush("TextPrimary");
 
             FilterCategory.Foreground = cmbFg;
             FilterBrand.Foreground = cmbFg;
