@@ -114,21 +114,21 @@ namespace TalraNix.Client.WPF.Controls
         {
             if (!_initialized || _suppressFilterReload) return;
             _page = 1;
-            _ = LoadProducts();
+            _ = LoadProducts(_selectedCategoryId);
         }
 
         private void FilterSupplier_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!_initialized || _suppressFilterReload) return;
             _page = 1;
-            _ = LoadProducts();
+            _ = LoadProducts(_selectedCategoryId);
         }
 
         private void FilterMultiBarcode_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (!_initialized || _suppressFilterReload) return;
             _page = 1;
-            _ = LoadProducts();
+            _ = LoadProducts(_selectedCategoryId);
         }
 
         private void FilterStatus_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -138,7 +138,7 @@ namespace TalraNix.Client.WPF.Controls
             // An item without a Tag, or no selection, is treated as the "active" status.
             _selectedStatus = item?.Tag as string ?? "active";
             _page = 1;
-            _ = LoadProducts();
+            _ = LoadProducts(_selectedCategoryId);
         }
 
         private void ProductGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -299,7 +299,7 @@ namespace TalraNix.Client.WPF.Controls
                 foreach (var p in selected) p.Status = status;
                 ModernMessageBox.Show($"已{(status == "disabled" ? "停用" : "启用")} {selected.Count} 个商品", "成功", ModernMessageBox.MsgBoxType.Info, Window.GetWindow(this));
                 ExitSelectMode();
-                await LoadProducts();
+                await LoadProducts(_selectedCategoryId);
             }
             catch (Exception ex)
             {
@@ -340,9 +340,10 @@ namespace TalraNix.Client.WPF.Controls
                         var req = new { name = p.Name, category_id = catId, price = (double)p.Price, sort_order = p.SortOrder, barcode = p.Barcode, unit = p.Unit, min_stock = 0, brand_id = p.BrandId, supplier_id = p.SupplierId, pricing_type = p.PricingType };
                         await ApiHelper.PutAsync($"/api/products/{p.Id}", req);
                     }
+                    Window.GetWindow(btnOk)?.Close();
                     ModernMessageBox.Show($"已修改 {selected.Count} 个商品的分类", "成功", ModernMessageBox.MsgBoxType.Info, Window.GetWindow(this));
                     ExitSelectMode();
-                    await LoadProducts();
+                    await LoadProducts(_selectedCategoryId);
                 }
                 catch (Exception ex)
                 {
