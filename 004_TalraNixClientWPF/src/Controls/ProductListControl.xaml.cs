@@ -65,7 +65,7 @@ namespace TalraNix.Client.WPF.Controls
             {
                 try
                 {
-                    await LoadProducts();
+                    await LoadProducts(_selectedCategoryId);
                 }
                 catch { }
             };
@@ -275,7 +275,7 @@ namespace TalraNix.Client.WPF.Controls
             // _initialized is set. A new unit filter starts again at page 1.
             if (!_initialized || _suppressFilterReload) return;
             _page = 1;
-            _ = LoadProducts();
+            _ = LoadProducts(_selectedCategoryId);
         }
 
         /// <summary>
@@ -328,7 +328,7 @@ namespace TalraNix.Client.WPF.Controls
                 _selectedCategoryId = node.CategoryId;
                 TxtCategoryPath.Text = node.CategoryName;
             }
-            await LoadProducts(_selectedCategoryId);
+            await LoadProducts(_selectedCategoryId, resetPage: true);
         }
 
         private async Task LoadUnits()
@@ -355,7 +355,7 @@ namespace TalraNix.Client.WPF.Controls
 
         /// <summary>
         /// Fills the store combo with the stores the user may view. Stores are deduplicated by id,
-        /// ordered by id, and the first one is selected. An empty result is handled as a failure,
+        /// ordered by id, and the previously chosen store stays selected, else the first one. An empty result is handled as a failure,
         /// so _storeLoadFailed is set and the grid shows why nothing loads.
         /// </summary>
         private async Task LoadFilterStores()
@@ -376,9 +376,11 @@ namespace TalraNix.Client.WPF.Controls
                 // Suppressed so that swapping ItemsSource and setting SelectedIndex does not start
                 // its own product load. The finally block resets it on every path.
                 _suppressStoreReload = true;
+                int prevStoreId = SelectedStoreId;
                 FilterStore.ItemsSource = null;
                 FilterStore.ItemsSource = stores;
-                FilterStore.SelectedIndex = 0;
+                int prevStoreIdx = stores.FindIndex(s => s.Id == prevStoreId);
+                FilterStore.SelectedIndex = prevStoreIdx >= 0 ? prevStoreIdx : 0;
                 // With a single store there is nothing to choose, so the combo stays disabled.
                 FilterStore.IsEnabled = stores.Count > 1;
                 FilterStore.ToolTip = "列表价格、改价和包装价按该门店显示与保存";
@@ -403,7 +405,7 @@ namespace TalraNix.Client.WPF.Controls
             // Store changes made before the first setup completes are ignored. A new store starts
             // again at page 1, because prices and results differ per store.
             if (_suppressStoreReload || !_uiReady) return;
-            _ = LoadProducts(resetPage: true);
+            _ = LoadProducts(_selectedCategoryId, resetPage: true);
         }
 
         /// <summary>
@@ -665,7 +667,7 @@ namespace TalraNix.Client.WPF.Controls
         {
             if (_page <= 1) return;
             _page = 1;
-            _ = LoadProducts();
+            _ = LoadProducts(_selectedCategoryId);
         }
 
         // 旧版列选择器（ApiHelper 服务端配置 + 拖拽排序）不参与编译：同一功能由 ProductListControl.5/.6 的
