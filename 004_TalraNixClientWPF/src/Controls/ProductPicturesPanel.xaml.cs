@@ -91,7 +91,6 @@ namespace TalraNix.Client.WPF.Controls
             // 还没加载时等 Loaded 事件再读。
             if (IsLoaded)
             {
-                _loadedOk = true;
                 LoadAsync();
             }
         }
@@ -113,6 +112,7 @@ namespace TalraNix.Client.WPF.Controls
             // 面板卸载：让还在跑的读取/异步回填作废，不再去碰已销毁的控件
             _disposed = true;
             _loadSeq++;
+            _loading = false;
         }
 
         private void SetActionsEnabled(bool on)
@@ -184,7 +184,7 @@ namespace TalraNix.Client.WPF.Controls
             }
             finally
             {
-                _loading = false;
+                if (seq == _loadSeq) _loading = false;
                 // Buttons, main picture and thumbnails are restored only by the current read. A
                 // superseded read leaves the UI to whichever read replaced it.
                 if (!_disposed && seq == _loadSeq)
