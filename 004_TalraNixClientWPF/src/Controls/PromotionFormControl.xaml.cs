@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -109,6 +110,8 @@ namespace TalraNix.Client.WPF.Controls
 
 								// 会员类别
 								int memberCatId = Convert.ToInt32(data["memberCategoryId"] ?? 0);
+								if (CbMemberCategory.Items.Count == 0)
+									CbMemberCategory.Items.Add(new { Id = memberCatId, Name = data.Value<string>("memberCategoryName") ?? "所有会员" });
 								for (int i = 0; i < CbMemberCategory.Items.Count; i++)
 								{
 									var item = CbMemberCategory.Items[i];
@@ -515,13 +518,19 @@ namespace TalraNix.Client.WPF.Controls
 		}
 
 		// ===== 内部类 =====
-		public class ProductItem
+		public class ProductItem : INotifyPropertyChanged
 		{
+			public event PropertyChangedEventHandler PropertyChanged;
+			private double _promoPrice;
 			public int ProductId { get; set; }
 			public string ProductName { get; set; }
 			public string Barcode { get; set; }
 			public double OriginalPrice { get; set; }
-			public double PromoPrice { get; set; }
+			public double PromoPrice
+			{
+				get { return _promoPrice; }
+				set { _promoPrice = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(PromoPrice))); }
+			}
 		}
 	}
 }
