@@ -276,6 +276,7 @@ namespace TalraNix.Client.WPF.Controls
 
                 string url = "/api/reports/purchase/detail?";
                 if (storeId > 0) url += $"storeId={storeId}&";
+                if (!string.IsNullOrWhiteSpace(TxtDocNo.Text)) url += $"documentNo={Uri.EscapeDataString(TxtDocNo.Text.Trim())}&";
                 if (supplierId > 0) url += $"supplierId={supplierId}&";
                 if (categoryId > 0) url += $"categoryId={categoryId}&";
                 if (brandId > 0) url += $"brandId={brandId}&";
@@ -353,12 +354,19 @@ namespace TalraNix.Client.WPF.Controls
                 foreach (var g in _details)
                 {
                     // Column order must stay in step with the header line above.
-                    sb.AppendLine($"{g.DocumentNo},{g.SupplierName},{g.ProductName},{g.Barcode},{g.CategoryName},{g.BrandName},{g.Unit},{g.Quantity:F2},{g.Price:F2},{g.Subtotal:F2},{g.CreatedAt}");
+                    sb.AppendLine($"{CsvField(g.DocumentNo)},{CsvField(g.SupplierName)},{CsvField(g.ProductName)},{CsvField(g.Barcode)},{CsvField(g.CategoryName)},{CsvField(g.BrandName)},{CsvField(g.Unit)},{g.Quantity:F2},{g.Price:F2},{g.Subtotal:F2},{CsvField(g.CreatedAt)}");
                 }
                 System.IO.File.WriteAllText(dlg.FileName, "\uFEFF" + sb.ToString(), Encoding.UTF8);
                 MessageBox.Show("导出成功！");
             }
             catch (Exception ex) { MessageBox.Show("导出失败: " + ex.Message); }
+        }
+
+        private static string CsvField(string s)
+        {
+            if (s == null) return "";
+            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
+            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         public void ApplyTheme(bool isDark)
