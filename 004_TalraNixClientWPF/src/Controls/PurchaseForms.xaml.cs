@@ -22,6 +22,7 @@ namespace TalraNix.Client.WPF.Controls
     {
         private int _id;
         private int _buyOrderId;
+        private int _pendingSupplierId;
         private int _storeRevision;
         private List<PurchaseItemLine> _items = new List<PurchaseItemLine>();
         private List<SupplierItem> _allSuppliers = new List<SupplierItem>();
@@ -120,6 +121,15 @@ namespace TalraNix.Client.WPF.Controls
                             Id = ApiHelper.SafeGetInt(item["id"]),
                             Name = item["name"]?.ToString() ?? ""
                         });
+                    }
+                }
+                if (_selectedSupplier == null && _pendingSupplierId > 0)
+                {
+                    var pending = _allSuppliers.FirstOrDefault(s => s.Id == _pendingSupplierId);
+                    if (pending != null)
+                    {
+                        _selectedSupplier = pending;
+                        TxtSupplier.Text = pending.Name;
                     }
                 }
                 UpdateSupplierDependentState();
@@ -524,8 +534,9 @@ namespace TalraNix.Client.WPF.Controls
                         // order, and it is sent back unchanged on save.
                         if (_buyOrderId > 0) TxtBuyOrder.Text = "已引用采购订单 " + _buyOrderId;
                         var sid = ApiHelper.SafeGetInt(header["supplierId"]);
-                        // The supplier is matched only against the suppliers already loaded. With
-                        // no match, the supplier box stays empty.
+                        _pendingSupplierId = sid;
+                        // The supplier is matched against the suppliers already loaded. With no
+                        // match yet, it is applied when the supplier list finishes loading.
                         var spl = _allSuppliers.FirstOrDefault(s => s.Id == sid);
                         if (spl != null)
                         {
@@ -798,9 +809,6 @@ namespace TalraNix.Client.WPF.Controls
                     }
                 }
 
-                _buyOrderId = detail.Value<int>("id");
-                TxtBuyOrder.Text = "已引用 " + detail.Value<string>("documentNo");
-
                 // 门店跟采购订单走
                 var orderStoreId = detail.Value<int?>("storeId") ?? 0;
                 if (orderStoreId > 0)
@@ -819,6 +827,9 @@ namespace TalraNix.Client.WPF.Controls
                     }
                     CmbStore.SelectedItem = storeItem;
                 }
+
+                _buyOrderId = detail.Value<int>("id");
+                TxtBuyOrder.Text = "已引用 " + detail.Value<string>("documentNo");
 
                 // Referencing an order replaces all existing lines rather than appending to them.
                 SpRows.Children.Clear();
