@@ -28,6 +28,7 @@ namespace TalraNix.Client.WPF.Controls
         private List<PurchaseItemLine> _items = new List<PurchaseItemLine>();
         private SupplierItem _selectedSupplier;
         private List<SupplierItem> _allSuppliers = new List<SupplierItem>();
+        private int _pendingSupplierId;
 
         public PurchaseOrderEditWindow(int id, bool readOnly = false)
         {
@@ -62,6 +63,7 @@ namespace TalraNix.Client.WPF.Controls
 
             PreviewKeyDown += (ss, ee) =>
             {
+                if (ee.Key == Key.Escape && SupplierPopup.IsOpen) { SupplierPopup.IsOpen = false; ee.Handled = true; return; }
                 if (ee.Key == Key.Escape) { DialogResult = false; Close(); }
             };
         }
@@ -87,6 +89,11 @@ namespace TalraNix.Client.WPF.Controls
                                 Name = (string)item["name"] ?? ""
                             });
                     }
+                }
+                if (_selectedSupplier == null && _pendingSupplierId > 0)
+                {
+                    var pending = _allSuppliers.FirstOrDefault(x => x.Id == _pendingSupplierId);
+                    if (pending != null) { _selectedSupplier = pending; TxtSupplier.Text = pending.Name; }
                 }
                 // Rows created before the list arrived get their barcode state reapplied here.
                 UpdateSupplierDependentState();
@@ -365,6 +372,7 @@ namespace TalraNix.Client.WPF.Controls
                             TxtSupplier.Text = sup.Name;
                             UpdateSupplierDependentState();
                         }
+                        else _pendingSupplierId = sid;
                     }
 
                     var items = result["items"] as JArray;
