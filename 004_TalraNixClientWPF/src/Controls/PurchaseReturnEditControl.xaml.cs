@@ -716,7 +716,7 @@ namespace TalraNix.Client.WPF.Controls
             {
                 var supplier = _selectedSupplier;
                 var itemArr = new JArray();
-                foreach (var i in validItems) itemArr.Add(new JObject { ["productId"] = i.ProductId, ["productName"] = i.ProductName, ["quantity"] = i.Quantity, ["costPrice"] = i.Price, ["barcode"] = i.Barcode ?? "", ["unit"] = i.Unit ?? "", ["category"] = i.CategoryName ?? "", ["remark"] = "", ["conversionRate"] = i.ConversionRate, ["isPackage"] = i.IsPackage, ["expiryBatchId"] = i.ExpiryBatchId, ["expiryDate"] = i.ExpiryDate ?? "" });
+                foreach (var i in validItems) itemArr.Add(new JObject { ["productId"] = i.ProductId, ["productName"] = i.ProductName, ["quantity"] = i.Quantity, ["costPrice"] = i.Price, ["barcode"] = i.Barcode ?? "", ["unit"] = i.Unit ?? "", ["category"] = i.CategoryName ?? "", ["remark"] = i.Remark ?? "", ["conversionRate"] = i.ConversionRate, ["isPackage"] = i.IsPackage, ["expiryBatchId"] = i.ExpiryBatchId, ["expiryDate"] = i.ExpiryDate ?? "" });
 
                 string resp;
                 if (_id > 0)
