@@ -25,6 +25,7 @@ namespace TalraNix.Client.WPF.Controls
         private SupplierItem _selectedSupplier;
         private int _sourceOrderId;
         private string _sourceOrderNo = "";
+        private int _pendingSupplierId;
 
         private void TitleBar_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
@@ -74,6 +75,12 @@ namespace TalraNix.Client.WPF.Controls
             {
                 if (e.Key == Key.Escape)
                 {
+                    if (SupplierPopup.IsOpen)
+                    {
+                        SupplierPopup.IsOpen = false;
+                        e.Handled = true;
+                        return;
+                    }
                     // Setting DialogResult is valid only when the window was opened with
                     // ShowDialog.
                     DialogResult = false;
@@ -105,6 +112,12 @@ namespace TalraNix.Client.WPF.Controls
                             });
                         }
                     }
+                }
+                var pending = _allSuppliers.FirstOrDefault(s => s.Id == _pendingSupplierId);
+                if (_selectedSupplier == null && _pendingSupplierId > 0 && pending != null)
+                {
+                    _selectedSupplier = pending;
+                    TxtSupplier.Text = pending.Name;
                 }
                 UpdateSupplierDependentState();
             }
@@ -505,6 +518,7 @@ namespace TalraNix.Client.WPF.Controls
                         }
 
                         int sid = ApiHelper.SafeGetInt(order["supplierId"], 0);
+                        _pendingSupplierId = sid;
                         var sup = _allSuppliers.FirstOrDefault(s => s.Id == sid);
                         if (sup != null)
                         {
