@@ -918,25 +918,40 @@ namespace TalraNix.Client.WPF.Controls
                     int rate = data.Value<int?>("conversionRate") ?? 1;
                     double packagePrice = data.Value<double?>("packagePrice") ?? 0;
 
-                    ProductPopup.IsOpen = false;
-                    _isUpdatingBarcode = true;
                     // A repeat lookup for the same product keeps its positive price. Otherwise the
                     // package price is used, 0 when absent.
                     bool sameProduct = _line.ProductId == productId;
+                    double linePrice = (!sameProduct || _line.Price <= 0) ? packagePrice : _line.Price;
+                    // The unit list is built with this package as the saved unit so the combo can
+                    // select it. It is read before the line changes, so a failure leaves the line as it was.
+                    var units = await MultiUnitHelper.GetUnitsForProductAsync(productId, packageUnit, keyword, linePrice, PriceMode, PageStoreId, PageStoreId.HasValue);
+
+                    ProductPopup.IsOpen = false;
+                    _isUpdatingBarcode = true;
                     _line.ProductId = productId;
                     _line.ProductCode = data.Value<string>("productCode") ?? "";
                     _line.ProductName = productName;
+                    if (!sameProduct)
+                    {
+                        _line.Spec = "";
+                        _line.CategoryName = "";
+                        _line.PriceFromReference = false;
+                        _line.ProductionDate = "";
+                        _line.ExpiryDate = "";
+                        _line.ExpiryBatchId = 0;
+                        _line.ExpiryManage = 0;
+                        _line.ShelfLifeDays = 0;
+                        _line.ExpiryOutMode = 0;
+                        RefreshExpiryControls();
+                    }
                     _line.Unit = packageUnit;
                     _line.IsPackage = true;
                     _line.ConversionRate = rate;
                     // The typed string becomes the line's barcode.
                     _line.Barcode = keyword;
                     _line.Quantity = 1;
-                    if (!sameProduct || _line.Price <= 0) _line.Price = packagePrice;
+                    _line.Price = linePrice;
 
-                    // The unit list is built with this package as the saved unit so the combo can
-                    // select it.
-                    var units = await MultiUnitHelper.GetUnitsForProductAsync(productId, packageUnit, keyword, _line.Price, PriceMode, PageStoreId, PageStoreId.HasValue);
                     var sel = units.FirstOrDefault(u => u.UnitName == packageUnit) ?? units.FirstOrDefault();
                     FillUnitCombo(units, sel);
                     TxtQuantity.Text = RowHostHelper.FormatQty(_line.Quantity, DocKey);
@@ -1329,6 +1344,7 @@ namespace TalraNix.Client.WPF.Controls
 
         private void RowBorder_MouseEnter(object sender, MouseEventArgs e)
         {
+            if (_isReadOnly) return;
             BtnDeleteRow.Visibility = Visibility.Visible;
         }
 
