@@ -327,7 +327,7 @@ namespace TalraNix.Client.WPF.Controls
                 {
                     userId = CurrentSession.UserId,
                     userName = CurrentSession.DisplayName,
-                    checkedBy = row.OrderNo
+                    checkedBy = CurrentSession.DisplayName
                 });
                 string path = $"/api/replenish/orders/{row.Id}/audit";
                 var response = JObject.Parse(await ApiHelper.PostAsync(path, postData));
