@@ -377,7 +377,7 @@ namespace TalraNix.Client.WPF.Controls
             // pressing it during a submit does nothing.
             dialog.KeyDown += (sk, ske) =>
             {
-                if (ske.Key == System.Windows.Input.Key.Escape) { btnCancel.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); ske.Handled = true; }
+                if (ske.Key == System.Windows.Input.Key.Escape) { if (btnCancel.IsEnabled) btnCancel.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); ske.Handled = true; }
                 else if (ske.Key == System.Windows.Input.Key.Return || ske.Key == System.Windows.Input.Key.Return)
                 { if (btnConfirm.IsEnabled) btnConfirm.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); ske.Handled = true; }
             };
