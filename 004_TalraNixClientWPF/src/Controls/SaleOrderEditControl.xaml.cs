@@ -54,7 +54,7 @@ namespace TalraNix.Client.WPF.Controls
             // again once the status is known.
             bool ro = _readOnly || _isApproved;
             PickerCustomer.IsEnabled = !ro;
-            CmbStore.IsEnabled = !ro;
+            CmbStore.IsEnabled = !ro && _id <= 0 && _stores.Count(s => s.Id > 0) > 1;
             DpTerm.IsEnabled = !ro;
             TxtRemark.IsReadOnly = ro;
             DgItems.IsReadOnly = ro;
@@ -161,7 +161,13 @@ namespace TalraNix.Client.WPF.Controls
                 var custList = PickerCustomer.ItemsSource as List<IdName>;
                 // Selects only if the customer list has already loaded; otherwise LoadCustomers
                 // selects it when the list arrives.
-                if (custList != null && custList.Count > 0) PickerCustomer.Select(_pendingCustomerId);
+                if (custList != null && custList.Count > 0)
+                {
+                    if (_pendingCustomerId > 0 && !custList.Any(x => x.Id == _pendingCustomerId)
+                        && !string.IsNullOrEmpty(_pendingCustomerName))
+                        custList.Add(new IdName { Id = _pendingCustomerId, Name = _pendingCustomerName });
+                    PickerCustomer.Select(_pendingCustomerId);
+                }
                 // 门店列表由 LoadStores 异步加载；若那时单据数据还没到，会回退到 SelectedIndex=0。
                 // 这里再选一次，保证单据自带的门店被恢复。
                 ApplyStoreSelection();
