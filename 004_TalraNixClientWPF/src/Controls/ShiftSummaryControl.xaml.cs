@@ -228,7 +228,9 @@ namespace TalraNix.Client.WPF.Controls
         {
             // PaymentSummary holds a JSON array of {payMethod, orderCount, actualAmount}. An empty
             // string gives a detail window with no payment rows.
-            var payments = string.IsNullOrEmpty(row.PaymentSummary) ? new JArray() : JArray.Parse(row.PaymentSummary);
+            JArray payments;
+            try { payments = string.IsNullOrEmpty(row.PaymentSummary) ? new JArray() : JArray.Parse(row.PaymentSummary); }
+            catch { payments = new JArray(); }
 
             // The window is modal and owned by the host window. Its height follows the content, so
             // it grows with the number of payment methods.
