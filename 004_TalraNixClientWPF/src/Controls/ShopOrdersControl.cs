@@ -27,6 +27,7 @@ namespace TalraNix.Client.WPF.Controls
         private int _totalPages = 1;
         private int _total;
         private bool _loadingItems;
+        private int _itemsRequest;
 
         public ShopOrdersControl()
         {
@@ -186,9 +187,9 @@ namespace TalraNix.Client.WPF.Controls
 
         private async System.Threading.Tasks.Task LoadItems()
         {
-            // A call made while a load is in flight returns at once, without clearing or
-            // refetching.
-            if (_loadingItems) return;
+            // Each call takes a new request number, and a reply whose number is no longer the
+            // latest is ignored.
+            int request = ++_itemsRequest;
             var row = GridOrders.SelectedItem as ShopOrderRow;
             // The lines are cleared before the null check, so a deselected order never shows the
             // previous order's lines.
@@ -208,6 +209,7 @@ namespace TalraNix.Client.WPF.Controls
                 _loadingItems = true;
                 var data = JObject.Parse(await ApiHelper.GetAsync(
                     "/api/shop-orders/items?id=" + row.Id + "&orderNo=" + Uri.EscapeDataString(row.OrderNo), 10000));
+                if (request != _itemsRequest) return;
                 if (data.Value<bool>("success"))
                 {
                     var rows = data["rows"] as JArray ?? new JArray();
@@ -221,6 +223,7 @@ namespace TalraNix.Client.WPF.Controls
             }
             catch (Exception ex)
             {
+                if (request != _itemsRequest) return;
                 LblItems.Text = "商品明细加载失败：" + ex.Message;
                 LblSplit.Text = "";
             }
