@@ -222,6 +222,10 @@ namespace TalraNix.Client.WPF.Controls
         {
             if (!_ready) return;
             ApplyMode();
+            _items.Clear();
+            _allocations.Clear();
+            _sourceNos.Clear();
+            UpdateSummary();
         }
 
         private void CmbSourceType_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -230,6 +234,10 @@ namespace TalraNix.Client.WPF.Controls
             // Rows listed for the old source type are dropped so they can't be extracted under the
             // new one. If the panel is closed, reopening reloads because the list is then empty.
             _sources.Clear();
+            _items.Clear();
+            _allocations.Clear();
+            _sourceNos.Clear();
+            UpdateSummary();
             if (PanelSource.Visibility == Visibility.Visible) LoadSourcesAsync();
         }
 
@@ -312,8 +320,8 @@ namespace TalraNix.Client.WPF.Controls
                 foreach (var s in picked)
                 {
                     // A row with a blank number is skipped and never counts toward the save check
-                    // on source numbers.
-                    if (string.IsNullOrEmpty(s.SourceNo)) continue;
+                    // on source numbers. A source already recorded in this order is skipped too.
+                    if (string.IsNullOrEmpty(s.SourceNo) || _sourceNos.Contains(s.SourceNo)) continue;
                     var resp = JObject.Parse(await ApiHelper.GetAsync(
                         "/api/sort/pick-source-items?sourceType=" + sourceType + "&sourceNo=" + Uri.EscapeDataString(s.SourceNo) + "&sortType=" + sortType));
                     if (resp.Value<bool?>("success") != true)
