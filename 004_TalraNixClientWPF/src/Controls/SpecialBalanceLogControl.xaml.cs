@@ -169,10 +169,24 @@ public partial class SpecialBalanceLogControl : UserControl
         sb.AppendLine("\uFEFF时间,会员,会员编码,变动前专项余额,变动专项余额,变动后专项余额,类型,关联单号,备注");
         foreach (var r in _rows)
         {
-            sb.AppendLine($"{r.CreatedAt},{r.MemberName},{r.MemberCode},{r.Before:0.00},{r.Change:0.00},{r.After:0.00},{r.ChangeTypeName},{r.OrderNo},{r.Remark}");
+            sb.AppendLine($"{Csv(r.CreatedAt)},{Csv(r.MemberName)},{Csv(r.MemberCode)},{r.Before:0.00},{r.Change:0.00},{r.After:0.00},{Csv(r.ChangeTypeName)},{Csv(r.OrderNo)},{Csv(r.Remark)}");
         }
-        System.IO.File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
+        try
+        {
+            System.IO.File.WriteAllText(dialog.FileName, sb.ToString(), Encoding.UTF8);
+        }
+        catch (Exception ex)
+        {
+            ErrorReportDialog.ShowForError(Window.GetWindow(this), "导出失败", ex);
+            return;
+        }
         MessageBox.Show("导出成功！", "提示");
+    }
+
+    private static string Csv(string s)
+    {
+        s ??= "";
+        return s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
     }
 
     public void ApplyTheme(bool isDark)
