@@ -457,6 +457,7 @@ else if(e.Key==Key.Prior){ChangeProductPage(-1,false);e.Handled=true;}
             // finally block.
             if (selected)
             {
+                SearchPopup.IsOpen = false;
                 TxtActualQty.Focus();
                 TxtActualQty.SelectAll();
                 _parent.AddNewRowIfNeeded(this);
