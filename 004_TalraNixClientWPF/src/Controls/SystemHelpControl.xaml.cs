@@ -338,6 +338,8 @@ namespace TalraNix.Client.WPF.Controls
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
+            for (int i = 0; i < 5; i++) grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+
             // Headers are placed in row 0, so the AddGridRow calls below use row indexes starting
             // at 1.
             AddGridHeader(grid, 0, "报表");
