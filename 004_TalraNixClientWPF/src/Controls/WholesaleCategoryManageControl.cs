@@ -129,13 +129,13 @@ namespace TalraNix.Client.WPF.Controls
                 if (_isNewMode)
                 {
                     var req = new { name = name };
-                    await ApiHelper.PostAsync("/api/wholesale-categories", req);
+                    ApiHelper.EnsureSuccess(await ApiHelper.PostAsync("/api/wholesale-categories", req));
                     MessageBox.Show("添加成功", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else if (_selectedItem != null)
                 {
                     var req = new { id = _selectedItem.Id, name = name };
-                    await ApiHelper.PutAsync("/api/wholesale-categories", req);
+                    ApiHelper.EnsureSuccess(await ApiHelper.PutAsync("/api/wholesale-categories", req));
                     MessageBox.Show("保存成功", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else
@@ -171,7 +171,7 @@ namespace TalraNix.Client.WPF.Controls
             try
             {
                 var req = new { id = _selectedItem.Id };
-                await ApiHelper.DeleteAsync("/api/wholesale-categories", req);
+                ApiHelper.EnsureSuccess(await ApiHelper.DeleteAsync("/api/wholesale-categories", req));
                 MessageBox.Show("删除成功", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 // Unlike Save, the form is cleared before reloading, so a failed reload still
                 // leaves nothing selected.

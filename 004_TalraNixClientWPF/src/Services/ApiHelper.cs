@@ -155,6 +155,18 @@ namespace TalraNix.Client.WPF.Services
             return await SendAsync(path, "DELETE", body, WriteTimeoutMs);
         }
 
+        /// <summary>
+        /// Throws with the server's error text when a write reply says success=false. A reply
+        /// that is not JSON, or has no success field, passes.
+        /// </summary>
+        public static void EnsureSuccess(string resp)
+        {
+            JObject j;
+            try { j = JObject.Parse(resp); } catch { return; }
+            if (j.Value<bool?>("success") == false)
+                throw new Exception(j.Value<string>("error") ?? j.Value<string>("message") ?? "未知错误");
+        }
+
         private static bool IsWriteMethod(string method)
         {
             if (string.IsNullOrEmpty(method)) return false;
