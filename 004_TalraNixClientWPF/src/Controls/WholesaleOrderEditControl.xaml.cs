@@ -20,6 +20,7 @@ namespace TalraNix.Client.WPF.Controls
         private int _id;
         private bool _readOnly;
         private WholesaleCustomerOption _selectedCustomer;
+        private int _pendingCustomerId;
         /// <summary>
         /// _items and SpRows.Children are parallel lists: index i of one is the row for index i of
         /// the other. Every insert, remove and move must change both the same way.
@@ -89,7 +90,11 @@ namespace TalraNix.Client.WPF.Controls
 
             this.PreviewKeyDown += (s, e) =>
             {
-                if (e.Key == Key.Escape) { OnEditDone?.Invoke(false); return; }
+                if (e.Key == Key.Escape)
+                {
+                    if (CustomerPopup.IsOpen) { CustomerPopup.IsOpen = false; e.Handled = true; return; }
+                    OnEditDone?.Invoke(false); return;
+                }
                 // Ctrl+P 预览打印：用最新明细绘制，所见即所得；未保存给提示
                 if (e.Key == Key.P && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
                 { e.Handled = true; BtnPrint_Click(null, null); }
@@ -122,6 +127,11 @@ namespace TalraNix.Client.WPF.Controls
                             PriceMode = ApiHelper.SafeGetInt(item["priceMode"])
                         });
                     }
+                }
+                if (_selectedCustomer == null && _pendingCustomerId > 0)
+                {
+                    var pending = _allCustomers.FirstOrDefault(s => s.Id == _pendingCustomerId);
+                    if (pending != null) { _selectedCustomer = pending; TxtCustomer.Text = pending.Name; }
                 }
                 UpdateCustomerDependentState();
             }
@@ -511,6 +521,7 @@ namespace TalraNix.Client.WPF.Controls
                         if (!string.IsNullOrEmpty(ca) && ca.Length >= 10) TxtDate.Text = ca.Substring(0, 10);
 
                         int cid = ApiHelper.SafeGetInt(header["customerId"]);
+                        _pendingCustomerId = cid;
                         var found = _allCustomers.FirstOrDefault(s => s.Id == cid);
                         if (found != null)
                         {
