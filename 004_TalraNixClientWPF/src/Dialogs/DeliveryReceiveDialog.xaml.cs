@@ -169,6 +169,7 @@ namespace TalraNix.Client.WPF.Dialogs
                     return;
                 }
             }
+            BtnConfirm.IsEnabled = false;
             try
             {
                 // Every line is sent, including unchanged ones, keyed by the item id from the
@@ -198,6 +199,10 @@ namespace TalraNix.Client.WPF.Dialogs
             catch (Exception ex)
             {
                 MessageBox.Show("确认收货失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                BtnConfirm.IsEnabled = true;
             }
         }
 
