@@ -22,6 +22,7 @@ namespace TalraNix.Client.WPF.Dialogs
         /// set.
         /// </summary>
         private bool _busy;
+        private bool _audited;
         private ExpressShipment _shipment;
         private ExpressConfig _config;
 
@@ -48,6 +49,7 @@ namespace TalraNix.Client.WPF.Dialogs
                 // A missing, null or false audited value counts as not audited. It disables the
                 // buttons and shows a tip.
                 bool audited = ctx["audited"] != null ? ctx["audited"].Value<bool?>() == true : false;
+                _audited = audited;
                 if (!audited)
                 {
                     LblTip.Text = "该单据尚未审核通过，请先在列表里审核后再寄快递。";
@@ -157,6 +159,7 @@ namespace TalraNix.Client.WPF.Dialogs
         /// </summary>
         private void SetButtonsEnabled(bool enabled)
         {
+            enabled = enabled && _audited;
             BtnOrderAndPrint.IsEnabled = enabled;
             BtnOrderOnly.IsEnabled = enabled;
             BtnViewLabel.IsEnabled = enabled && _shipment != null && _shipment.CanPrint;
@@ -447,6 +450,7 @@ namespace TalraNix.Client.WPF.Dialogs
             rest = rest.Substring(province.Length);
 
             string city = MatchBySuffix(rest, "市", "州", "盟", "地区", "自治州");
+            if (city.EndsWith("州", StringComparison.Ordinal) && rest.Length > city.Length && rest[city.Length] == '市') city += "市";
             if (city != "") { TxtReceiverCity.Text = city; rest = rest.Substring(city.Length); }
 
             string district = MatchBySuffix(rest, "区", "县", "市", "旗");
