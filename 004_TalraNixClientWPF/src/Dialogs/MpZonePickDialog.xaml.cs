@@ -33,6 +33,7 @@ namespace TalraNix.Client.WPF.Dialogs
         }
 
         private ObservableCollection<Row> _rows = new ObservableCollection<Row>();
+        private readonly HashSet<int> _excluded = new HashSet<int>();
 
         /// <summary>
         /// Set only by OK, so it stays empty after cancel.
@@ -73,7 +74,7 @@ namespace TalraNix.Client.WPF.Dialogs
                 {
                     var id = it.Value<int?>("id") ?? 0;
                     // Rows without a positive id are skipped.
-                    if (id <= 0) continue;
+                    if (id <= 0 || _excluded.Contains(id)) continue;
                     _rows.Add(new Row
                     {
                         Id = id,
@@ -93,6 +94,7 @@ namespace TalraNix.Client.WPF.Dialogs
         public void ExcludeIds(IEnumerable<int> ids)
         {
             var set = new HashSet<int>(ids ?? Enumerable.Empty<int>());
+            _excluded.UnionWith(set);
             // Iterates over a snapshot because removing from the collection while enumerating it
             // throws.
             foreach (var r in _rows.ToList()) if (set.Contains(r.Id)) _rows.Remove(r);
