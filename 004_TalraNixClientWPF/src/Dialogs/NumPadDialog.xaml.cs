@@ -141,9 +141,9 @@ namespace TalraNix.Client.WPF.Dialogs
         private void HandleDigitInput(string digit)
         {
             // 第一次输入时清除默认值
-            if (!_isDefaultCleared && !string.IsNullOrEmpty(_inputValue))
+            if (!_isDefaultCleared)
             {
-                // A non-empty value is dropped rather than appended to. The flag set below stops
+                // Any preset value is dropped rather than appended to. The flag set below stops
                 // this from happening more than once.
                 _inputValue = "";
                 _hasDot = false;
