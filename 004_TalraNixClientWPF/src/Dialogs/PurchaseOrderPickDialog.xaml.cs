@@ -164,7 +164,7 @@ namespace TalraNix.Client.WPF.Dialogs
             }
         }
 
-        /// <summary>加载中：搜索框、范围、搜索和翻页按钮停用；空闲：恢复并收起「重试」。</summary>
+        /// <summary>加载中：搜索框、范围、搜索和翻页按钮停用并收起「重试」；空闲：恢复。</summary>
         private void SetBusy(bool busy)
         {
             TxtSearch.IsEnabled = !busy;
@@ -172,7 +172,7 @@ namespace TalraNix.Client.WPF.Dialogs
             BtnSearch.IsEnabled = !busy;
             BtnPrev.IsEnabled = !busy && _page > 1;
             BtnNext.IsEnabled = !busy && _page < TotalPages;
-            if (!busy) BtnRetry.Visibility = Visibility.Collapsed;
+            if (busy) BtnRetry.Visibility = Visibility.Collapsed;
         }
 
         /// <summary>
