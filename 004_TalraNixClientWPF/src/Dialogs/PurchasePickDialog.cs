@@ -327,6 +327,7 @@ namespace TalraNix.Client.WPF.Dialogs
                 MessageBox.Show("请勾选要引用的明细", "提示", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 return;
             }
+            PickedLines.Clear();
             // 本次数量必须是正数且不超过可提取数量
             foreach (var r in picked)
             {
