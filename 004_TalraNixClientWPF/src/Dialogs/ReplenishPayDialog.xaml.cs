@@ -138,7 +138,7 @@ namespace TalraNix.Client.WPF.Dialogs
                     }
                 }
                 // 以付款记录汇总覆盖已付（同步）
-                if (total > 0m || _payments.Count > 0)
+                if (total > 0m || _payments.Count > 0 || PaySucceeded)
                     _paid = total;
                 RefreshAmounts();
                 LblPaySummary.Text = $"共 {_payments.Count} 笔，合计 {total:N2}";
