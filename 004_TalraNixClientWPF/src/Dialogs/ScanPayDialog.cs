@@ -541,7 +541,7 @@ namespace TalraNix.Client.WPF.Dialogs
                 {
                     // This marks the document as already paid elsewhere, so closing the dialog
                     // must not void it.
-                    if (err.Contains("请勿重复支付")) _docLocked = true;
+                    if (err.Contains("请勿重复支付")) { _docLocked = true; ShowUncertain(err); return; }
 
                     ShowFail(err);
                 }
