@@ -133,7 +133,17 @@ namespace TalraNix.Client.WPF.Dialogs
                 TxtDefaultWeight.Text = ApiHelper.SafeGetDouble(profile["defaultWeight"], 0).ToString("0.##");
                 TxtDefaultService.Text = profile["defaultServiceType"]?.ToString() ?? "";
             }
-            catch { }
+            catch (Exception ex)
+            {
+                TxtSenderName.Text = "";
+                TxtSenderPhone.Text = "";
+                TxtSenderAddress.Text = "";
+                TxtDefaultWeight.Text = "";
+                TxtDefaultService.Text = "";
+                // With no store selected, save skips the sender profile.
+                CmbStore.SelectedIndex = -1;
+                ModernMessageBox.Show("读取门店寄件人失败：" + ex.Message, "错误", ModernMessageBox.MsgBoxType.Error, this);
+            }
         }
 
         private async void BtnSave_Click(object sender, RoutedEventArgs e)
