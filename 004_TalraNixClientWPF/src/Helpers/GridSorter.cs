@@ -34,8 +34,8 @@ namespace TalraNix.Client.WPF.Helpers
             Func<T, IComparable> keySelector = item =>
             {
                 var val = prop.GetValue(item) as IComparable;
-                // Null or non-IComparable values sort as an empty string.
-                return val ?? "";
+                // Null or non-IComparable values sort as null (before other values when ascending).
+                return val;
             };
 
             var sorted = newDir == ListSortDirection.Ascending
