@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -16,7 +17,7 @@ namespace TalraNix.Client.WPF.Helpers
         /// </summary>
         private static bool _registered;
         // 避免对同一个 DataGrid 重复挂事件
-        private static readonly HashSet<DataGrid> Hooked = new HashSet<DataGrid>();
+        private static readonly ConditionalWeakTable<DataGrid, object> Hooked = new ConditionalWeakTable<DataGrid, object>();
 
         /// <summary>
         /// Applies to every DataGrid and ListView in the app, including subclasses, from the point
@@ -43,9 +44,10 @@ namespace TalraNix.Client.WPF.Helpers
             // Loaded can fire more than once for the same grid. Widths are reapplied each time,
             // but the column handler is attached only once per grid.
             bool startedAsStar = ApplyAutoWidth(grid);
-            if (!Hooked.Contains(grid))
+            object hookedMark;
+            if (!Hooked.TryGetValue(grid, out hookedMark))
             {
-                Hooked.Add(grid);
+                Hooked.Add(grid, null);
                 // 列集合被重置或新增列时，重新把列宽压回 Auto
                 grid.Columns.CollectionChanged += (s, args) =>
                 {
@@ -57,11 +59,11 @@ namespace TalraNix.Client.WPF.Helpers
                         ApplyAutoWidth(grid);
                     }
                 };
-            }
-            // 若改过列宽或存在汇总行，用 LayoutUpdated 持续把汇总行列宽同步成 DataGrid 实算值
-            if (startedAsStar || grid.FindName("GridSummary") is Grid)
-            {
-                HookSummarySync(grid);
+                // 若改过列宽或存在汇总行，用 LayoutUpdated 持续把汇总行列宽同步成 DataGrid 实算值
+                if (startedAsStar || grid.FindName("GridSummary") is Grid)
+                {
+                    HookSummarySync(grid);
+                }
             }
         }
 
