@@ -506,6 +506,11 @@ namespace TalraNix.Client.WPF.Services
 
             // No retry or ex.Data handling here. Any non-empty error body becomes the message,
             // with JSON "error"/"message" taken when the body parses.
+            // HttpWebRequest.Timeout does not cover the async calls, so this timer aborts the
+            // request.
+            using (new Timer(_ => {
+                try { request.Abort(); } catch { }
+            }, null, timeoutMs, Timeout.Infinite))
             try
             {
                 using (WebResponse response = await request.GetResponseAsync())
