@@ -56,7 +56,10 @@ namespace TalraNix.Client.WPF.Services
                 {
                     var json = File.ReadAllText(ConfigPath);
                     var cfg = JsonConvert.DeserializeObject<ConnectionConfig>(json) ?? new ConnectionConfig();
-                    if (string.IsNullOrEmpty(cfg.ServerUrl) || cfg.ServerUrl == "http://localhost:9700")
+                    var root = JToken.Parse(json) as JObject;
+                    bool legacyOnly = root != null && root["ServerUrl"] == null
+                        && (root["Host"] != null || root["Port"] != null);
+                    if (string.IsNullOrEmpty(cfg.ServerUrl) || cfg.ServerUrl == "http://localhost:9700" || legacyOnly)
                     {
                         try
                         {
