@@ -170,8 +170,8 @@ namespace TalraNix.Client.WPF.Services
             var sb = new System.Text.StringBuilder();
             if (cfg.PrintQuantity)
                 sb.Append("数量：").Append(FormatQty(model.TotalQty));
-            // The amount total follows PrintPrice or PrintAmount alone.
-            if (cfg.PrintPrice || cfg.PrintAmount)
+            // The amount total needs AllowPrice, plus PrintPrice or PrintAmount.
+            if (cfg.AllowPrice && (cfg.PrintPrice || cfg.PrintAmount))
                 sb.Append(sb.Length > 0 ? "    " : "").Append("金额：").Append(FormatMoney(model.TotalAmount));
             // The split label/value layout needs at least two columns. Otherwise one cell spans
             // the whole table.
@@ -198,7 +198,7 @@ namespace TalraNix.Client.WPF.Services
                 var totalText = "合计：";
                 if (cfg.PrintQuantity)
                     totalText += "数量 " + FormatQty(model.TotalQty) + "    ";
-                if (cfg.PrintPrice || cfg.PrintAmount)
+                if (cfg.AllowPrice && (cfg.PrintPrice || cfg.PrintAmount))
                     totalText += "金额 " + FormatMoney(model.TotalAmount);
                 totalGroup.Rows.Add(new TableRow
                 {
