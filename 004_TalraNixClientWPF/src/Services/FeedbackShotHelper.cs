@@ -93,8 +93,8 @@ namespace TalraNix.Client.WPF.Services
                 }
 
                 var pos = win.PointToScreen(new System.Windows.Point(0, 0));
-                int l = (int)(pos.X * dpiX);
-                int t = (int)(pos.Y * dpiY);
+                int l = (int)pos.X;
+                int t = (int)pos.Y;
                 // r and b are the capture width and height in pixels, at least 1 each, not right
                 // and bottom edges.
                 int r = (int)Math.Max(win.ActualWidth * dpiX, 1);
