@@ -208,7 +208,7 @@ namespace TalraNix.Client.WPF.Services
                 {
                     var byKey = new Dictionary<string, (DataGridColumn col, string header, string path)>();
                     foreach (var h in headers)
-                        if (!byKey.ContainsKey(h.header)) byKey[h.header] = h;
+                        if (!byKey.ContainsKey(KeyOf(h.col))) byKey[KeyOf(h.col)] = h;
                     cols = new List<(DataGridColumn col, string header, string path)>();
                     foreach (var k in exportList)
                         if (byKey.TryGetValue(k, out var h)) cols.Add(h);
