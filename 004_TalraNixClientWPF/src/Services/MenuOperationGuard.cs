@@ -68,7 +68,10 @@ namespace TalraNix.Client.WPF.Services
 
             // 菜单一离开，计时器就停掉，别让已经关了的界面还在一个劲地扫
             if (root is FrameworkElement fe)
+            {
                 fe.Unloaded += (_, _) => timer.Stop();
+                fe.Loaded += (_, _) => timer.Start();
+            }
         }
 
         private static void Scan(DependencyObject root, string menuKey, HashSet<Button> seen)
