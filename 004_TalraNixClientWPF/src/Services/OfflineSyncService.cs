@@ -237,10 +237,10 @@ namespace TalraNix.Client.WPF.Services
                     // 价格：整张分页下发，版本号没变就不下载
                     if (pricesChanged)
                     {
-                        // Prices are cleared before the first page is fetched. If a later page
-                        // throws, the table stays partly filled, and the next exchange downloads
+                        // All price pages are fetched before the table is cleared. If a page
+                        // throws, the existing table is kept, and the next exchange downloads
                         // it again because sync_ver_prices was not saved.
-                        OfflineStore.ClearStorePrices();
+                        var priceRows = new List<JObject>();
                         int p = 1, total = 0, written = 0;
                         do
                         {
@@ -253,11 +253,13 @@ namespace TalraNix.Client.WPF.Services
                             // An empty page only ends the loop. Unlike products, zero prices is
                             // accepted and leaves the table cleared.
                             if (rows.Count == 0) break;
-                            written += OfflineStore.AppendStorePrices(rows);
-                            send(new ExchangeProgress { Phase = "下行：门店零售价", Detail = written + " / " + total + " 行",
-                                                        Percent = 40 + (int)(50.0 * Math.Min(1, total <= 0 ? 1 : (double)written / total)), Done = written, Total = total });
+                            priceRows.AddRange(rows);
+                            send(new ExchangeProgress { Phase = "下行：门店零售价", Detail = priceRows.Count + " / " + total + " 行",
+                                                        Percent = 40 + (int)(50.0 * Math.Min(1, total <= 0 ? 1 : (double)priceRows.Count / total)), Done = priceRows.Count, Total = total });
                             p++;
-                        } while (written < total && p <= 2000);
+                        } while (priceRows.Count < total && p <= 2000);
+                        OfflineStore.ClearStorePrices();
+                        if (priceRows.Count > 0) written = OfflineStore.AppendStorePrices(priceRows);
                         result.Prices = written;
                         send(new ExchangeProgress { Phase = "下行：门店零售价", Detail = "已写入 " + written + " 行", Percent = 90, Line = "门店零售价：" + written + " 行" });
                     }
