@@ -185,8 +185,8 @@ namespace TalraNix.Client.WPF.Services
         }
 
         /// <summary>
-        /// Default model: frames are STX ... ETX. After the first frame that parses it returns, and
-        /// later frames wait for the next DataReceived.
+        /// Default model: frames are STX ... ETX. Every complete frame in the buffer is consumed in
+        /// one pass, so the last one decides the reported weight.
         /// </summary>
         private void ParseBuffer()
         {
@@ -196,6 +196,7 @@ namespace TalraNix.Client.WPF.Services
             string bufCopy;
             lock (_lock) { bufCopy = _buffer; }
             int stxIdx = bufCopy.IndexOf((char)0x02);
+            bool anyParsed = false;
             while (stxIdx >= 0)
             {
                 var etxIdx = bufCopy.IndexOf((char)0x03, stxIdx + 1);
@@ -212,15 +213,19 @@ namespace TalraNix.Client.WPF.Services
                 // The frame is consumed even if it fails to parse, so a bad frame cannot block the
                 // ones after it.
                 lock (_lock) { _buffer = _buffer.Substring(etxIdx + 1); }
-                if (TryParseFrame(frame)) return;
+                if (TryParseFrame(frame)) anyParsed = true;
 
                 lock (_lock) { bufCopy = _buffer; }
                 stxIdx = bufCopy.IndexOf((char)0x02);
             }
 
-            // Text with no STX framing, at least 8 characters long, is tried as a bare number.
-            if (bufCopy.Length >= 8)
-                TryParseRawFormat(bufCopy);
+            if (anyParsed) return;
+
+            // Text with no STX framing, at least 8 characters long, is tried as a bare number up
+            // to its last line end; a partial line after it stays buffered for the next chunk.
+            int eol = bufCopy.LastIndexOfAny(new[] { '\r', '\n' });
+            if (bufCopy.Length >= 8 && eol >= 0)
+                TryParseRawFormat(bufCopy.Substring(0, eol + 1));
         }
 
         /// <summary>
@@ -426,7 +431,7 @@ namespace TalraNix.Client.WPF.Services
                     IsStable = isNormalStable;
                     if (changed)
                         WeightChanged?.Invoke(weight, isNormalStable);
-                    // True stops ParseBuffer from reading further frames in this pass.
+                    // True tells ParseBuffer that a framed reading was found in this pass.
                     return true;
                 }
             }
@@ -473,8 +478,8 @@ namespace TalraNix.Client.WPF.Services
                     IsStable = true;
                     if (changed)
                         WeightChanged?.Invoke(weight, true);
-                    // On success the whole buffer is cleared so the same text is not parsed again.
-                    lock (_lock) { _buffer = ""; }
+                    // On success the parsed text is dropped so it is not parsed again.
+                    lock (_lock) { _buffer = _buffer.Length > data.Length ? _buffer.Substring(data.Length) : ""; }
                 }
             }
             catch { }
