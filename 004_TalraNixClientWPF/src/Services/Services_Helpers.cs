@@ -544,13 +544,13 @@ namespace TalraNix.Client.WPF.Services
             {
                 ms.Write(InitPrinter(), 0, 2);
                 ms.Write(SetAlignment(1), 0, 3);  // 居中
-                ms.Write(SetBold(true), 0, 2);
+                ms.Write(SetBold(true), 0, 3);
                 ms.Write(SetCharSize(2, 2), 0, 3);
                 byte[] titleBytes = PrintLine("*** 打印测试 ***");
                 ms.Write(titleBytes, 0, titleBytes.Length);
                 // Bold and size are reset after the title so the remaining lines print at normal
                 // weight and size.
-                ms.Write(SetBold(false), 0, 2);
+                ms.Write(SetBold(false), 0, 3);
                 ms.Write(SetCharSize(1, 1), 0, 3);
                 // PrintSeparator('-', 32) yields 33 bytes: 32 dashes plus the newline, each one
                 // byte in GB18030. This count and the one at 507 must change if the character or
