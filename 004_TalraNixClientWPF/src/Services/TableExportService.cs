@@ -5,6 +5,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -26,10 +27,11 @@ namespace TalraNix.Client.WPF.Services
         private static readonly object _lock = new object();
         private static bool _registered;
         /// <summary>
-        /// Restoring widths and applying column settings happen once per key per process, so a
-        /// reload does not undo the user's changes. Any later grid sharing the key skips both.
+        /// Restoring widths and applying column settings happen once per grid instance, so a
+        /// reload does not undo the user's changes. A new grid sharing the key gets both again.
         /// </summary>
         private static readonly HashSet<string> _restoredKeys = new HashSet<string>();
+        private static readonly ConditionalWeakTable<DataGrid, string> _seenGrids = new ConditionalWeakTable<DataGrid, string>();
         private static readonly HashSet<string> _colKeys = new HashSet<string>();
         private static Dictionary<string, Dictionary<string, double>> _layouts;
 
@@ -61,12 +63,14 @@ namespace TalraNix.Client.WPF.Services
             var key = GetGridKey(grid);
             // 行号作固定首列
             try { EnsureRowNumberColumn(grid); } catch { }
-            if (!_restoredKeys.Contains(key))
+            var firstLoad = !_seenGrids.TryGetValue(grid, out _);
+            if (firstLoad) _seenGrids.Add(grid, key);
+            if (firstLoad)
             {
                 _restoredKeys.Add(key);
                 RestoreWidths(grid, key);
             }
-            if (!_colKeys.Contains(key))
+            if (firstLoad)
             {
                 _colKeys.Add(key);
                 try { ListColumnSettings.Apply(grid, key); } catch { }
