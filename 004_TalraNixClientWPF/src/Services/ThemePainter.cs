@@ -34,7 +34,7 @@ public static class ThemePainter
 
             if (child is Border border)
             {
-                if (border.ReadLocalValue(Border.BackgroundProperty) is not DynamicResourceExtension) SetIf(border, Border.BackgroundProperty, "CardBg");
+                if (border.ReadLocalValue(Border.BackgroundProperty) == DependencyProperty.UnsetValue) border.SetResourceReference(Border.BackgroundProperty, "CardBg");
                 if (border.BorderBrush is SolidColorBrush) SetIf(border, Border.BorderBrushProperty, "Border");
             }
             else if (child is DataGrid dg)
