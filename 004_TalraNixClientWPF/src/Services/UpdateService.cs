@@ -282,6 +282,7 @@ public class UpdateService
             if (File.Exists(updaterSrc))
             {
                 var baseDir = AppDomain.CurrentDomain.BaseDirectory;
+                if (baseDir.EndsWith("\\")) baseDir += "\\";
                 var pid = "talranix.Client";
                 var exe = "talranix.Client.exe";
                 var info = new ProcessStartInfo
