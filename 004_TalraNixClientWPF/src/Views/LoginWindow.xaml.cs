@@ -161,8 +161,9 @@ namespace TalraNix.Client.WPF.Views
                 if (GetMonitorInfo(monitor, monitorInfo))
                 {
                     RECT rcWorkArea = monitorInfo.rcWork;
-                    mmi.ptMaxPosition.X = rcWorkArea.Left;
-                    mmi.ptMaxPosition.Y = rcWorkArea.Top;
+                    RECT rcMonitorArea = monitorInfo.rcMonitor;
+                    mmi.ptMaxPosition.X = Math.Abs(rcWorkArea.Left - rcMonitorArea.Left);
+                    mmi.ptMaxPosition.Y = Math.Abs(rcWorkArea.Top - rcMonitorArea.Top);
                     mmi.ptMaxSize.X = Math.Abs(rcWorkArea.Right - rcWorkArea.Left);
                     mmi.ptMaxSize.Y = Math.Abs(rcWorkArea.Bottom - rcWorkArea.Top);
                 }
@@ -1167,7 +1168,7 @@ namespace TalraNix.Client.WPF.Views
             { _statusTimer?.Dispose(); _statusTimer = null; Application.Current.Shutdown(); }
         }
 
-        private void PasswordBox_KeyDown(object sender, KeyEventArgs e) { if (e.Key == Key.Enter) { LoginBtn_Click(sender, e); e.Handled = true; } }
+        private void PasswordBox_KeyDown(object sender, KeyEventArgs e) { if (e.Key == Key.Enter) { if (LoginBtn.IsEnabled) LoginBtn_Click(sender, e); e.Handled = true; } }
         private void UsernameBox_KeyDown(object sender, KeyEventArgs e) { if (e.Key == Key.Enter) { PasswordBox.Focus(); e.Handled = true; } }
 
         #region Login Feedback Module
@@ -1294,7 +1295,7 @@ namespace TalraNix.Client.WPF.Views
                 var presentationSource = PresentationSource.FromVisual(win);
                 if (presentationSource != null) { sx = presentationSource.CompositionTarget.TransformToDevice.M11; sy = presentationSource.CompositionTarget.TransformToDevice.M22; }
                 var origin = win.PointToScreen(new Point(0, 0));
-                int x = (int)(origin.X * sx), y = (int)(origin.Y * sy);
+                int x = (int)origin.X, y = (int)origin.Y;
                 int w = (int)Math.Max(win.ActualWidth * sx, 1), h = (int)Math.Max(win.ActualHeight * sy, 1);
                 string shot = null;
                 await System.Threading.Tasks.Task.Run(() =>
