@@ -34,7 +34,7 @@ namespace TalraNix.Client.WPF.Views
                     dpiY = pres.CompositionTarget.TransformToDevice.M22;
                 }
                 var winPt = win.PointToScreen(new Point(0, 0));
-                int x = (int)(winPt.X * dpiX), y = (int)(winPt.Y * dpiY);
+                int x = (int)winPt.X, y = (int)winPt.Y;
                 // Width and height convert DIPs to physical pixels, e.g. 800 DIP at 125% scaling
                 // (M11 = 1.25) gives 1000 px. The minimum of 1 keeps the Bitmap constructor from
                 // getting a zero size.
