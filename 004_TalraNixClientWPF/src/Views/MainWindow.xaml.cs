@@ -167,8 +167,9 @@ namespace TalraNix.Client.WPF.Views
                     // screen with a 40-pixel bottom taskbar, the work area is 0,0–1920,1040, so
                     // the maximized size is 1920x1040.
                     RECT work = monitorInfo.rcWork;
-                    mmi.ptMaxPosition.X = work.Left;
-                    mmi.ptMaxPosition.Y = work.Top;
+                    RECT monitorArea = monitorInfo.rcMonitor;
+                    mmi.ptMaxPosition.X = Math.Abs(work.Left - monitorArea.Left);
+                    mmi.ptMaxPosition.Y = Math.Abs(work.Top - monitorArea.Top);
                     mmi.ptMaxSize.X = Math.Abs(work.Right - work.Left);
                     mmi.ptMaxSize.Y = Math.Abs(work.Bottom - work.Top);
                 }
