@@ -282,6 +282,9 @@ namespace TalraNix.Tests
             Assert.Equal(new[] { "1.25?", "1.25" }, Feed("dahua_acs", "W001250\r\nW0012", "50\r\nW-00100\r\n"));
             Assert.Equal(new[] { "1.250?", "0.5?" }, Feed("dahua_tcs", "G 2.000 N  1.250 kg\u0003G 0.5\u0003"));
             Assert.Equal(new[] { "12.345" }, Feed("dingjian_os2", "  12.345 kg\r\n"));
+            // 一块里有几帧时全部读完，报最后一帧；没有行尾的半行留到下一块再读
+            Assert.Equal(new[] { "1.000", "2.000" }, Feed("dingjian_os2", "\u0002 +001.000kg\u0003\u0002 +002.000kg\u0003"));
+            Assert.Equal(new[] { "12.345", "12.346" }, Feed("dingjian_os2", "  12.345 kg\r\n  12.3", "45 kg\r\n  12.3", "46 kg\r\n"));
         }
 
         // 串口收到的数据块依次进 ScaleService 的缓冲再解析（Mono 的串口不触发 DataReceived，这里直接喂缓冲），返回听到的重量（? = 不稳定）

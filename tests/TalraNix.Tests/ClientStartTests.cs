@@ -71,6 +71,10 @@ namespace TalraNix.Tests
                 Assert.Equal(ConnectionConfig.OfficialRelayPort, cfg.RelayPort);
                 Assert.False(cfg.AutoTheme);
                 Assert.Equal("http://127.0.0.1:9701", JObject.Parse(File.ReadAllText(path)).Value<string>("ServerUrl"));
+
+                // 只有 Host/Port、没有 ServerUrl 的旧文件同样迁移
+                File.WriteAllText(path, "{\"Host\":\"127.0.0.1\",\"Port\":9702}");
+                Assert.Equal("http://127.0.0.1:9702", ((ConnectionConfig)load.Invoke(null, null)).ServerUrl);
             });
         }
 

@@ -144,7 +144,7 @@ namespace TalraNix.Tests
             }
         }
 
-        // 交换的出错路径：商户号与本机锁定的不一致即停；商品返回 0 条时保留本地商品、不记版本，下次再下
+        // 交换的出错路径：商户号与本机锁定的不一致即停；商品返回 0 条时保留本地商品、不记版本，下次再下；零售价中途出错保留旧价
         [Fact]
         public async Task Exchange_StopsOnMerchantMismatchOrEmptyProducts()
         {
@@ -168,6 +168,15 @@ namespace TalraNix.Tests
             }
             Assert.Equal("旧货", OfflineStore.GetProducts().Single().Value<string>("name"));
             Assert.Equal("old", OfflineStore.GetMeta("sync_ver_products"));
+
+            // 零售价第二页出错：本地零售价原样保留，不留半张表
+            OfflineStore.ClearStorePrices();
+            OfflineStore.AppendStorePrices(new[] { JObject.Parse("{productId:1,storeId:7,retailPrice:3.8}") });
+            OfflineStore.SetMeta("sync_ver_prices", "");
+            using (new FakeBackend((m, p, b) => p.StartsWith("/api/sync/versions") ? "{success:true,products:'old',prices:'r2'}"
+                : p.Contains("page=1&") ? "{success:true,total:2,rows:[{productId:1,storeId:7,retailPrice:9}]}" : "{success:false,error:'第二页失败'}"))
+                Assert.False((await OfflineSyncService.ExchangeAsync(7, null)).Ok);
+            Assert.Equal(3.8m, OfflineStore.GetStorePriceMap(7)[1]);
         }
     }
 }
