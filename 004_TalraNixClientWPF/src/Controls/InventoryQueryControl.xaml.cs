@@ -47,7 +47,7 @@ namespace TalraNix.Client.WPF.Controls
         }
 
         /// <summary>
-        /// D12 日清盘点入口：锁定门店、走 day-clear 专用接口、一键全选 + 快速报损。
+        /// 日清盘点入口：锁定门店、走 day-clear 专用接口、一键全选 + 快速报损。
         /// 调用方需在构造后显式调用；构造时 CmbStore 尚未填充，这里同时处理“已填充/未填充”两种顺序。
         /// </summary>
         public void EnterDayClearMode(int storeId, string storeName)
@@ -344,7 +344,7 @@ namespace TalraNix.Client.WPF.Controls
             LoadData();
         }
 
-        /// <summary>D12 快速报损 = 一键把本店「日清」商品的现有库存全部清零（走 /api/damage/day-clear）。</summary>
+        /// <summary>快速报损 = 一键把本店「日清」商品的现有库存全部清零（走 /api/damage/day-clear）。</summary>
         private async void BtnQuickDamage_Click(object sender, RoutedEventArgs e)
         {
             int storeId = 0; string storeName = "";

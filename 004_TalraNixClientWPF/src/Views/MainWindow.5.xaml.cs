@@ -241,7 +241,7 @@ namespace TalraNix.Client.WPF.Views
 
         // 子级标签页（key 形如 "in-purchase"）没有对应的 NavMenus 分组，需要从
         // DocumentCatalog 的 ParentNav 推断；旧写死的 "document"/"retail" 硬编码次数
-        // 过多，这里集中一处，方便日后再加入库页等非来往单位家族（见 C1-3）。
+        // 过多，这里集中一处，方便日后再加入库页等非来往单位家族。
         /// <summary>返回 key/原生导航的归属组；没有标签也没有导航来源时返回空串。</summary>
         private static string NavOfTab(string parentNav)
         {
@@ -251,7 +251,7 @@ namespace TalraNix.Client.WPF.Views
             if (HubNavKeys.Contains(parentNav)) return parentNav;
             if (DocumentCatalog.TryGet(parentNav, out var def))
                 return DocumentCatalog.ParentNav(def.Family);
-            // C1/C2 已原生化的单页没有 Sidebar 分组；返回父级只用于高亮，
+            // 已原生化的单页没有 Sidebar 分组；返回父级只用于高亮，
             // 章节层级只作为页面自己的局部标题展示。
             return parentNav switch
             {
