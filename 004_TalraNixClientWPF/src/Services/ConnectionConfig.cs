@@ -36,8 +36,8 @@ namespace TalraNix.Client.WPF.Services
         }
 
         public string ServerUrl { get; set; } = "http://127.0.0.1:9700";
-        public string RelayHost { get; set; } = "relay.example";
-        public int RelayPort { get; set; } = 9876;
+        public string RelayHost { get; set; } = OfficialRelayHost;
+        public int RelayPort { get; set; } = OfficialRelayPort;
         public string RelayCustomerId { get; set; } = "";
         public bool AutoTheme { get; set; } = true;
         public bool DarkTheme { get; set; } = false;   // 关闭自动时的手动选择

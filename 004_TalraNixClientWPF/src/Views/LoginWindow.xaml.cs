@@ -683,7 +683,7 @@ namespace TalraNix.Client.WPF.Views
                     if (!proxyCheck.IsRunning || !proxyCheck.IsRegistered || proxyCheck.CustomerId != cid)
                     {
                         SetMerchantPreviewText("正在连接中转查询商户名称…", false);
-                        StartRelayProxy("relay.example", 9876, cid);
+                        StartRelayProxy(ConnectionConfig.OfficialRelayHost, ConnectionConfig.OfficialRelayPort, cid);
                         for (int i = 0; i < 20 && seq == _merchantPreviewSeq && (!proxyCheck.IsRunning || !proxyCheck.IsRegistered); i++)
                             await System.Threading.Tasks.Task.Delay(500);
                         if (seq != _merchantPreviewSeq) return;
@@ -743,8 +743,8 @@ namespace TalraNix.Client.WPF.Views
                 if (!IsMerchantId(cid)) return false;
                 cfg.RelayCustomerId = cid;
                 cfg.RelayEnabled = true;
-                cfg.RelayHost = "relay.example";
-                cfg.RelayPort = 9876;
+                cfg.RelayHost = ConnectionConfig.OfficialRelayHost;
+                cfg.RelayPort = ConnectionConfig.OfficialRelayPort;
                 cfg.Save();
                 StartRelayProxy(cfg.RelayHost, cfg.RelayPort, cfg.RelayCustomerId, showRelayError);
             }
