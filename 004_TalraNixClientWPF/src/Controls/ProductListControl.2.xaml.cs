@@ -15,21 +15,21 @@ namespace TalraNix.Client.WPF.Controls
             // Pages are 1-based.
             if (_page <= 1) return;
             _page--;
-            LoadProducts();
+            LoadProducts(_selectedCategoryId);
         }
 
         private void BtnPageNext_Click(object sender, RoutedEventArgs e)
         {
             if (_page >= _totalPages) return;
             _page++;
-            LoadProducts();
+            LoadProducts(_selectedCategoryId);
         }
 
         private void BtnPageLast_Click(object sender, RoutedEventArgs e)
         {
             if (_page >= _totalPages) return;
             _page = _totalPages;
-            LoadProducts();
+            LoadProducts(_selectedCategoryId);
         }
 
         private void CmbPageSize_SelectionChanged(object sender,
@@ -49,7 +49,7 @@ namespace TalraNix.Client.WPF.Controls
                     // Restart at page 1, since the old page may not exist under the new size: page
                     // 5 at 10 per page is beyond 60 items at 50 per page.
                     _page = 1;
-                    LoadProducts();
+                    LoadProducts(_selectedCategoryId);
                 }
             }
         }
