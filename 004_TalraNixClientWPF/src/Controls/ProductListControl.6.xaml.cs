@@ -234,7 +234,7 @@ namespace TalraNix.Client.WPF.Controls
         {
             // The view goes back to page 1 because the new result set may have fewer pages.
             _page = 1;
-            LoadProducts();
+            LoadProducts(_selectedCategoryId);
         }
 
         private void BtnResetFilter_Click(object sender, RoutedEventArgs e)
@@ -264,7 +264,7 @@ namespace TalraNix.Client.WPF.Controls
         private void ApplyFilters()
         {
             _page = 1;
-            LoadProducts();
+            LoadProducts(_selectedCategoryId);
         }
         private async void BtnExport_Click(object sender, RoutedEventArgs e)
         {
