@@ -219,14 +219,15 @@ namespace TalraNix.Client.WPF.Controls
 
         /// <summary>
         /// Empty or whitespace input yields 0 and true. The current culture is tried first and the
-        /// invariant culture only if that fails. NumberStyles.Any also accepts signs, group
-        /// separators, currency symbols and exponents.
+        /// invariant culture only if that fails. The first try uses NumberStyles.Float, so a dot is
+        /// never read as a group separator ("1.5" is not 15); the fallback also accepts group
+        /// separators and currency symbols.
         /// </summary>
         private static bool TryNum(string text, out double value)
         {
             text = (text ?? "").Trim();
             if (text.Length == 0) { value = 0; return true; }
-            return double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value)
+            return double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out value)
                 || double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value);
         }
 
@@ -257,8 +258,8 @@ namespace TalraNix.Client.WPF.Controls
             public string UseText { get { return Use.ToString(CultureInfo.CurrentCulture); } }
 
             /// <summary>
-            /// Missing fields become 0 or an empty string. A value that cannot convert throws, and
-            /// Search_Click's catch reports it.
+            /// Missing fields and null points become 0 or an empty string. A value that cannot convert
+            /// throws, and Search_Click's catch reports it.
             /// </summary>
             public static MatrixRow From(JToken item)
             {
@@ -271,8 +272,8 @@ namespace TalraNix.Client.WPF.Controls
                     Barcode = item["barcode"] != null ? item["barcode"].ToString() : "",
                     StoreName = item["storeName"] != null ? item["storeName"].ToString() : "",
                     CategoryName = item["categoryName"] != null ? item["categoryName"].ToString() : "",
-                    Earn = item["earnPoints"] != null ? item["earnPoints"].Value<double>() : 0,
-                    Use = item["usePoints"] != null ? item["usePoints"].Value<double>() : 0
+                    Earn = item["earnPoints"] != null && item["earnPoints"].Type != JTokenType.Null ? item["earnPoints"].Value<double>() : 0,
+                    Use = item["usePoints"] != null && item["usePoints"].Type != JTokenType.Null ? item["usePoints"].Value<double>() : 0
                 };
             }
         }
