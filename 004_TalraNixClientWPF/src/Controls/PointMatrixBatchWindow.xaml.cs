@@ -221,14 +221,15 @@ namespace TalraNix.Client.WPF.Controls
         /// <summary>
         /// Empty or null text counts as a successful parse giving 0; ratio mode then rejects it
         /// through its "&gt; 0" check. Current culture is tried first, so "1,5" reads as 1.5 where
-        /// comma is the decimal separator. NumberStyles.Any also accepts group separators and
+        /// comma is the decimal separator. That try uses NumberStyles.Float, so a dot is never read
+        /// as a group separator; the invariant fallback also accepts group separators and
         /// currency symbols.
         /// </summary>
         private static bool TryNum(string text, out double value)
         {
             text = (text ?? "").Trim();
             if (text.Length == 0) { value = 0; return true; }
-            return double.TryParse(text, NumberStyles.Any, CultureInfo.CurrentCulture, out value)
+            return double.TryParse(text, NumberStyles.Float, CultureInfo.CurrentCulture, out value)
                 || double.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out value);
         }
 
