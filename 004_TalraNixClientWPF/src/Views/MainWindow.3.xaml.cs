@@ -42,11 +42,11 @@ namespace TalraNix.Client.WPF.Views
                 {
                     try
                     {
-                        bool n0 = ModernMessageBox.ShowYesNo(
+                        bool exchangeNow = ModernMessageBox.ShowYesNo(
                             "服务端已恢复连接。\n\n现在交换数据吗？\n（把离线期间的销售单传上去，并把商品、价格更新到最新）",
                             "恢复在线", ModernMessageBox.MsgBoxType.Info, this, null, null) ?? false;
                         // A closed dialog returns null, which counts as No.
-                        if (n0)
+                        if (exchangeNow)
                         {
                             new ExchangeDialog(true) { Owner = this }.ShowDialog();
                         }

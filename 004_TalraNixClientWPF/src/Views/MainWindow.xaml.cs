@@ -278,18 +278,16 @@ namespace TalraNix.Client.WPF.Views
             // 版本号：取当前 EXE 的执行版本
             // 有构建计数（revision）时显示为 yyyy.MM.dd.rev，否则显示 major.minor.build
             var asm = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-            string _tmpVersion;
+            string version;
             if (asm != null && asm.Revision > 0)
             {
-                _tmpVersion = string.Format("{0:D4}.{1:D2}.{2:D2}.{3}",
+                version = string.Format("{0:D4}.{1:D2}.{2:D2}.{3}",
                     asm.Major, asm.Minor, asm.Build, asm.Revision);
             }
             else
             {
-                _tmpVersion = asm != null ? asm.ToString(3) : "";
+                version = asm != null ? asm.ToString(3) : "";
             }
-            string _version = _tmpVersion;
-            string vForFooter = _version;
 
             this.Loaded += (s, e) =>
             {
@@ -330,7 +328,7 @@ namespace TalraNix.Client.WPF.Views
                 }
                 // Captured into the Loaded handler; the footer text blocks only exist after
                 // BuildFooterToSidebar.
-                if (_footerVersionText != null) _footerVersionText.Text = vForFooter;
+                if (_footerVersionText != null) _footerVersionText.Text = version;
 
                 // Logo：服务端下发则下载各渠道 logo（失败沿用打包图），再加载。必须在主线程。
                 try

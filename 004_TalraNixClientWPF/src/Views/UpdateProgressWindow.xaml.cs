@@ -456,8 +456,8 @@ namespace TalraNix.Client.WPF.Views
                     var dot = FindName("Dot" + idx) as System.Windows.Controls.Border;
                     var mark = FindName("Mark" + idx) as System.Windows.Controls.TextBlock;
                     var name = FindName("Name" + idx) as System.Windows.Controls.TextBlock;
-                    var state2 = FindName("State" + idx) as System.Windows.Controls.TextBlock;
-                    if (state2 != null) state2.Text = stateText ?? "";
+                    var stateLabel = FindName("State" + idx) as System.Windows.Controls.TextBlock;
+                    if (stateLabel != null) stateLabel.Text = stateText ?? "";
 
                     switch (state)
                     {
@@ -470,7 +470,7 @@ namespace TalraNix.Client.WPF.Views
                             }
                             if (mark != null) mark.Text = "";
                             if (name != null) { name.Foreground = (Brush)ThemeManager.Brush("TextMuted"); name.FontWeight = FontWeights.Normal; }
-                            if (state2 != null) state2.Foreground = (Brush)ThemeManager.Brush("TextMuted");
+                            if (stateLabel != null) stateLabel.Foreground = (Brush)ThemeManager.Brush("TextMuted");
                             break;
 
                         case StageState.Active:
@@ -482,7 +482,7 @@ namespace TalraNix.Client.WPF.Views
                             }
                             if (mark != null) { mark.Text = "•"; mark.Foreground = Brushes.White; mark.FontSize = 14; }
                             if (name != null) { name.Foreground = (Brush)ThemeManager.Brush("TextPrimary"); name.FontWeight = FontWeights.SemiBold; }
-                            if (state2 != null) state2.Foreground = (Brush)ThemeManager.Brush("Accent");
+                            if (stateLabel != null) stateLabel.Foreground = (Brush)ThemeManager.Brush("Accent");
                             break;
 
                         case StageState.Done:
@@ -494,7 +494,7 @@ namespace TalraNix.Client.WPF.Views
                             }
                             if (mark != null) { mark.Text = "✓"; mark.Foreground = Brushes.White; mark.FontSize = 11; }
                             if (name != null) { name.Foreground = (Brush)ThemeManager.Brush("TextPrimary"); name.FontWeight = FontWeights.Normal; }
-                            if (state2 != null) state2.Foreground = (Brush)ThemeManager.Brush("Success");
+                            if (stateLabel != null) stateLabel.Foreground = (Brush)ThemeManager.Brush("Success");
                             break;
 
                         case StageState.Failed:
@@ -506,7 +506,7 @@ namespace TalraNix.Client.WPF.Views
                             }
                             if (mark != null) { mark.Text = "!"; mark.Foreground = Brushes.White; mark.FontSize = 12; }
                             if (name != null) { name.Foreground = (Brush)ThemeManager.Brush("Danger"); name.FontWeight = FontWeights.SemiBold; }
-                            if (state2 != null) state2.Foreground = (Brush)ThemeManager.Brush("Danger");
+                            if (stateLabel != null) stateLabel.Foreground = (Brush)ThemeManager.Brush("Danger");
                             break;
                     }
                 });
