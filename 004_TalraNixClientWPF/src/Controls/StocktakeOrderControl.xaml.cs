@@ -264,11 +264,18 @@ namespace TalraNix.Client.WPF.Controls
         {
             try
             {
+                // DgvOrders holds only the current page slice, so the whole loaded list is put in it
+                // for the export and the pager restores the current page afterwards.
+                DgvOrders.ItemsSource = _rows.ToList();
                 TableExportService.ExportGrid(DgvOrders);
             }
             catch (Exception ex)
             {
                 MessageBox.Show("导出失败: " + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                if (_pager != null) _pager.Refresh();
             }
         }
     }
