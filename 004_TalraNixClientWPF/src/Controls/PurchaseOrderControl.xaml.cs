@@ -450,8 +450,11 @@ namespace TalraNix.Client.WPF.Controls
 
         private void BtnExportCsv_Click(object sender, RoutedEventArgs e)
         {
-            try { TableExportService.ExportGrid(DgList); }
+            // DgList holds only the current page slice, so the whole loaded list is put in it
+            // for the export and the pager restores the current page afterwards.
+            try { DgList.ItemsSource = _list.ToList(); TableExportService.ExportGrid(DgList); }
             catch (Exception ex) { MessageBox.Show("导出失败: " + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error); }
+            finally { _pager?.Refresh(); }
         }
     }
 }
