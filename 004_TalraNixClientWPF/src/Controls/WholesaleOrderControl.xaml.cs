@@ -492,8 +492,11 @@ namespace TalraNix.Client.WPF.Controls
 
         private void BtnExportCsv_Click(object sender, RoutedEventArgs e)
         {
-            try { Services.TableExportService.ExportGrid(DgList); }
+            // DgList holds only the current page slice, so the whole loaded list is put in it
+            // for the export and the pager restores the current page afterwards.
+            try { DgList.ItemsSource = _list.ToList(); Services.TableExportService.ExportGrid(DgList); }
             catch (Exception ex) { System.Windows.MessageBox.Show("导出失败: " + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error); }
+            finally { _pager?.Refresh(); }
         }
 
     }
