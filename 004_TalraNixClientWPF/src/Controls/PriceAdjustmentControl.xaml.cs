@@ -222,11 +222,18 @@ namespace TalraNix.Client.WPF.Controls
         {
             try
             {
+                // DgOrders holds only the current page slice, so the whole loaded list is put in it
+                // for the export and the pager restores the current page afterwards.
+                DgOrders.ItemsSource = _rows.ToList();
                 TalraNix.Client.WPF.Services.TableExportService.ExportGrid(DgOrders);
             }
             catch (Exception ex)
             {
                 System.Windows.MessageBox.Show("导出失败: " + ex.Message, "错误", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+            }
+            finally
+            {
+                if (_pager != null) _pager.Refresh();
             }
         }
     }
