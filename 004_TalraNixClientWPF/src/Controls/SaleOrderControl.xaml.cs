@@ -61,11 +61,18 @@ namespace TalraNix.Client.WPF.Controls
         {
             try
             {
+                // DgList holds only the current page slice, so the whole loaded list is put in it
+                // for the export and the pager restores the current page afterwards.
+                DgList.ItemsSource = _list.ToList();
                 TableExportService.ExportGrid(DgList);
             }
             catch (Exception ex)
             {
                 MessageBox.Show("导出失败: " + ex.Message, "导出", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                _pager?.Refresh();
             }
         }
 
