@@ -336,12 +336,18 @@ namespace TalraNix.Client.WPF.Controls
         {
             try
             {
-                // DgList.ItemsSource holds only the current page's items.
+                // DgList holds only the current page slice, so the whole loaded list is put in it
+                // for the export and the pager restores the current page afterwards.
+                DgList.ItemsSource = _list.ToList();
                 TableExportService.ExportGrid(DgList);
             }
             catch (Exception ex)
             {
                 MessageBox.Show("导出失败: " + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                _pager?.Refresh();
             }
         }
 
