@@ -401,8 +401,11 @@ namespace TalraNix.Client.WPF.Controls
 
         private void BtnExportCsv_Click(object sender, RoutedEventArgs e)
         {
-            try { TableExportService.ExportGrid(GridOrders); }
+            // GridOrders holds only the current page slice, so the whole loaded list is put in it
+            // for the export and the pager restores the current page afterwards.
+            try { GridOrders.ItemsSource = _orders.ToList(); TableExportService.ExportGrid(GridOrders); }
             catch (Exception ex) { MessageBox.Show("导出失败: " + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error); }
+            finally { if (_pager != null) _pager.Refresh(); }
         }
     }
 
