@@ -210,7 +210,9 @@ namespace TalraNix.Client.WPF.Controls
         {
             // PaymentSummary is a JSON array of objects with payMethod, orderCount and
             // actualAmount. An empty string gives a heading with no method rows.
-            var paySummary = string.IsNullOrEmpty(row.PaymentSummary) ? new JArray() : JArray.Parse(row.PaymentSummary);
+            JArray paySummary;
+            try { paySummary = string.IsNullOrEmpty(row.PaymentSummary) ? new JArray() : JArray.Parse(row.PaymentSummary); }
+            catch { paySummary = new JArray(); }
 
             var win = new System.Windows.Window
             {
