@@ -89,7 +89,11 @@ namespace TalraNix.Client.WPF.Controls
 
             this.PreviewKeyDown += (s, e) =>
             {
-                if (e.Key == Key.Escape) OnEditDone?.Invoke(false);
+                if (e.Key == Key.Escape)
+                {
+                    if (SupplierPopup.IsOpen) { SupplierPopup.IsOpen = false; e.Handled = true; }
+                    else OnEditDone?.Invoke(false);
+                }
                 else if (e.Key == Key.P && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
                 {
                     e.Handled = true;
