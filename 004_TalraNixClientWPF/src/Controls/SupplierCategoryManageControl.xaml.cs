@@ -117,13 +117,13 @@ namespace TalraNix.Client.WPF.Controls
                 {
                     // New categories send only the name; the code comes from the server.
                     var data = new { name = name };
-                    await ApiHelper.PostAsync("/api/supplier-categories", data);
+                    ApiHelper.EnsureSuccess(await ApiHelper.PostAsync("/api/supplier-categories", data));
                     MessageBox.Show("添加成功", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else if (_selectedItem != null)
                 {
                     var data = new { id = _selectedItem.Id, name = name };
-                    await ApiHelper.PutAsync("/api/supplier-categories", data);
+                    ApiHelper.EnsureSuccess(await ApiHelper.PutAsync("/api/supplier-categories", data));
                     MessageBox.Show("保存成功", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else
@@ -161,7 +161,7 @@ namespace TalraNix.Client.WPF.Controls
             try
             {
                 var data = new { id = _selectedItem.Id };
-                await ApiHelper.DeleteAsync("/api/supplier-categories", data);
+                ApiHelper.EnsureSuccess(await ApiHelper.DeleteAsync("/api/supplier-categories", data));
                 MessageBox.Show("删除成功", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
 
                 // The form is closed before the reload, so it stays closed even if the reload
