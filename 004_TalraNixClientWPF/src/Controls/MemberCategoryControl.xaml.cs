@@ -303,9 +303,7 @@ namespace TalraNix.Client.WPF.Controls
                         hasMemberPrice = hasMemberPrice,
                         memberPriceLevel = memberPriceLevel
                     };
-                    // Only an exception from ApiHelper counts as failure. The response body is not
-                    // inspected.
-                    await ApiHelper.PostAsync("/api/member-categories", data);
+                    ApiHelper.EnsureSuccess(await ApiHelper.PostAsync("/api/member-categories", data));
                     MessageBox.Show("添加成功", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else if (_selectedItem != null)
@@ -319,7 +317,7 @@ namespace TalraNix.Client.WPF.Controls
                         hasMemberPrice = hasMemberPrice,
                         memberPriceLevel = memberPriceLevel
                     };
-                    await ApiHelper.PutAsync("/api/member-categories/" + _selectedItem.Id, data);
+                    ApiHelper.EnsureSuccess(await ApiHelper.PutAsync("/api/member-categories/" + _selectedItem.Id, data));
                     MessageBox.Show("保存成功", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
                 else
@@ -354,7 +352,7 @@ namespace TalraNix.Client.WPF.Controls
             {
                 // _selectedItem is cleared only after the delete succeeds. On failure the form
                 // still shows the same category.
-                await ApiHelper.DeleteAsync("/api/member-categories/" + _selectedItem.Id);
+                ApiHelper.EnsureSuccess(await ApiHelper.DeleteAsync("/api/member-categories/" + _selectedItem.Id));
                 MessageBox.Show("删除成功", "提示", MessageBoxButton.OK, MessageBoxImage.Information);
                 EditForm.Visibility = Visibility.Collapsed;
                 DetailTitle.Text = "选择一个类别查看详情";
