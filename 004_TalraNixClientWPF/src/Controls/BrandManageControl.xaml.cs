@@ -125,12 +125,12 @@ namespace TalraNix.Client.WPF.Controls
                     // The anonymous type's member names become the JSON keys "name" and
                     // "sortOrder".
                     var payload = new { name, sortOrder };
-                    await ApiHelper.PostAsync("/api/brands", payload);
+                    ApiHelper.EnsureSuccess(await ApiHelper.PostAsync("/api/brands", payload));
                 }
                 else if (_selectedBrand != null)
                 {
                     var payload = new { name, sortOrder };
-                    await ApiHelper.PutAsync("/api/brands/" + _selectedBrand.Id, payload);
+                    ApiHelper.EnsureSuccess(await ApiHelper.PutAsync("/api/brands/" + _selectedBrand.Id, payload));
                 }
 
                 // If saving or reloading throws, the form stays open with the entered values so
@@ -160,7 +160,7 @@ namespace TalraNix.Client.WPF.Controls
 
             try
             {
-                await ApiHelper.DeleteAsync("/api/brands/" + _selectedBrand.Id);
+                ApiHelper.EnsureSuccess(await ApiHelper.DeleteAsync("/api/brands/" + _selectedBrand.Id));
                 await LoadBrandsAsync();
                 DetailTitle.Text = "选择一个品牌查看详情";
                 EditForm.Visibility = Visibility.Collapsed;
