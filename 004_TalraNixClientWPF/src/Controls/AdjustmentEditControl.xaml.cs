@@ -522,6 +522,7 @@ namespace TalraNix.Client.WPF.Controls
                 MessageBox.Show(_stores.Error != "" ? _stores.Error : "请选择调整门店");
                 return;
             }
+            BtnSave.IsEnabled = false;
 
             try
             {
@@ -583,6 +584,7 @@ namespace TalraNix.Client.WPF.Controls
             {
                 MessageBox.Show("保存失败: " + ex.Message);
             }
+            finally { BtnSave.IsEnabled = true; }
         }
 
         private void BtnCancel_Click(object sender, RoutedEventArgs e)
