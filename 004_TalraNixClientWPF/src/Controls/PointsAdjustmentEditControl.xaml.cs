@@ -18,6 +18,7 @@ namespace TalraNix.Client.WPF.Controls
         private string _selectedMemberCode = "";
         private string _selectedPhone = "";
         private double _currentPoints = 0;
+        private bool _saving;   // a save is in progress; a second click is ignored until it ends
 
         public PointsAdjustmentEditControl()
         {
@@ -49,6 +50,7 @@ namespace TalraNix.Client.WPF.Controls
 
         private async void BtnSave_Click(object sender, RoutedEventArgs e)
         {
+            if (_saving) return;
             if (_selectedMemberId == 0)
             {
                 MessageBox.Show("请选择会员！", "提示", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -63,6 +65,7 @@ namespace TalraNix.Client.WPF.Controls
                 return;
             }
 
+            _saving = true;
             try
             {
                 string reason = (CmbReason.Text ?? "").Trim();
@@ -102,6 +105,10 @@ namespace TalraNix.Client.WPF.Controls
             catch (Exception ex)
             {
                 System.Windows.MessageBox.Show("保存失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            finally
+            {
+                _saving = false;
             }
         }
 
