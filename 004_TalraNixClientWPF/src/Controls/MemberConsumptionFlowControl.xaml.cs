@@ -197,9 +197,24 @@ namespace TalraNix.Client.WPF.Controls
             var sb = new StringBuilder();
             sb.AppendLine("\uFEFF订单号,门店,会员,总金额,数量,支付方式,变动前积分,变动积分,变动后积分,变动前余额,变动余额,变动后余额,时间");
             foreach (var r in _rows)
-                sb.AppendLine($"{r.OrderNo},{r.StoreName},{r.MemberName},{r.TotalAmount:0.00},{r.TotalQuantity},{r.PayMethodName},{r.PointsBefore:0.00},{r.PointsChange:0.00},{r.PointsAfter:0.00},{r.BalanceBefore:0.00},{r.BalanceChange:0.00},{r.BalanceAfter:0.00},{r.CreatedAt}");
-            File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+                sb.AppendLine($"{Csv(r.OrderNo)},{Csv(r.StoreName)},{Csv(r.MemberName)},{r.TotalAmount:0.00},{r.TotalQuantity},{Csv(r.PayMethodName)},{r.PointsBefore:0.00},{r.PointsChange:0.00},{r.PointsAfter:0.00},{r.BalanceBefore:0.00},{r.BalanceChange:0.00},{r.BalanceAfter:0.00},{Csv(r.CreatedAt)}");
+            try
+            {
+                File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("导出失败：" + ex.Message, "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             MessageBox.Show("导出成功！", "提示");
+        }
+
+        private static string Csv(string s)
+        {
+            if (string.IsNullOrEmpty(s)) return "";
+            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
+            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         public void ApplyTheme(bool isDark) { }
