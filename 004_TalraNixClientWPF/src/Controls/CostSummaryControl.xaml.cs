@@ -260,7 +260,7 @@ namespace TalraNix.Client.WPF.Controls
                     sb.AppendLine("商品编码,商品名称,条码,单位,期初数量,期初金额,收入数量,收入金额,发出数量,发出金额,期末数量,期末金额,平均成本价");
                     foreach (var item in _items)
                     {
-                        sb.AppendLine($"\"{item.ProductCode}\",\"{item.ProductName}\",\"{item.Barcode}\",\"{item.Unit}\",{item.BeginQuantity:F2},{item.BeginAmount:F2},{item.IncomeQuantity:F2},{item.IncomeAmount:F2},{item.OutputQuantity:F2},{item.OutputAmount:F2},{item.EndQuantity:F2},{item.EndAmount:F2},{item.AvgCostPrice:F2}");
+                        sb.AppendLine($"\"{item.ProductCode?.Replace("\"", "\"\"")}\",\"{item.ProductName?.Replace("\"", "\"\"")}\",\"{item.Barcode?.Replace("\"", "\"\"")}\",\"{item.Unit?.Replace("\"", "\"\"")}\",{item.BeginQuantity:F2},{item.BeginAmount:F2},{item.IncomeQuantity:F2},{item.IncomeAmount:F2},{item.OutputQuantity:F2},{item.OutputAmount:F2},{item.EndQuantity:F2},{item.EndAmount:F2},{item.AvgCostPrice:F2}");
                     }
                     System.IO.File.WriteAllText(sfd.FileName, sb.ToString(), System.Text.Encoding.UTF8);
                     MessageBox.Show("导出成功！");
