@@ -219,7 +219,7 @@ namespace TalraNix.Client.WPF.Controls
                     {
                         // The cost keeps four decimals like its grid column, and LastDate is
                         // quoted as text.
-                        sb.AppendLine($"\"{item.ProductCode}\",\"{item.ProductName}\",\"{item.Barcode}\",\"{item.Unit}\",{item.EndQuantity:F2},{item.EndAmount:F2},{item.AvgCostPrice:F4},\"{item.LastDate}\"");
+                        sb.AppendLine($"\"{item.ProductCode?.Replace("\"", "\"\"")}\",\"{item.ProductName?.Replace("\"", "\"\"")}\",\"{item.Barcode?.Replace("\"", "\"\"")}\",\"{item.Unit?.Replace("\"", "\"\"")}\",{item.EndQuantity:F2},{item.EndAmount:F2},{item.AvgCostPrice:F4},\"{item.LastDate?.Replace("\"", "\"\"")}\"");
                     }
                     System.IO.File.WriteAllText(sfd.FileName, sb.ToString(), System.Text.Encoding.UTF8);
                     MessageBox.Show("导出成功！");
