@@ -299,7 +299,7 @@ namespace TalraNix.Client.WPF.Controls
                     {
                         // Numbers use F2, the same rounding the grid shows, so the file matches
                         // the screen.
-                        sb.AppendLine($"\"{d.DocumentTypeText}\",\"{d.DocumentNo}\",\"{d.StoreName}\",\"{d.ProductCode}\",\"{d.ProductName}\",\"{d.Barcode}\",\"{d.Unit}\",{d.BeginQuantity:F2},{d.BeginAmount:F2},{d.IncomeQuantity:F2},{d.IncomePrice:F2},{d.IncomeAmount:F2},{d.OutputQuantity:F2},{d.OutputPrice:F2},{d.OutputAmount:F2},{d.EndQuantity:F2},{d.EndAmount:F2},{d.AvgCostPrice:F2},\"{d.CreatedAt}\"");
+                        sb.AppendLine($"\"{d.DocumentTypeText?.Replace("\"", "\"\"")}\",\"{d.DocumentNo?.Replace("\"", "\"\"")}\",\"{d.StoreName?.Replace("\"", "\"\"")}\",\"{d.ProductCode?.Replace("\"", "\"\"")}\",\"{d.ProductName?.Replace("\"", "\"\"")}\",\"{d.Barcode?.Replace("\"", "\"\"")}\",\"{d.Unit?.Replace("\"", "\"\"")}\",{d.BeginQuantity:F2},{d.BeginAmount:F2},{d.IncomeQuantity:F2},{d.IncomePrice:F2},{d.IncomeAmount:F2},{d.OutputQuantity:F2},{d.OutputPrice:F2},{d.OutputAmount:F2},{d.EndQuantity:F2},{d.EndAmount:F2},{d.AvgCostPrice:F2},\"{d.CreatedAt?.Replace("\"", "\"\"")}\"");
                     }
 
                     System.IO.File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8);
