@@ -670,7 +670,7 @@ namespace TalraNix.Client.WPF.Controls
             _ = LoadProducts(_selectedCategoryId);
         }
 
-        // 旧版列选择器（ApiHelper 服务端配置 + 拖拽排序）不参与编译：同一功能由 ProductListControl.5/.6 的
+        // 旧版列选择器（ApiHelper 服务端配置 + 拖拽排序）不参与编译：同一功能由 ProductListControl.FiltersAndBatch/.ColumnPicker 的
         // 新版（本地 product_columns.json，含列宽/星号宽/顺序）实现，两份同名成员会冲突。
 #if PRODUCT_COLUMN_PICKER_V1
         // DataGrid 可见列开关 + 排序（Popup 列选择器）
