@@ -1,175 +1,100 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
+using System.Threading.Tasks;
 using System.Windows.Forms;
+using TalraNix.Shared.Security;
 using TalraNix.Shared.UI;
 
 namespace TalraNix.Updater
 {
-    /// <summary>更新阶段状态</summary>
-    public enum StageState { Pending, Active, Done, Failed, Skipped }
-
-    /// <summary>单个更新阶段数据</summary>
-    public class UpdateStage
-    {
-        public string Name { get; set; }
-        public StageState State { get; set; }
-        /// <summary>
-        /// New stages show this placeholder text until a Detail is set.
-        /// </summary>
-        public string Detail { get; set; } = "等待中";
-        public UpdateStage(string name) { Name = name; }
-    }
-
     /// <summary>
-    /// 纯 GDI+ 绘制的步骤列表（圆点 + 文本）
+    /// 升级窗口：显示版本变化与各阶段进度，后台执行 UpdateJob。
+    /// 创建前须先按主题参数设置 ModernStyle.IsDarkMode。
     /// </summary>
-    public class StageListControl : Control
+    public class UpdateForm : Form
     {
-        private readonly List<UpdateStage> _stages = new List<UpdateStage>();
-        private const int RowHeight = 30;
-        private const int DotDiameter = 16;
+        private readonly UpdateJob _job;
+        private readonly Label _title;
+        private readonly StageListControl _stageList;
+        private readonly Label _message;
+        private readonly Button _closeBtn;
+        private bool _running;
 
-        public StageListControl(IEnumerable<UpdateStage> stages)
+        public UpdateForm(UpdateJob job)
         {
-            // User painting with double buffering avoids flicker on frequent status updates;
-            // ResizeRedraw repaints everything when the width changes, since both text columns
-            // depend on it.
-            SetStyle(ControlStyles.UserPaint, true);
-            SetStyle(ControlStyles.AllPaintingInWmPaint, true);
-            SetStyle(ControlStyles.OptimizedDoubleBuffer, true);
-            SetStyle(ControlStyles.ResizeRedraw, true);
-            _stages.AddRange(stages);
-            // Height is fixed from the stage count at construction, 30 px per row; stages are only
-            // added here, so the count never changes afterwards.
-            Height = _stages.Count * RowHeight;
-            BackColor = ModernStyle.CardBg;
+            _job = job;
+            ModernStyle.StyleForm(this, "升级程序");
+            ClientSize = new Size(460, 300);
+
+            _title = ModernStyle.CreateLabel("正在升级", ModernStyle.FontTitle, ModernStyle.TextPrimary);
+            _title.Location = new Point(24, 20);
+            var version = ModernStyle.CreateLabel("v" + job.OldVersion + "  →  v" + (job.RemoteVersion ?? "-"),
+                ModernStyle.FontSubtitle, ModernStyle.TextSecondary);
+            version.Location = new Point(26, 58);
+
+            _stageList = new StageListControl(job.Stages) { Location = new Point(20, 16), Width = 372 };
+            var card = ModernStyle.CreateCard(24, 92, 412, _stageList.Height + 32);
+            card.Tag = "Card";
+            card.Controls.Add(_stageList);
+
+            _message = ModernStyle.CreateLabel("正在升级，请勿关闭本窗口…", ModernStyle.FontBody, ModernStyle.TextSecondary);
+            _message.AutoSize = false;
+            _message.Location = new Point(24, card.Bottom + 14);
+
+            _closeBtn = ModernStyle.CreateButton("关闭", ModernStyle.Primary, 100, 34);
+            _closeBtn.Tag = "Primary";
+            _closeBtn.Enabled = false;
+            _closeBtn.Click += (s, e) => Close();
+
+            Controls.AddRange(new Control[] { _title, version, card, _message, _closeBtn });
+            LayoutBottom();
+
+            _job.Changed += _stageList.RefreshSafe;
+            Shown += async (s, e) => await RunAsync();
         }
 
-        public int RowCount => _stages.Count;
-
-        public void RefreshSafe()
+        private async Task RunAsync()
         {
-            // BeginInvoke throws if the handle is not yet created or is already destroyed; the
-            // catch drops the repaint in that case.
-            try
+            _running = true;
+            bool ok = await Task.Run(() => _job.Run());
+            _running = false;
+            _stageList.RefreshSafe();
+
+            if (ok)
             {
-                // Invalidate must run on the UI thread, so calls from worker threads are
-                // marshalled with BeginInvoke, which does not wait for the repaint.
-                if (InvokeRequired) BeginInvoke((Action)Invalidate);
-                else Invalidate();
+                _title.Text = "升级完成";
+                _message.Text = "已升级到 v" + (_job.RemoteVersion ?? "-") + "，程序已重新启动。";
+                _closeBtn.Enabled = true;
+                await Task.Delay(2000);
+                Close();
+                return;
             }
-            catch { }
+
+            _title.Text = "升级失败";
+            _title.ForeColor = ModernStyle.Danger;
+            string text = "错误：" + _job.Error;
+            // 智能应用控制开启时，给出关闭指引
+            if (_job.Sac)
+                text += "\r\n\r\n本机已开启 Windows「智能应用控制」，请按以下步骤关闭后重试：\r\n" + SmartAppControl.DisableGuide;
+            _message.Text = text;
+            _message.ForeColor = ModernStyle.Danger;
+            _closeBtn.Enabled = true;
+            LayoutBottom();
         }
 
-        protected override void OnPaint(PaintEventArgs e)
+        // 按提示文字的高度摆放关闭按钮并调整窗口高度
+        private void LayoutBottom()
         {
-            // Any drawing error is swallowed, so a failed paint leaves the control blank or partly
-            // drawn rather than raising during WM_PAINT.
-            try
-            {
-                base.OnPaint(e);
-                var g = e.Graphics;
-                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
-
-                using (var fontNormal = new Font(ModernStyle.FontFamily, 10f))
-                using (var fontBold = new Font(ModernStyle.FontFamily, 10f, FontStyle.Bold))
-                using (var fontSmall = new Font(ModernStyle.FontFamily, 8.5f))
-                using (var rightFormat = new StringFormat { Alignment = StringAlignment.Far, LineAlignment = StringAlignment.Center })
-                using (var leftFormat = new StringFormat { Alignment = StringAlignment.Near, LineAlignment = StringAlignment.Center })
-                {
-                    for (int i = 0; i < _stages.Count; i++)
-                    {
-                        var s = _stages[i];
-                        int y = i * RowHeight;
-                        // The dot is centred vertically in its row: with 30 px rows and a 16 px
-                        // dot it sits 7 px below the row top.
-                        var dotRect = new Rectangle(2, y + (RowHeight - DotDiameter) / 2, DotDiameter, DotDiameter);
-
-                        DrawDot(g, dotRect, s.State);
-
-                        Color textColor;
-                        Font font;
-                        switch (s.State)
-                        {
-                            case StageState.Active: textColor = ModernStyle.TextPrimary; font = fontBold; break;
-                            case StageState.Done: textColor = ModernStyle.TextPrimary; font = fontNormal; break;
-                            case StageState.Failed: textColor = ModernStyle.Danger; font = fontBold; break;
-                            case StageState.Skipped: textColor = ModernStyle.TextSecondary; font = fontNormal; break;
-                            default: textColor = ModernStyle.TextSecondary; font = fontNormal; break;
-                        }
-
-                        // The name box starts at x=26, right of the dot (x 2..18), and its width
-                        // leaves room for the 100 px detail column; on a narrow control the width
-                        // can go negative and the name is then not drawn.
-                        var textRect = new RectangleF(26, y, Width - DotDiameter - 110, RowHeight);
-                        using (var brush = new SolidBrush(textColor))
-                            g.DrawString(s.Name, font, brush, textRect, leftFormat);
-
-                        // 右侧小字状态详情
-                        Color detailColor = s.State == StageState.Failed ? ModernStyle.Danger
-                            : s.State == StageState.Active ? ModernStyle.TextPrimary
-                            : s.State == StageState.Done ? ModernStyle.Success
-                            : ModernStyle.TextSecondary;
-                        var detailRect = new RectangleF(Width - 100, y, 96, RowHeight);
-                        using (var brush = new SolidBrush(detailColor))
-                            g.DrawString(s.Detail ?? "", fontSmall, brush, detailRect, rightFormat);
-                    }
-                }
-            }
-            catch { }
+            _message.Size = new Size(412, TextRenderer.MeasureText(_message.Text, _message.Font, new Size(412, 0), TextFormatFlags.WordBreak).Height + 4);
+            _closeBtn.Location = new Point(ClientSize.Width - 24 - _closeBtn.Width, _message.Bottom + 16);
+            ClientSize = new Size(ClientSize.Width, _closeBtn.Bottom + 20);
         }
 
-        private static void DrawDot(Graphics g, Rectangle rect, StageState state)
+        protected override void OnFormClosing(FormClosingEventArgs e)
         {
-            switch (state)
-            {
-                case StageState.Active:
-                    using (var brush = new SolidBrush(ModernStyle.Primary))
-                        g.FillEllipse(brush, rect);
-                    // The 6x6 inner dot is centred on the outer dot; for a 16 px dot it starts 5
-                    // px in.
-                    var innerRect = new Rectangle(rect.X + rect.Width / 2 - 3, rect.Y + rect.Height / 2 - 3, 6, 6);
-                    using (var brush = new SolidBrush(Color.White))
-                        g.FillEllipse(brush, innerRect);
-                    break;
-                case StageState.Done:
-                    using (var brush = new SolidBrush(ModernStyle.Success))
-                        g.FillEllipse(brush, rect);
-                    // 对勾
-                    using (var pen = new Pen(Color.White, 2f))
-                    {
-                        // The check mark runs from the left middle down 3 px, then up to the top
-                        // right; the offsets assume the 16 px dot.
-                        var p1 = new Point(rect.X + 4, rect.Y + rect.Height / 2);
-                        var p2 = new Point(rect.X + 7, rect.Y + rect.Height / 2 + 3);
-                        var p3 = new Point(rect.X + rect.Width - 4, rect.Y + 5);
-                        g.DrawLines(pen, new[] { p1, p2, p3 });
-                    }
-                    break;
-                case StageState.Failed:
-                    using (var brush = new SolidBrush(ModernStyle.Danger))
-                        g.FillEllipse(brush, rect);
-                    // 感叹号
-                    using (var pen = new Pen(Color.White, 2f))
-                    {
-                        int cx = rect.X + rect.Width / 2;
-                        g.DrawLine(pen, cx, rect.Y + 4, cx, rect.Y + rect.Height / 2 - 1);
-                        // A zero-length line with a 2 px pen draws the dot of the exclamation
-                        // mark, 4 px above the bottom of the circle.
-                        g.DrawLine(pen, cx, rect.Y + rect.Height - 4, cx, rect.Y + rect.Height - 4);
-                    }
-                    break;
-                case StageState.Skipped:
-                    using (var pen = new Pen(Color.FromArgb(120, ModernStyle.Border), 1.5f))
-                        g.DrawEllipse(pen, rect);
-                    break;
-                default: // Pending
-                    using (var pen = new Pen(ModernStyle.Border, 1.5f))
-                        g.DrawEllipse(pen, rect);
-                    break;
-            }
+            // 替换文件途中关闭会留下不完整的安装
+            if (_running && e.CloseReason == CloseReason.UserClosing) e.Cancel = true;
+            base.OnFormClosing(e);
         }
     }
 }
