@@ -117,7 +117,7 @@ namespace TalraNix.Client.WPF.Controls
                     if (await Task.Run(() => scale.Open(comPort, baudRate, scaleModel)))
                     {
                         ScaleWeightText.Text = "0.000 kg";
-                        ScaleWeightText.Foreground = (System.Windows.Media.Brush)ThemeManager.Brush("Success");
+                        ScaleWeightText.Foreground = ThemeManager.Brush("Success");
                         ScaleStatusText.Text = "已连接";
                         BtnScaleTare.Visibility = Visibility.Visible;
                     }
@@ -182,7 +182,7 @@ namespace TalraNix.Client.WPF.Controls
                 if (isStable && weight > 0)
                 {
                     ScaleWeightText.Text = $"{weight:F3} kg";
-                    ScaleWeightText.Foreground = (System.Windows.Media.Brush)ThemeManager.Brush("Success");
+                    ScaleWeightText.Foreground = ThemeManager.Brush("Success");
                     ScaleStatusText.Text = "稳定";
                     // Only a stable, positive reading is kept. Every other reading resets
                     // _currentScaleWeight to 0 so an unsettled weight is never used.
@@ -202,7 +202,7 @@ namespace TalraNix.Client.WPF.Controls
                     ScaleWeightText.Text = weight > 0 ? $"{weight:F3} kg" : "0.000 kg";
                     ScaleWeightText.Foreground = weight > 0
                         ? new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#FF8F00"))  // 橙色表示不稳定
-                        : (System.Windows.Media.Brush)ThemeManager.Brush("Success");
+                        : ThemeManager.Brush("Success");
                     ScaleStatusText.Text = weight > 0 ? "不稳定" : "";
                     _currentScaleWeight = 0;
                     BtnScaleTare.Visibility = weight > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -380,44 +380,44 @@ namespace TalraNix.Client.WPF.Controls
             try
             {
                 // 搜索框（黑色背景用白字）
-                SearchBox.Foreground = (System.Windows.Media.Brush)ThemeManager.Brush("CashierInputFgBrush");
-                SearchBox.CaretBrush = (System.Windows.Media.Brush)ThemeManager.Brush("CashierInputFgBrush");
-                SearchBox.BorderBrush = (System.Windows.Media.Brush)(isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("InfoBg"));
+                SearchBox.Foreground = ThemeManager.Brush("CashierInputFgBrush");
+                SearchBox.CaretBrush = ThemeManager.Brush("CashierInputFgBrush");
+                SearchBox.BorderBrush = isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("InfoBg");
 
                 // 称重指示器
-                ScaleWeightBar.Background = (System.Windows.Media.Brush)(isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("SuccessBg"));
-                ScaleWeightBar.BorderBrush = (System.Windows.Media.Brush)(isDarkMode ? ThemeManager.Brush("AppBg") : new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#A5D6A7")));
+                ScaleWeightBar.Background = isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("SuccessBg");
+                ScaleWeightBar.BorderBrush = isDarkMode ? ThemeManager.Brush("AppBg") : new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#A5D6A7"));
                 ScaleStatusText.Foreground = isDarkMode ? new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#81C784")) : new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#4CAF50"));
 
                 // 翻页信息
-                ProductPageInfo.Foreground = (System.Windows.Media.Brush)(isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("AppBg"));
+                ProductPageInfo.Foreground = isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("AppBg");
 
                 // 工具栏
                 var toolBar = this.FindName("ToolBarBorder") as System.Windows.Controls.Border;
                 // FindName returns null when no element has this name. Such elements are skipped.
-                if (toolBar != null) toolBar.Background = (System.Windows.Media.Brush)(isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("CardBg"));
+                if (toolBar != null) toolBar.Background = isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("CardBg");
 
                 // 购物车标题栏
                 var cartHeader = this.FindName("CartHeaderBorder") as System.Windows.Controls.Border;
-                if (cartHeader != null) cartHeader.Background = (System.Windows.Media.Brush)(isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("TextPrimary"));
+                if (cartHeader != null) cartHeader.Background = isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("TextPrimary");
 
                 // 会员栏
-                MemberInfoPanel.Background = (System.Windows.Media.Brush)(isDarkMode ? new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#2E1A5A")) : ThemeManager.Brush("InfoBg"));
+                MemberInfoPanel.Background = isDarkMode ? new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#2E1A5A")) : ThemeManager.Brush("InfoBg");
                 MemberInfoPanel.BorderBrush = isDarkMode ? new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#4C1D95")) : new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#C4B5FD"));
                 MemberPhoneText.Foreground = isDarkMode ? new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#A78BFA")) : new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#6D28D9"));
 
                 // 购物车数量
-                CartCountText.Foreground = (System.Windows.Media.Brush)(isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("AppBg"));
+                CartCountText.Foreground = isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("AppBg");
 
                 // 结算面板（按钮行背景）
-                CheckoutPanel.Background = (System.Windows.Media.Brush)(isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("CardBg"));
+                CheckoutPanel.Background = isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("CardBg");
 
                 // 换班面板
-                ShiftPanel.Background = (System.Windows.Media.Brush)(isDarkMode ? ThemeManager.Brush("AppBg") : new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("White")));
+                ShiftPanel.Background = isDarkMode ? ThemeManager.Brush("AppBg") : new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("White"));
 
                 // 支付成功弹窗
                 var paySuccess = this.FindName("PaySuccessBorder") as System.Windows.Controls.Border;
-                if (paySuccess != null) paySuccess.Background = (System.Windows.Media.Brush)(isDarkMode ? ThemeManager.Brush("AppBg") : new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("White")));
+                if (paySuccess != null) paySuccess.Background = isDarkMode ? ThemeManager.Brush("AppBg") : new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("White"));
 
                 // 工具按钮（处理所有子按钮）
                 var toolPanel = this.FindName("ToolPanel") as System.Windows.Controls.StackPanel;
@@ -429,9 +429,9 @@ namespace TalraNix.Client.WPF.Controls
                     {
                         if (child is System.Windows.Controls.Border b)
                         {
-                            b.Background = (System.Windows.Media.Brush)(isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("CardBg"));
+                            b.Background = isDarkMode ? ThemeManager.Brush("AppBg") : ThemeManager.Brush("CardBg");
                             if (b.Child is System.Windows.Controls.TextBlock t)
-                                t.Foreground = (System.Windows.Media.Brush)(isDarkMode ? ThemeManager.Brush("CardBg") : ThemeManager.Brush("AppBg"));
+                                t.Foreground = isDarkMode ? ThemeManager.Brush("CardBg") : ThemeManager.Brush("AppBg");
                         }
                     }
                 }

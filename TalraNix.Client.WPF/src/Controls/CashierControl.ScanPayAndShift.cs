@@ -2,7 +2,7 @@ using System.Linq;
 using TalraNix.Client.WPF.Services;
 
 namespace TalraNix.Client.WPF.Controls {
-    public partial class CashierControl : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector {
+    public partial class CashierControl : System.Windows.Controls.UserControl {
 
         /// <summary>
         /// Builds and shows a modal scan-to-pay window. All controls and handlers hang off one
@@ -29,13 +29,13 @@ namespace TalraNix.Client.WPF.Controls {
             // With no system title bar, the header's ✕ button and the cancel button are the only
             // close controls built here.
             state.scanWin.WindowStyle = System.Windows.WindowStyle.None;
-            state.scanWin.Background = (System.Windows.Media.Brush)TalraNix.Client.WPF.Themes.ThemeManager.Brush("CardBg");
+            state.scanWin.Background = TalraNix.Client.WPF.Themes.ThemeManager.Brush("CardBg");
             state.scanWin.AllowsTransparency = false;
             System.Windows.Controls.Grid mainGrid = new System.Windows.Controls.Grid();
             mainGrid.Margin = new System.Windows.Thickness(0);
 
             System.Windows.Controls.Border headerBar = new System.Windows.Controls.Border();
-            headerBar.Background = (System.Windows.Media.Brush)TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextPrimary");
+            headerBar.Background = TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextPrimary");
             headerBar.Padding = new System.Windows.Thickness(24, 16, 8, 16);
 
             System.Windows.Controls.Grid headerGrid = new System.Windows.Controls.Grid();
@@ -46,27 +46,27 @@ namespace TalraNix.Client.WPF.Controls {
             titleText.Text = "扫码付款";
             titleText.FontSize = 20;
             titleText.FontWeight = System.Windows.FontWeights.Bold;
-            titleText.Foreground = (System.Windows.Media.Brush)System.Windows.Media.Brushes.White;
+            titleText.Foreground = System.Windows.Media.Brushes.White;
             titleText.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             titleText.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-            System.Windows.Controls.Grid.SetColumn((System.Windows.UIElement)titleText, 0);
+            System.Windows.Controls.Grid.SetColumn(titleText, 0);
 
             System.Windows.Controls.Button closeBtn = new System.Windows.Controls.Button();
             closeBtn.Content = "✕";
             closeBtn.FontSize = 18;
             closeBtn.Width = 36;
             closeBtn.Height = 36;
-            closeBtn.Background = (System.Windows.Media.Brush)System.Windows.Media.Brushes.Transparent;
-            closeBtn.Foreground = (System.Windows.Media.Brush)TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextSecondary");
+            closeBtn.Background = System.Windows.Media.Brushes.Transparent;
+            closeBtn.Foreground = TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextSecondary");
             closeBtn.BorderThickness = new System.Windows.Thickness(0);
             closeBtn.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
             closeBtn.VerticalAlignment = System.Windows.VerticalAlignment.Center;
             closeBtn.Cursor = System.Windows.Input.Cursors.Hand;
-            System.Windows.Controls.Grid.SetColumn((System.Windows.UIElement)closeBtn, 1);
+            System.Windows.Controls.Grid.SetColumn(closeBtn, 1);
 
-            headerGrid.Children.Add((System.Windows.UIElement)titleText);
-            headerGrid.Children.Add((System.Windows.UIElement)closeBtn);
-            headerBar.Child = (System.Windows.UIElement)headerGrid;
+            headerGrid.Children.Add(titleText);
+            headerGrid.Children.Add(closeBtn);
+            headerBar.Child = headerGrid;
 
             System.Windows.Controls.StackPanel mainPanel = new System.Windows.Controls.StackPanel();
             mainPanel.Margin = new System.Windows.Thickness(32, 24, 32, 24);
@@ -75,20 +75,20 @@ namespace TalraNix.Client.WPF.Controls {
             System.Windows.Controls.TextBlock amountText = new System.Windows.Controls.TextBlock();
             amountText.Text = "应收金额：¥" + state.amount.ToString("0.00");
             amountText.FontSize = 22;
-            amountText.Foreground = (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#E85D3A"));
+            amountText.Foreground = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#E85D3A"));
             amountText.FontWeight = System.Windows.FontWeights.Bold;
             amountText.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             amountText.Margin = new System.Windows.Thickness(0, 0, 0, 4);
-            mainPanel.Children.Add((System.Windows.UIElement)amountText);
+            mainPanel.Children.Add(amountText);
 
             // 订单号
             state.orderText = new System.Windows.Controls.TextBlock();
             state.orderText.Text = "订单号：" + orderNo;
             state.orderText.FontSize = 12;
-            state.orderText.Foreground = (System.Windows.Media.Brush)TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextSecondary");
+            state.orderText.Foreground = TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextSecondary");
             state.orderText.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             state.orderText.Margin = new System.Windows.Thickness(0, 0, 0, 20);
-            mainPanel.Children.Add((System.Windows.UIElement)state.orderText);
+            mainPanel.Children.Add(state.orderText);
 
             // ====== 输入面板 ======
             state.inputPanel = new System.Windows.Controls.StackPanel();
@@ -96,10 +96,10 @@ namespace TalraNix.Client.WPF.Controls {
             System.Windows.Controls.TextBlock hintText = new System.Windows.Controls.TextBlock();
             hintText.Text = "请扫描用户付款码";
             hintText.FontSize = 14;
-            hintText.Foreground = (System.Windows.Media.Brush)TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextSecondary");
+            hintText.Foreground = TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextSecondary");
             hintText.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             hintText.Margin = new System.Windows.Thickness(0, 0, 0, 8);
-            state.inputPanel.Children.Add((System.Windows.UIElement)hintText);
+            state.inputPanel.Children.Add(hintText);
 
             // 授权码输入框
             state.txtAuthCode = new System.Windows.Controls.TextBox();
@@ -108,7 +108,7 @@ namespace TalraNix.Client.WPF.Controls {
             state.txtAuthCode.Margin = new System.Windows.Thickness(40, 0, 40, 16);
             state.txtAuthCode.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center;
             state.txtAuthCode.Text = "";
-            state.inputPanel.Children.Add((System.Windows.UIElement)state.txtAuthCode);
+            state.inputPanel.Children.Add(state.txtAuthCode);
 
             // 按钮行：确认支付 + 取消
             System.Windows.Controls.StackPanel btnRow = new System.Windows.Controls.StackPanel();
@@ -120,8 +120,8 @@ namespace TalraNix.Client.WPF.Controls {
             cancelBtn.Width = 120;
             cancelBtn.Height = 44;
             cancelBtn.FontSize = 14;
-            cancelBtn.Background = (System.Windows.Media.Brush)TalraNix.Client.WPF.Themes.ThemeManager.Brush("InfoBg");
-            cancelBtn.Foreground = (System.Windows.Media.Brush)TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextPrimary");
+            cancelBtn.Background = TalraNix.Client.WPF.Themes.ThemeManager.Brush("InfoBg");
+            cancelBtn.Foreground = TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextPrimary");
             cancelBtn.BorderThickness = new System.Windows.Thickness(0);
             cancelBtn.Click += new System.Windows.RoutedEventHandler(state.CancelButton_Click);
 
@@ -132,17 +132,17 @@ namespace TalraNix.Client.WPF.Controls {
             state.btnPay.FontSize = 16;
             state.btnPay.FontWeight = System.Windows.FontWeights.Bold;
             state.btnPay.Margin = new System.Windows.Thickness(0, 0, 16, 0);
-            state.btnPay.Background = (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#E85D3A"));
-            state.btnPay.Foreground = (System.Windows.Media.Brush)System.Windows.Media.Brushes.White;
+            state.btnPay.Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#E85D3A"));
+            state.btnPay.Foreground = System.Windows.Media.Brushes.White;
             state.btnPay.BorderThickness = new System.Windows.Thickness(0);
             // Pay is added before cancel so it sits on the left; its right margin of 16 makes the
             // gap between them.
-            btnRow.Children.Add((System.Windows.UIElement)state.btnPay);
-            btnRow.Children.Add((System.Windows.UIElement)cancelBtn);
-            state.inputPanel.Children.Add((System.Windows.UIElement)btnRow);
+            btnRow.Children.Add(state.btnPay);
+            btnRow.Children.Add(cancelBtn);
+            state.inputPanel.Children.Add(btnRow);
             // 授权码按键
             state.txtAuthCode.KeyDown += new System.Windows.Input.KeyEventHandler(state.AuthCode_KeyDown);
-            mainPanel.Children.Add((System.Windows.UIElement)state.inputPanel);
+            mainPanel.Children.Add(state.inputPanel);
 
             // ====== 结果面板（默认隐藏） ======
             state.resultPanel = new System.Windows.Controls.StackPanel();
@@ -154,34 +154,34 @@ namespace TalraNix.Client.WPF.Controls {
             state.statusIcon.FontSize = 48;
             state.statusIcon.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             state.statusIcon.Margin = new System.Windows.Thickness(0, 10, 0, 8);
-            state.resultPanel.Children.Add((System.Windows.UIElement)state.statusIcon);
+            state.resultPanel.Children.Add(state.statusIcon);
 
             state.statusText = new System.Windows.Controls.TextBlock();
             state.statusText.Text = "正在等待支付...";
             state.statusText.FontSize = 18;
             state.statusText.FontWeight = System.Windows.FontWeights.Bold;
-            state.statusText.Foreground = (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#3B82F6"));
+            state.statusText.Foreground = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#3B82F6"));
             state.statusText.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             state.statusText.Margin = new System.Windows.Thickness(0, 0, 0, 4);
-            state.resultPanel.Children.Add((System.Windows.UIElement)state.statusText);
+            state.resultPanel.Children.Add(state.statusText);
 
             state.countdownText = new System.Windows.Controls.TextBlock();
             // Matches the initial remainingSeconds below; change both together.
             state.countdownText.Text = "30";
             state.countdownText.FontSize = 28;
             state.countdownText.FontWeight = System.Windows.FontWeights.Bold;
-            state.countdownText.Foreground = (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#3B82F6"));
+            state.countdownText.Foreground = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#3B82F6"));
             state.countdownText.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             state.countdownText.Margin = new System.Windows.Thickness(0, 0, 0, 8);
-            state.resultPanel.Children.Add((System.Windows.UIElement)state.countdownText);
+            state.resultPanel.Children.Add(state.countdownText);
 
             state.countdownLabel = new System.Windows.Controls.TextBlock();
             state.countdownLabel.Text = "秒后超时";
             state.countdownLabel.FontSize = 12;
-            state.countdownLabel.Foreground = (System.Windows.Media.Brush)TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextSecondary");
+            state.countdownLabel.Foreground = TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextSecondary");
             state.countdownLabel.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             state.countdownLabel.Margin = new System.Windows.Thickness(0, 0, 0, 20);
-            state.resultPanel.Children.Add((System.Windows.UIElement)state.countdownLabel);
+            state.resultPanel.Children.Add(state.countdownLabel);
 
             state.btnComplete = new System.Windows.Controls.Button();
             state.btnComplete.Content = "完成";
@@ -189,12 +189,12 @@ namespace TalraNix.Client.WPF.Controls {
             state.btnComplete.Height = 48;
             state.btnComplete.FontSize = 18;
             state.btnComplete.FontWeight = System.Windows.FontWeights.Bold;
-            state.btnComplete.Background = (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#10B981"));
-            state.btnComplete.Foreground = (System.Windows.Media.Brush)System.Windows.Media.Brushes.White;
+            state.btnComplete.Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#10B981"));
+            state.btnComplete.Foreground = System.Windows.Media.Brushes.White;
             state.btnComplete.BorderThickness = new System.Windows.Thickness(0);
             state.btnComplete.Visibility = System.Windows.Visibility.Collapsed;
             state.btnComplete.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
-            state.resultPanel.Children.Add((System.Windows.UIElement)state.btnComplete);
+            state.resultPanel.Children.Add(state.btnComplete);
 
             state.btnRetry = new System.Windows.Controls.Button();
             state.btnRetry.Content = "重新支付";
@@ -202,23 +202,23 @@ namespace TalraNix.Client.WPF.Controls {
             state.btnRetry.Height = 48;
             state.btnRetry.FontSize = 18;
             state.btnRetry.FontWeight = System.Windows.FontWeights.Bold;
-            state.btnRetry.Background = (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#E85D3A"));
-            state.btnRetry.Foreground = (System.Windows.Media.Brush)System.Windows.Media.Brushes.White;
+            state.btnRetry.Background = new System.Windows.Media.SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString("#E85D3A"));
+            state.btnRetry.Foreground = System.Windows.Media.Brushes.White;
             state.btnRetry.BorderThickness = new System.Windows.Thickness(0);
             state.btnRetry.Visibility = System.Windows.Visibility.Collapsed;
             state.btnRetry.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
-            state.resultPanel.Children.Add((System.Windows.UIElement)state.btnRetry);
+            state.resultPanel.Children.Add(state.btnRetry);
 
-            mainPanel.Children.Add((System.Windows.UIElement)state.resultPanel);
+            mainPanel.Children.Add(state.resultPanel);
 
-            System.Windows.Controls.Grid.SetRow((System.Windows.UIElement)headerBar, 0);
-            System.Windows.Controls.Grid.SetRow((System.Windows.UIElement)mainPanel, 1);
+            System.Windows.Controls.Grid.SetRow(headerBar, 0);
+            System.Windows.Controls.Grid.SetRow(mainPanel, 1);
             // The header row sizes to its content, and the body row takes the rest of the
             // 400-pixel height.
             mainGrid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = System.Windows.GridLength.Auto });
             mainGrid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            mainGrid.Children.Add((System.Windows.UIElement)headerBar);
-            mainGrid.Children.Add((System.Windows.UIElement)mainPanel);
+            mainGrid.Children.Add(headerBar);
+            mainGrid.Children.Add(mainPanel);
 
             // ====== 状态变量 ======
             int remainingSeconds = 30;
@@ -242,7 +242,7 @@ namespace TalraNix.Client.WPF.Controls {
             // ====== 确认支付按钮 ======
             state.btnPay.Click += new System.Windows.RoutedEventHandler(state.PayButton_Click);
 
-            state.scanWin.Content = (object)mainGrid;
+            state.scanWin.Content = mainGrid;
             // ShowDialog blocks until the window closes, so Loaded and every other handler must be
             // attached before this point.
             state.scanWin.Loaded += new System.Windows.RoutedEventHandler(state.ScanWindow_Loaded);
@@ -253,8 +253,8 @@ namespace TalraNix.Client.WPF.Controls {
         public void UpdateAiVisual(bool enabled) {
             this._aiScaleEnabled = enabled;
             if (enabled)
-                this.ScaleWeightBar.Background = (System.Windows.Media.Brush)new System.Windows.Media.SolidColorBrush(
-                    System.Windows.Media.Color.FromArgb((byte)40, (byte)76, (byte)175, (byte)80));
+                this.ScaleWeightBar.Background = new System.Windows.Media.SolidColorBrush(
+                    System.Windows.Media.Color.FromArgb(40, 76, 175, 80));
             else
                 this.ScaleWeightBar.Background = null;
         }
@@ -367,8 +367,8 @@ namespace TalraNix.Client.WPF.Controls {
                         // right-aligned count and amount therefore sit at the far edge, e.g. "3笔
                         // ¥12.50" opposite the method name.
                         var row = new System.Windows.Controls.DockPanel { Margin = new System.Windows.Thickness(0, 4, 0, 4) };
-                        row.Children.Add(new System.Windows.Controls.TextBlock { Text = GetPayMethodName(payMethod), FontSize = 14, Foreground = (System.Windows.Media.Brush)TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextPrimary") });
-                        row.Children.Add(new System.Windows.Controls.TextBlock { Text = $"{cnt}笔  ¥{amt:0.00}", FontSize = 14, Foreground = (System.Windows.Media.Brush)TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextPrimary"), FontWeight = System.Windows.FontWeights.Bold, HorizontalAlignment = System.Windows.HorizontalAlignment.Right });
+                        row.Children.Add(new System.Windows.Controls.TextBlock { Text = GetPayMethodName(payMethod), FontSize = 14, Foreground = TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextPrimary") });
+                        row.Children.Add(new System.Windows.Controls.TextBlock { Text = $"{cnt}笔  ¥{amt:0.00}", FontSize = 14, Foreground = TalraNix.Client.WPF.Themes.ThemeManager.Brush("TextPrimary"), FontWeight = System.Windows.FontWeights.Bold, HorizontalAlignment = System.Windows.HorizontalAlignment.Right });
                         ShiftPayMethodList.Children.Add(row);
                     }
                 }

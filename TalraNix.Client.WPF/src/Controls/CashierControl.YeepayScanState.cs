@@ -99,7 +99,7 @@ namespace TalraNix.Client.WPF.Controls
                 countdownText.Visibility = Visibility.Visible;
                 countdownText.Foreground = ColorBrush("#3B82F6");
                 countdownLabel.Text = "秒后超时";
-                countdownLabel.Foreground = (Brush)Themes.ThemeManager.Brush("TextSecondary");
+                countdownLabel.Foreground = Themes.ThemeManager.Brush("TextSecondary");
                 btnComplete.Visibility = Visibility.Collapsed;
                 btnRetry.Visibility = Visibility.Collapsed;
                 StartCountdown();
@@ -237,7 +237,7 @@ namespace TalraNix.Client.WPF.Controls
                 statusText.Foreground = ColorBrush("#EF4444");
                 countdownText.Visibility = Visibility.Collapsed;
                 countdownLabel.Text = string.IsNullOrEmpty(errMsg) ? "交易失败，未扣款" : (errMsg + "（未扣款，可重新支付）");
-                countdownLabel.Foreground = (Brush)Themes.ThemeManager.Brush("TextSecondary");
+                countdownLabel.Foreground = Themes.ThemeManager.Brush("TextSecondary");
                 btnRetry.Content = "重新支付";
                 btnRetry.Visibility = Visibility.Visible;
                 btnComplete.Visibility = Visibility.Collapsed;
@@ -254,7 +254,7 @@ namespace TalraNix.Client.WPF.Controls
                 statusText.Foreground = ColorBrush("#F59E0B");
                 countdownText.Visibility = Visibility.Collapsed;
                 countdownLabel.Text = errMsg + "请先到顾客手机或收款账单核对是否已扣款，切勿直接重新收款。";
-                countdownLabel.Foreground = (Brush)Themes.ThemeManager.Brush("TextSecondary");
+                countdownLabel.Foreground = Themes.ThemeManager.Brush("TextSecondary");
                 btnRetry.Content = "核对后重新支付";
                 btnRetry.Visibility = Visibility.Visible;
                 btnComplete.Visibility = Visibility.Collapsed;

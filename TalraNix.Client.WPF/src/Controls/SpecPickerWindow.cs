@@ -58,7 +58,7 @@ namespace TalraNix.Client.WPF.Controls
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 Owner = owner,
                 ResizeMode = ResizeMode.NoResize,
-                Background = (System.Windows.Media.Brush)Themes.ThemeManager.Brush("CardBg"),
+                Background = Themes.ThemeManager.Brush("CardBg"),
             };
 
             var root = new System.Windows.Controls.DockPanel { Margin = new Thickness(20, 16, 20, 16) };
@@ -69,7 +69,7 @@ namespace TalraNix.Client.WPF.Controls
                 Text = group.Name,
                 FontSize = 17,
                 FontWeight = FontWeights.Bold,
-                Foreground = (System.Windows.Media.Brush)Themes.ThemeManager.Brush("TextPrimary"),
+                Foreground = Themes.ThemeManager.Brush("TextPrimary"),
             });
             header.Children.Add(new System.Windows.Controls.TextBlock
             {
@@ -77,7 +77,7 @@ namespace TalraNix.Client.WPF.Controls
                 FontSize = 12,
                 Margin = new Thickness(0, 4, 0, 0),
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = (System.Windows.Media.Brush)Themes.ThemeManager.Brush("TextSecondary"),
+                Foreground = Themes.ThemeManager.Brush("TextSecondary"),
             });
             // Header and actions are docked and added before the list. The list is added last and
             // fills the remaining space.
@@ -119,7 +119,7 @@ namespace TalraNix.Client.WPF.Controls
                     Text = sku.Name ?? "",
                     FontSize = 14,
                     TextTrimming = TextTrimming.CharacterEllipsis,
-                    Foreground = (System.Windows.Media.Brush)Themes.ThemeManager.Brush("TextPrimary"),
+                    Foreground = Themes.ThemeManager.Brush("TextPrimary"),
                 });
                 if (!string.IsNullOrEmpty(sku.Barcode))
                 {
@@ -127,7 +127,7 @@ namespace TalraNix.Client.WPF.Controls
                     {
                         Text = "条码 " + sku.Barcode + (string.IsNullOrEmpty(sku.SpecValues) ? "" : "  ·  " + sku.SpecValues),
                         FontSize = 11,
-                        Foreground = (System.Windows.Media.Brush)Themes.ThemeManager.Brush("TextMuted"),
+                        Foreground = Themes.ThemeManager.Brush("TextMuted"),
                     });
                 }
                 System.Windows.Controls.Grid.SetColumn(left, 0);
@@ -140,7 +140,7 @@ namespace TalraNix.Client.WPF.Controls
                     FontWeight = FontWeights.SemiBold,
                     VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(10, 0, 2, 0),
-                    Foreground = (System.Windows.Media.Brush)Themes.ThemeManager.Brush("Danger"),
+                    Foreground = Themes.ThemeManager.Brush("Danger"),
                 };
                 System.Windows.Controls.Grid.SetColumn(right, 1);
                 grid.Children.Add(right);
@@ -202,7 +202,7 @@ namespace TalraNix.Client.WPF.Controls
                 BorderThickness = new Thickness(0),
                 Margin = new Thickness(0, 0, 8, 0),
                 Cursor = System.Windows.Input.Cursors.Hand,
-                Background = (System.Windows.Media.Brush)Themes.ThemeManager.Brush("Accent"),
+                Background = Themes.ThemeManager.Brush("Accent"),
             };
             okBtn.Click += (s, e) => PickNow();
 

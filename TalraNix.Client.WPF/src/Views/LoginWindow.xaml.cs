@@ -256,7 +256,7 @@ namespace TalraNix.Client.WPF.Views
             if (sender is Button b)
             {
                 b.Background = _kbShifted
-                    ? (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#3B82F6"))
+                    ? new SolidColorBrush((Color)ColorConverter.ConvertFromString("#3B82F6"))
                     : TalraNix.Client.WPF.Themes.ThemeManager.Brush("SubtleBg");
                 b.Foreground = _kbShifted ? Brushes.White : Brushes.Black;
             }

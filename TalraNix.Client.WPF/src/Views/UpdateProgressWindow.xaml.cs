@@ -418,8 +418,8 @@ namespace TalraNix.Client.WPF.Views
                 {
                     StatePillText.Text = text;
                     // «正常» 阶段用蓝底 InfoBg；«完成» 用绿底 SuccessBg
-                    StatePill.Background = (Brush)ThemeManager.Brush(normal ? "InfoBg" : "SuccessBg");
-                    StatePillText.Foreground = (Brush)ThemeManager.Brush(normal ? "Accent" : "Success");
+                    StatePill.Background = ThemeManager.Brush(normal ? "InfoBg" : "SuccessBg");
+                    StatePillText.Foreground = ThemeManager.Brush(normal ? "Accent" : "Success");
                 });
             }
             catch { }
@@ -465,48 +465,48 @@ namespace TalraNix.Client.WPF.Views
                             if (dot != null)
                             {
                                 dot.Background = Brushes.Transparent;
-                                dot.BorderBrush = (Brush)ThemeManager.Brush("Border");
+                                dot.BorderBrush = ThemeManager.Brush("Border");
                                 dot.BorderThickness = new Thickness(1.5);
                             }
                             if (mark != null) mark.Text = "";
-                            if (name != null) { name.Foreground = (Brush)ThemeManager.Brush("TextMuted"); name.FontWeight = FontWeights.Normal; }
-                            if (stateLabel != null) stateLabel.Foreground = (Brush)ThemeManager.Brush("TextMuted");
+                            if (name != null) { name.Foreground = ThemeManager.Brush("TextMuted"); name.FontWeight = FontWeights.Normal; }
+                            if (stateLabel != null) stateLabel.Foreground = ThemeManager.Brush("TextMuted");
                             break;
 
                         case StageState.Active:
                             if (dot != null)
                             {
-                                dot.Background = (Brush)ThemeManager.Brush("Accent");
-                                dot.BorderBrush = (Brush)ThemeManager.Brush("Accent");
+                                dot.Background = ThemeManager.Brush("Accent");
+                                dot.BorderBrush = ThemeManager.Brush("Accent");
                                 dot.BorderThickness = new Thickness(0);
                             }
                             if (mark != null) { mark.Text = "•"; mark.Foreground = Brushes.White; mark.FontSize = 14; }
-                            if (name != null) { name.Foreground = (Brush)ThemeManager.Brush("TextPrimary"); name.FontWeight = FontWeights.SemiBold; }
-                            if (stateLabel != null) stateLabel.Foreground = (Brush)ThemeManager.Brush("Accent");
+                            if (name != null) { name.Foreground = ThemeManager.Brush("TextPrimary"); name.FontWeight = FontWeights.SemiBold; }
+                            if (stateLabel != null) stateLabel.Foreground = ThemeManager.Brush("Accent");
                             break;
 
                         case StageState.Done:
                             if (dot != null)
                             {
-                                dot.Background = (Brush)ThemeManager.Brush("Success");
-                                dot.BorderBrush = (Brush)ThemeManager.Brush("Success");
+                                dot.Background = ThemeManager.Brush("Success");
+                                dot.BorderBrush = ThemeManager.Brush("Success");
                                 dot.BorderThickness = new Thickness(0);
                             }
                             if (mark != null) { mark.Text = "✓"; mark.Foreground = Brushes.White; mark.FontSize = 11; }
-                            if (name != null) { name.Foreground = (Brush)ThemeManager.Brush("TextPrimary"); name.FontWeight = FontWeights.Normal; }
-                            if (stateLabel != null) stateLabel.Foreground = (Brush)ThemeManager.Brush("Success");
+                            if (name != null) { name.Foreground = ThemeManager.Brush("TextPrimary"); name.FontWeight = FontWeights.Normal; }
+                            if (stateLabel != null) stateLabel.Foreground = ThemeManager.Brush("Success");
                             break;
 
                         case StageState.Failed:
                             if (dot != null)
                             {
-                                dot.Background = (Brush)ThemeManager.Brush("Danger");
-                                dot.BorderBrush = (Brush)ThemeManager.Brush("Danger");
+                                dot.Background = ThemeManager.Brush("Danger");
+                                dot.BorderBrush = ThemeManager.Brush("Danger");
                                 dot.BorderThickness = new Thickness(0);
                             }
                             if (mark != null) { mark.Text = "!"; mark.Foreground = Brushes.White; mark.FontSize = 12; }
-                            if (name != null) { name.Foreground = (Brush)ThemeManager.Brush("Danger"); name.FontWeight = FontWeights.SemiBold; }
-                            if (stateLabel != null) stateLabel.Foreground = (Brush)ThemeManager.Brush("Danger");
+                            if (name != null) { name.Foreground = ThemeManager.Brush("Danger"); name.FontWeight = FontWeights.SemiBold; }
+                            if (stateLabel != null) stateLabel.Foreground = ThemeManager.Brush("Danger");
                             break;
                     }
                 });
@@ -525,8 +525,8 @@ namespace TalraNix.Client.WPF.Views
                 TitleText.Text = OemConfig.Instance.ProductName + " 升级失败";
                 DetailText.Text = "错误：" + message;
                 StatePillText.Text = "升级失败";
-                StatePill.Background = (Brush)ThemeManager.Brush("DangerBg");
-                StatePillText.Foreground = (Brush)ThemeManager.Brush("Danger");
+                StatePill.Background = ThemeManager.Brush("DangerBg");
+                StatePillText.Foreground = ThemeManager.Brush("Danger");
 
                 CancelBtn.Content = "关闭";
                 CancelBtn.IsEnabled = true;
