@@ -262,7 +262,7 @@ namespace TalraNix.Client.WPF.Controls
             {
                 // Formats the amount as "0.00" rather than N2, so thousands separators never add a
                 // comma inside the field.
-                sb.AppendLine($"{Csv(r.document_no)},{Csv(r.store_name)},{Csv(r.statusText)},{Csv(r.member_name)},{Csv(r.member_code)},{Csv(r.card_no)},{Csv(r.phone)},{Csv(r.category_name)},{r.adjustment_amount:0.00},{Csv(r.pay_method)},{Csv(r.remark)},{Csv(r.operator_name)},{Csv(r.auditor_name)},{Csv(r.created_at)}");
+                sb.AppendLine($"{ListColumnSettings.Csv(r.document_no)},{ListColumnSettings.Csv(r.store_name)},{ListColumnSettings.Csv(r.statusText)},{ListColumnSettings.Csv(r.member_name)},{ListColumnSettings.Csv(r.member_code)},{ListColumnSettings.Csv(r.card_no)},{ListColumnSettings.Csv(r.phone)},{ListColumnSettings.Csv(r.category_name)},{r.adjustment_amount:0.00},{ListColumnSettings.Csv(r.pay_method)},{ListColumnSettings.Csv(r.remark)},{ListColumnSettings.Csv(r.operator_name)},{ListColumnSettings.Csv(r.auditor_name)},{ListColumnSettings.Csv(r.created_at)}");
             }
             try
             {
@@ -274,13 +274,6 @@ namespace TalraNix.Client.WPF.Controls
                 return;
             }
             MessageBox.Show("导出成功！", "提示");
-        }
-
-        private static string Csv(string s)
-        {
-            if (string.IsNullOrEmpty(s)) return "";
-            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
-            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         public void ApplyTheme(bool isDark) { }

@@ -284,7 +284,7 @@ namespace TalraNix.Client.WPF.Controls
                         // The totals row is recognised only by this document number text. It is
                         // written separately below.
                         if (r.DocumentNo == "合计") continue;
-                        sb.AppendLine($"{CsvField(r.DocumentNo)},{r.DirectionDisplay},{CsvField(r.ProductName)},{CsvField(r.Barcode)},{CsvField(r.Unit)},{CsvField(r.StoreName)},{r.CostQuantity:F2},{r.OutputAmount:F2},{r.SalesAmount:F2},{r.GrossProfit:F2},{r.GrossMargin:F1}%,{CsvField(r.CreatedAt)}");
+                        sb.AppendLine($"{ListColumnSettings.Csv(r.DocumentNo)},{r.DirectionDisplay},{ListColumnSettings.Csv(r.ProductName)},{ListColumnSettings.Csv(r.Barcode)},{ListColumnSettings.Csv(r.Unit)},{ListColumnSettings.Csv(r.StoreName)},{r.CostQuantity:F2},{r.OutputAmount:F2},{r.SalesAmount:F2},{r.GrossProfit:F2},{r.GrossMargin:F1}%,{ListColumnSettings.Csv(r.CreatedAt)}");
                     }
                     if (total > 1)
                     {
@@ -301,13 +301,6 @@ namespace TalraNix.Client.WPF.Controls
             {
                 MessageBox.Show("导出失败: " + ex.Message);
             }
-        }
-
-        private static string CsvField(string s)
-        {
-            if (string.IsNullOrEmpty(s)) return s ?? "";
-            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
-            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         public void ApplyTheme(bool isDark)

@@ -349,7 +349,7 @@ namespace TalraNix.Client.WPF.Controls
                     }
                     else
                     {
-                        sb.AppendLine($"{CsvField(summary.ProductName)},{CsvField(summary.Unit)},{summary.TotalOutputQuantity:F2},{summary.TotalOutputAmount:F2},{summary.TotalSalesAmount:F2},{summary.TotalGrossProfit:F2},{summary.GrossMargin:F1}%");
+                        sb.AppendLine($"{ListColumnSettings.Csv(summary.ProductName)},{ListColumnSettings.Csv(summary.Unit)},{summary.TotalOutputQuantity:F2},{summary.TotalOutputAmount:F2},{summary.TotalSalesAmount:F2},{summary.TotalGrossProfit:F2},{summary.GrossMargin:F1}%");
                     }
                 }
 
@@ -360,13 +360,6 @@ namespace TalraNix.Client.WPF.Controls
             {
                 MessageBox.Show("导出失败: " + ex.Message);
             }
-        }
-
-        private static string CsvField(string s)
-        {
-            if (s == null) return "";
-            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
-            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         public void ApplyTheme(bool isDark)

@@ -185,7 +185,7 @@ namespace TalraNix.Client.WPF.Controls
             sb.AppendLine("\uFEFF时间,会员,会员编码,变动前余额,变动余额,变动后余额,类型,关联单号,备注");
             foreach (var r in _rows)
             {
-                sb.AppendLine($"{CsvField(r.CreatedAt)},{CsvField(r.MemberName)},{CsvField(r.MemberCode)},{r.Before:0.00},{r.Change:0.00},{r.After:0.00},{CsvField(r.ChangeTypeName)},{CsvField(r.OrderNo)},{CsvField(r.Remark)}");
+                sb.AppendLine($"{ListColumnSettings.Csv(r.CreatedAt)},{ListColumnSettings.Csv(r.MemberName)},{ListColumnSettings.Csv(r.MemberCode)},{r.Before:0.00},{r.Change:0.00},{r.After:0.00},{ListColumnSettings.Csv(r.ChangeTypeName)},{ListColumnSettings.Csv(r.OrderNo)},{ListColumnSettings.Csv(r.Remark)}");
             }
             try
             {
@@ -197,13 +197,6 @@ namespace TalraNix.Client.WPF.Controls
                 return;
             }
             MessageBox.Show("导出成功！", "提示");
-        }
-
-        private static string CsvField(string s)
-        {
-            s ??= "";
-            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
-            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         public void ApplyTheme(bool isDark) { }

@@ -227,7 +227,7 @@ namespace TalraNix.Client.WPF.Controls
             var sb = new System.Text.StringBuilder();
             sb.AppendLine("\uFEFF订单号,会员,商品,品牌,数量,单价,小计,时间");
             foreach (var r in _rows)
-                sb.AppendLine($"{CsvField(r.OrderNo)},{CsvField(r.MemberName)},{CsvField(r.ProductName)},{CsvField(r.BrandName)},{r.Quantity},{r.Price:0.00},{r.Subtotal:0.00},{CsvField(r.CreatedAt)}");
+                sb.AppendLine($"{ListColumnSettings.Csv(r.OrderNo)},{ListColumnSettings.Csv(r.MemberName)},{ListColumnSettings.Csv(r.ProductName)},{ListColumnSettings.Csv(r.BrandName)},{r.Quantity},{r.Price:0.00},{r.Subtotal:0.00},{ListColumnSettings.Csv(r.CreatedAt)}");
             try
             {
                 System.IO.File.WriteAllText(dlg.FileName, sb.ToString(), System.Text.Encoding.UTF8);
@@ -241,13 +241,6 @@ namespace TalraNix.Client.WPF.Controls
         }
 
         public void ApplyTheme(bool isDark) { }
-
-        private static string CsvField(string s)
-        {
-            if (string.IsNullOrEmpty(s)) return s ?? "";
-            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
-            return "\"" + s.Replace("\"", "\"\"") + "\"";
-        }
 
         /// <summary>
         /// No change notification; rows are replaced as a whole on each load.

@@ -197,7 +197,7 @@ namespace TalraNix.Client.WPF.Controls
             var sb = new StringBuilder();
             sb.AppendLine("\uFEFF订单号,门店,会员,总金额,数量,支付方式,变动前积分,变动积分,变动后积分,变动前余额,变动余额,变动后余额,时间");
             foreach (var r in _rows)
-                sb.AppendLine($"{Csv(r.OrderNo)},{Csv(r.StoreName)},{Csv(r.MemberName)},{r.TotalAmount:0.00},{r.TotalQuantity},{Csv(r.PayMethodName)},{r.PointsBefore:0.00},{r.PointsChange:0.00},{r.PointsAfter:0.00},{r.BalanceBefore:0.00},{r.BalanceChange:0.00},{r.BalanceAfter:0.00},{Csv(r.CreatedAt)}");
+                sb.AppendLine($"{ListColumnSettings.Csv(r.OrderNo)},{ListColumnSettings.Csv(r.StoreName)},{ListColumnSettings.Csv(r.MemberName)},{r.TotalAmount:0.00},{r.TotalQuantity},{ListColumnSettings.Csv(r.PayMethodName)},{r.PointsBefore:0.00},{r.PointsChange:0.00},{r.PointsAfter:0.00},{r.BalanceBefore:0.00},{r.BalanceChange:0.00},{r.BalanceAfter:0.00},{ListColumnSettings.Csv(r.CreatedAt)}");
             try
             {
                 File.WriteAllText(dlg.FileName, sb.ToString(), Encoding.UTF8);
@@ -208,13 +208,6 @@ namespace TalraNix.Client.WPF.Controls
                 return;
             }
             MessageBox.Show("导出成功！", "提示");
-        }
-
-        private static string Csv(string s)
-        {
-            if (string.IsNullOrEmpty(s)) return "";
-            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
-            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         public void ApplyTheme(bool isDark) { }

@@ -250,17 +250,10 @@ namespace TalraNix.Client.WPF.Controls
             var sb = new System.Text.StringBuilder();
             sb.AppendLine("\uFEFF时间,会员,会员编码,变动前积分,变动积分,变动后积分,类型,关联单号,备注");
             foreach (var row in _rows)
-                sb.AppendLine($"{CsvField(row.CreatedAt)},{CsvField(row.MemberName)},{CsvField(row.MemberCode)},{row.Before:0.00},{row.Change:0.00},{row.After:0.00},{CsvField(row.ChangeTypeName)},{CsvField(row.OrderNo)},{CsvField(row.Remark)}");
+                sb.AppendLine($"{ListColumnSettings.Csv(row.CreatedAt)},{ListColumnSettings.Csv(row.MemberName)},{ListColumnSettings.Csv(row.MemberCode)},{row.Before:0.00},{row.Change:0.00},{row.After:0.00},{ListColumnSettings.Csv(row.ChangeTypeName)},{ListColumnSettings.Csv(row.OrderNo)},{ListColumnSettings.Csv(row.Remark)}");
 
             System.IO.File.WriteAllText(sfd.FileName, sb.ToString(), System.Text.Encoding.UTF8);
             System.Windows.MessageBox.Show("导出成功！", "提示");
-        }
-
-        private static string CsvField(string s)
-        {
-            if (s == null) return "";
-            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
-            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         public void ApplyTheme(bool isDark) { }

@@ -438,10 +438,10 @@ namespace TalraNix.Client.WPF.Controls
                     // Fields are joined with commas, and text fields are quoted when needed. Quantity,
                     // original price and discount use their display text, while prices and amount use two decimals.
                     sb.AppendLine(string.Format("{0},{1},{2},{3},{4},{5},{6},{7},{8},{9},{10},{11},{12},{13},{14:F2},{15:F2},{16:F2}",
-                        CsvField(item.CreatedAt), CsvField(item.OrderNo), CsvField(item.TypeBadgeText), CsvField(BadgePalette.GetText(item.Source)),
-                        CsvField(item.StoreName), CsvField(item.MemberName), CsvField(item.ProductCode), CsvField(item.Barcode),
-                        CsvField(item.ProductName), CsvField(item.Unit), CsvField(item.BrandName), CsvField(item.QuantityText),
-                        CsvField(item.OriginalPriceText), CsvField(item.DiscountText), item.Price, item.CostPrice, item.Subtotal));
+                        ListColumnSettings.Csv(item.CreatedAt), ListColumnSettings.Csv(item.OrderNo), ListColumnSettings.Csv(item.TypeBadgeText), ListColumnSettings.Csv(BadgePalette.GetText(item.Source)),
+                        ListColumnSettings.Csv(item.StoreName), ListColumnSettings.Csv(item.MemberName), ListColumnSettings.Csv(item.ProductCode), ListColumnSettings.Csv(item.Barcode),
+                        ListColumnSettings.Csv(item.ProductName), ListColumnSettings.Csv(item.Unit), ListColumnSettings.Csv(item.BrandName), ListColumnSettings.Csv(item.QuantityText),
+                        ListColumnSettings.Csv(item.OriginalPriceText), ListColumnSettings.Csv(item.DiscountText), item.Price, item.CostPrice, item.Subtotal));
                 }
                 File.WriteAllText(dlg.FileName, "\uFEFF" + sb.ToString(), Encoding.UTF8);
                 System.Windows.MessageBox.Show("导出成功！");
@@ -450,13 +450,6 @@ namespace TalraNix.Client.WPF.Controls
             {
                 System.Windows.MessageBox.Show("导出失败: " + ex.Message);
             }
-        }
-
-        private static string CsvField(string s)
-        {
-            if (s == null) return "";
-            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
-            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         public void ApplyTheme(bool isDark)

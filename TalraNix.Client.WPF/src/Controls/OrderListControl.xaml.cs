@@ -1045,19 +1045,12 @@ namespace TalraNix.Client.WPF.Controls
                 {
                     // PaySummary separates methods with ';', so all methods stay inside the one
                     // 付款方式 field.
-                    sb.AppendLine($"{CsvField(o.CreatedAt)},{CsvField(o.OrderNo)},{CsvField(o.TypeBadgeText)},{CsvField(o.StoreName)},{CsvField(o.AccountName)},{CsvField(o.SalespersonName)},{CsvField(BadgePalette.GetText(o.Source))},{CsvField(o.MemberName)},{o.SubtotalAmount:F2},{PriceAdjustDisplayHelper.FormatDiscountRate(o.OrderDiscountRate)},{PriceAdjustDisplayHelper.FormatOptionalAmount(o.OrderPromotionAmount)},{PriceAdjustDisplayHelper.FormatOptionalAmount(o.OrderPriceAmount)},{o.ReceivableBeforeRound:F2},{PriceAdjustDisplayHelper.FormatOptionalAmount(o.RoundingAmount)},{o.PayableAmount:F2},{o.ReceivedAmount:F2},{o.ChangeAmount:F2},{CsvField(o.PaySummary)},{CsvField(o.PayStatusDisplay)}");
+                    sb.AppendLine($"{ListColumnSettings.Csv(o.CreatedAt)},{ListColumnSettings.Csv(o.OrderNo)},{ListColumnSettings.Csv(o.TypeBadgeText)},{ListColumnSettings.Csv(o.StoreName)},{ListColumnSettings.Csv(o.AccountName)},{ListColumnSettings.Csv(o.SalespersonName)},{ListColumnSettings.Csv(BadgePalette.GetText(o.Source))},{ListColumnSettings.Csv(o.MemberName)},{o.SubtotalAmount:F2},{PriceAdjustDisplayHelper.FormatDiscountRate(o.OrderDiscountRate)},{PriceAdjustDisplayHelper.FormatOptionalAmount(o.OrderPromotionAmount)},{PriceAdjustDisplayHelper.FormatOptionalAmount(o.OrderPriceAmount)},{o.ReceivableBeforeRound:F2},{PriceAdjustDisplayHelper.FormatOptionalAmount(o.RoundingAmount)},{o.PayableAmount:F2},{o.ReceivedAmount:F2},{o.ChangeAmount:F2},{ListColumnSettings.Csv(o.PaySummary)},{ListColumnSettings.Csv(o.PayStatusDisplay)}");
                 }
                 System.IO.File.WriteAllText(dialog.FileName, "\uFEFF" + sb.ToString(), Encoding.UTF8);
                 MessageBox.Show("导出成功！");
             }
             catch (Exception ex) { MessageBox.Show($"导出失败: {ex.Message}"); }
-        }
-
-        private static string CsvField(string s)
-        {
-            if (s == null) return "";
-            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
-            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         /// <summary>明细行 Grid：选择框 | 商品 | 原数量 | 已退 | 可退 | 退货数量 | 金额。</summary>

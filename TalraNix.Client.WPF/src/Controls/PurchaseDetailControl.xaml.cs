@@ -354,19 +354,12 @@ namespace TalraNix.Client.WPF.Controls
                 foreach (var g in _details)
                 {
                     // Column order must stay in step with the header line above.
-                    sb.AppendLine($"{CsvField(g.DocumentNo)},{CsvField(g.SupplierName)},{CsvField(g.ProductName)},{CsvField(g.Barcode)},{CsvField(g.CategoryName)},{CsvField(g.BrandName)},{CsvField(g.Unit)},{g.Quantity:F2},{g.Price:F2},{g.Subtotal:F2},{CsvField(g.CreatedAt)}");
+                    sb.AppendLine($"{ListColumnSettings.Csv(g.DocumentNo)},{ListColumnSettings.Csv(g.SupplierName)},{ListColumnSettings.Csv(g.ProductName)},{ListColumnSettings.Csv(g.Barcode)},{ListColumnSettings.Csv(g.CategoryName)},{ListColumnSettings.Csv(g.BrandName)},{ListColumnSettings.Csv(g.Unit)},{g.Quantity:F2},{g.Price:F2},{g.Subtotal:F2},{ListColumnSettings.Csv(g.CreatedAt)}");
                 }
                 System.IO.File.WriteAllText(dlg.FileName, "\uFEFF" + sb.ToString(), Encoding.UTF8);
                 MessageBox.Show("导出成功！");
             }
             catch (Exception ex) { MessageBox.Show("导出失败: " + ex.Message); }
-        }
-
-        private static string CsvField(string s)
-        {
-            if (s == null) return "";
-            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
-            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         public void ApplyTheme(bool isDark)

@@ -311,7 +311,7 @@ namespace TalraNix.Client.WPF.Controls
                 sb.AppendLine("商品,条码,分类,品牌,单位,总数量,平均单价,总金额");
                 foreach (var r in _details)
                     sb.AppendLine(string.Format("{0},{1},{2},{3},{4},{5:F2},{6:F2},{7:F2}",
-                        CsvField(r.ProductName), CsvField(r.Barcode), CsvField(r.CategoryName), CsvField(r.BrandName), CsvField(r.Unit),
+                        ListColumnSettings.Csv(r.ProductName), ListColumnSettings.Csv(r.Barcode), ListColumnSettings.Csv(r.CategoryName), ListColumnSettings.Csv(r.BrandName), ListColumnSettings.Csv(r.Unit),
                         r.TotalQuantity, r.AvgPrice, r.TotalAmount));
                 File.WriteAllText(dialog.FileName, "\uFEFF" + sb.ToString(), Encoding.UTF8);
                 MessageBox.Show("导出成功！");
@@ -320,13 +320,6 @@ namespace TalraNix.Client.WPF.Controls
             {
                 MessageBox.Show("导出失败: " + ex.Message);
             }
-        }
-
-        private static string CsvField(string s)
-        {
-            if (s == null) return "";
-            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
-            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         public void ApplyTheme(bool isDark) { }

@@ -271,7 +271,7 @@ namespace TalraNix.Client.WPF.Controls
                 // The raw order number is written without the return marker, and the member column
                 // is not exported.
                 foreach (var d in _details)
-                    csv.AppendLine($"{CsvField(d.OrderNo)},{CsvField(d.ProductName)},{CsvField(d.BrandName)},{d.Quantity},{d.Price:F2},{d.Subtotal:F2},{d.LastPurchasePrice:F2},{d.CostTotal:F2},{d.GrossProfit:F2},{d.GrossMargin:F1}%,{CsvField(d.CreatedAt)}");
+                    csv.AppendLine($"{ListColumnSettings.Csv(d.OrderNo)},{ListColumnSettings.Csv(d.ProductName)},{ListColumnSettings.Csv(d.BrandName)},{d.Quantity},{d.Price:F2},{d.Subtotal:F2},{d.LastPurchasePrice:F2},{d.CostTotal:F2},{d.GrossProfit:F2},{d.GrossMargin:F1}%,{ListColumnSettings.Csv(d.CreatedAt)}");
                 File.WriteAllText(sfd.FileName, "\uFEFF" + csv.ToString(), System.Text.Encoding.UTF8);
                 MessageBox.Show("导出成功！");
             }
@@ -302,13 +302,6 @@ namespace TalraNix.Client.WPF.Controls
             /// </summary>
             public string OrderNoDisplay => OrderType == "retail_return" ? OrderNo + " [退]" : OrderNo;
         }
-        private static string CsvField(string s)
-        {
-            if (s == null) return "";
-            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
-            return "\"" + s.Replace("\"", "\"\"") + "\"";
-        }
-
         public void ApplyTheme(bool isDark) { }
     }
 }

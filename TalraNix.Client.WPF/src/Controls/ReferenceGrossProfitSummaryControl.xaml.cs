@@ -313,7 +313,7 @@ namespace TalraNix.Client.WPF.Controls
                     // Exports every summarized row, not just the page on screen.
                     foreach (var row in _summaries)
                     {
-                        sb.AppendLine($"{CsvField(row.ProductName)},{CsvField(row.BrandName)},{row.TotalQuantity},{row.TotalSubtotal:F2},{row.LastPurchasePrice:F2},{row.TotalCost:F2},{row.TotalGrossProfit:F2},{row.GrossMargin:F1}%");
+                        sb.AppendLine($"{ListColumnSettings.Csv(row.ProductName)},{ListColumnSettings.Csv(row.BrandName)},{row.TotalQuantity},{row.TotalSubtotal:F2},{row.LastPurchasePrice:F2},{row.TotalCost:F2},{row.TotalGrossProfit:F2},{row.GrossMargin:F1}%");
                     }
 
                     System.IO.File.WriteAllText(dialog.FileName, "\uFEFF" + sb.ToString(), System.Text.Encoding.UTF8);
@@ -324,13 +324,6 @@ namespace TalraNix.Client.WPF.Controls
             {
                 MessageBox.Show("导出失败: " + ex.Message);
             }
-        }
-
-        private static string CsvField(string s)
-        {
-            if (s == null) return "";
-            if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) < 0) return s;
-            return "\"" + s.Replace("\"", "\"\"") + "\"";
         }
 
         public void ApplyTheme(bool isDark)

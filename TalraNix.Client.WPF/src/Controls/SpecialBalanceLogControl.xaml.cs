@@ -169,7 +169,7 @@ public partial class SpecialBalanceLogControl : UserControl
         sb.AppendLine("\uFEFF时间,会员,会员编码,变动前专项余额,变动专项余额,变动后专项余额,类型,关联单号,备注");
         foreach (var r in _rows)
         {
-            sb.AppendLine($"{Csv(r.CreatedAt)},{Csv(r.MemberName)},{Csv(r.MemberCode)},{r.Before:0.00},{r.Change:0.00},{r.After:0.00},{Csv(r.ChangeTypeName)},{Csv(r.OrderNo)},{Csv(r.Remark)}");
+            sb.AppendLine($"{ListColumnSettings.Csv(r.CreatedAt)},{ListColumnSettings.Csv(r.MemberName)},{ListColumnSettings.Csv(r.MemberCode)},{r.Before:0.00},{r.Change:0.00},{r.After:0.00},{ListColumnSettings.Csv(r.ChangeTypeName)},{ListColumnSettings.Csv(r.OrderNo)},{ListColumnSettings.Csv(r.Remark)}");
         }
         try
         {
@@ -181,12 +181,6 @@ public partial class SpecialBalanceLogControl : UserControl
             return;
         }
         MessageBox.Show("导出成功！", "提示");
-    }
-
-    private static string Csv(string s)
-    {
-        s ??= "";
-        return s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + s.Replace("\"", "\"\"") + "\"" : s;
     }
 
     public void ApplyTheme(bool isDark)

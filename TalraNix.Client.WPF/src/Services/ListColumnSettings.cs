@@ -261,7 +261,7 @@ namespace TalraNix.Client.WPF.Services
         /// Fields containing a comma, quote or line break are quoted with inner quotes doubled,
         /// e.g. a"b becomes "a""b".
         /// </summary>
-        private static string Csv(string s)
+        public static string Csv(string s)
         {
             s = s ?? "";
             if (s.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0)
