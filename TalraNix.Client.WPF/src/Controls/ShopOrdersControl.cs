@@ -26,7 +26,6 @@ namespace TalraNix.Client.WPF.Controls
         private int _page = 1;
         private int _totalPages = 1;
         private int _total;
-        private bool _loadingItems;
         private int _itemsRequest;
 
         public ShopOrdersControl()
@@ -204,9 +203,6 @@ namespace TalraNix.Client.WPF.Controls
             if (row.ItemCount > 0) LblItems.Text += "　共 " + row.ItemCount + " 行";
             try
             {
-                // The flag is set inside try so that finally always clears it, even when parsing
-                // throws.
-                _loadingItems = true;
                 var data = JObject.Parse(await ApiHelper.GetAsync(
                     "/api/shop-orders/items?id=" + row.Id + "&orderNo=" + Uri.EscapeDataString(row.OrderNo), 10000));
                 if (request != _itemsRequest) return;
@@ -226,10 +222,6 @@ namespace TalraNix.Client.WPF.Controls
                 if (request != _itemsRequest) return;
                 LblItems.Text = "商品明细加载失败：" + ex.Message;
                 LblSplit.Text = "";
-            }
-            finally
-            {
-                _loadingItems = false;
             }
         }
 

@@ -30,9 +30,7 @@ namespace TalraNix.Client.WPF.Services
         /// Restoring widths and applying column settings happen once per grid instance, so a
         /// reload does not undo the user's changes. A new grid sharing the key gets both again.
         /// </summary>
-        private static readonly HashSet<string> _restoredKeys = new HashSet<string>();
         private static readonly ConditionalWeakTable<DataGrid, string> _seenGrids = new ConditionalWeakTable<DataGrid, string>();
-        private static readonly HashSet<string> _colKeys = new HashSet<string>();
         private static Dictionary<string, Dictionary<string, double>> _layouts;
 
         /// <summary>客户端列宽文件 table_layouts.json。</summary>
@@ -63,16 +61,10 @@ namespace TalraNix.Client.WPF.Services
             var key = GetGridKey(grid);
             // 行号作固定首列
             try { EnsureRowNumberColumn(grid); } catch { }
-            var firstLoad = !_seenGrids.TryGetValue(grid, out _);
-            if (firstLoad) _seenGrids.Add(grid, key);
-            if (firstLoad)
+            if (!_seenGrids.TryGetValue(grid, out _))
             {
-                _restoredKeys.Add(key);
+                _seenGrids.Add(grid, key);
                 RestoreWidths(grid, key);
-            }
-            if (firstLoad)
-            {
-                _colKeys.Add(key);
                 try { ListColumnSettings.Apply(grid, key); } catch { }
             }
             // 右键菜单
