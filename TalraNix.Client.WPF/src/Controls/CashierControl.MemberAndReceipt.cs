@@ -315,6 +315,7 @@ namespace TalraNix.Client.WPF.Controls
                 string portType = peripheral.Value<string>("printer_port_type") ?? "COM";
                 string portName = peripheral.Value<string>("printer_port_name") ?? "COM1";
                 string driverName = peripheral.Value<string>("printer_driver_name") ?? "";
+                int baudRate = int.TryParse(peripheral.Value<string>("printer_baud_rate"), out var baud) ? baud : 9600;
 
                 // 每个区块独立开关 + 行顺序 + 字体 + 份数（小票设置里保存的）
                 var s = ReceiptSettings.ResolveRecharge(peripheral);
@@ -348,7 +349,7 @@ namespace TalraNix.Client.WPF.Controls
                 {
                     try
                     {
-                        var printer = new EscPosPrinter(printerMode, portType, portName, 9600, driverName);
+                        var printer = new EscPosPrinter(printerMode, portType, portName, baudRate, driverName);
                         for (int i = 0; i < copies; i++)
                             printer.PrintReceipt(lines, true);
                     }
@@ -415,6 +416,7 @@ namespace TalraNix.Client.WPF.Controls
                 string portType    = peripheral.Value<string>("printer_port_type") ?? "COM";
                 string portName    = peripheral.Value<string>("printer_port_name") ?? "COM1";
                 string driverName  = peripheral.Value<string>("printer_driver_name") ?? "";
+                int baudRate       = int.TryParse(peripheral.Value<string>("printer_baud_rate"), out var baud) ? baud : 9600;
 
                 // 小票打印设置：哪些区块/哪些行显示、顺序、字号、份数
                 var saleStyle = ReceiptSettings.ResolveSale(peripheral);
@@ -490,7 +492,7 @@ namespace TalraNix.Client.WPF.Controls
                 {
                     try
                     {
-                        var printer = new EscPosPrinter(printerMode, portType, portName, 9600, driverName);
+                        var printer = new EscPosPrinter(printerMode, portType, portName, baudRate, driverName);
                         if (needPrint)
                         {
                             for (int i = 0; i < printCopies; i++)

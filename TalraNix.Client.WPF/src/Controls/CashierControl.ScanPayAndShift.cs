@@ -453,6 +453,7 @@ namespace TalraNix.Client.WPF.Controls {
                 var printerPortType = printerSettings.Value<string>("printer_port_type") ?? "COM";
                 var printerPortName = printerSettings.Value<string>("printer_port_name") ?? "COM1";
                 var printerDriverName = printerSettings.Value<string>("printer_driver_name") ?? "";
+                var printerBaudRate = int.TryParse(printerSettings.Value<string>("printer_baud_rate"), out var baud) ? baud : 9600;
                 // Only these three modes print. "none", any other value, or missing settings end
                 // the method with no output and no message.
                 if (printerMode != "port" && printerMode != "driver" && printerMode != "com") return;
@@ -518,7 +519,7 @@ namespace TalraNix.Client.WPF.Controls {
                 lines.Add("");
                 lines.Add("");
 
-                var printer = new EscPosPrinter(printerMode, printerPortType, printerPortName, 9600, printerDriverName);
+                var printer = new EscPosPrinter(printerMode, printerPortType, printerPortName, printerBaudRate, printerDriverName);
                 printer.PrintReceipt(lines, true);
             } catch { }
         }

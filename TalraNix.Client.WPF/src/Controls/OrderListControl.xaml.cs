@@ -449,6 +449,7 @@ namespace TalraNix.Client.WPF.Controls
                 string portType = peripheral?.Value<string>("printer_port_type") ?? "COM";
                 string portName = peripheral?.Value<string>("printer_port_name") ?? "COM1";
                 string driverName = peripheral?.Value<string>("printer_driver_name") ?? "";
+                int baudRate = int.TryParse(peripheral?.Value<string>("printer_baud_rate"), out var baud) ? baud : 9600;
 
                 // Only "port" and "driver" modes can print. A missing peripheral config defaults
                 // to "none" and stops here.
@@ -471,7 +472,7 @@ namespace TalraNix.Client.WPF.Controls
                 // Each copy sends the same lines.
                 await Task.Run(() =>
                 {
-                    var printer = new EscPosPrinter(printerMode, portType, portName, 9600, driverName);
+                    var printer = new EscPosPrinter(printerMode, portType, portName, baudRate, driverName);
                     for (int i = 0; i < copies; i++) printer.PrintReceipt(lines);
                 });
 

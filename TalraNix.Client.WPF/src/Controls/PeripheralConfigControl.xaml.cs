@@ -846,7 +846,7 @@ namespace TalraNix.Client.WPF.Controls
                 string errorMsg = "";
                 try
                 {
-                    var printer = new EscPosPrinter(executable, portType, portName, 9600, mode == "driver" ? driverName : "");
+                    var printer = new EscPosPrinter(executable, portType, portName, int.TryParse(cmbBaudRate.Text, out var baudRate) ? baudRate : 9600, mode == "driver" ? driverName : "");
                     printer.TestPrint();
                     success = true;
                 }

@@ -294,6 +294,7 @@ namespace TalraNix.Client.WPF.Controls
                 string portType = (cfg == null ? null : cfg.Value<string>("printer_port_type")) ?? "COM";
                 string portName = (cfg == null ? null : cfg.Value<string>("printer_port_name")) ?? "COM1";
                 string driverName = (cfg == null ? null : cfg.Value<string>("printer_driver_name")) ?? "";
+                int baudRate = int.TryParse(cfg == null ? null : cfg.Value<string>("printer_baud_rate"), out var baud) ? baud : 9600;
                 // A missing config yields mode "none", so anything but "port" or "driver" counts
                 // as no printer.
                 if (mode != "port" && mode != "driver")
@@ -312,7 +313,7 @@ namespace TalraNix.Client.WPF.Controls
                 // 打印放到后台线程执行，避免阻塞界面
                 Task printTask = Task.Run(() =>
                 {
-                    var printer = new EscPosPrinter(mode, portType, portName, 9600, driverName);
+                    var printer = new EscPosPrinter(mode, portType, portName, baudRate, driverName);
                     // A copy count of zero or less prints nothing and raises no error.
                     for (int k = 0; k < copies; k++)
                         printer.PrintReceipt(lines, true);
