@@ -335,9 +335,10 @@ namespace TalraNix.Client.WPF.Controls
                     // keep their new category and the rest are not sent.
                     foreach (var p in selected)
                     {
-                        // The full product fields are sent with each request, not only
-                        // category_id.
-                        var req = new { name = p.Name, category_id = catId, price = (double)p.Price, sort_order = p.SortOrder, barcode = p.Barcode, unit = p.Unit, min_stock = 0, brand_id = p.BrandId, supplier_id = p.SupplierId, pricing_type = p.PricingType };
+                        // The product fields the list holds are sent with each request, not
+                        // only category_id. Min stock is not in the list, so it is not sent and
+                        // keeps its stored value, as in the product editor.
+                        var req = new { name = p.Name, category_id = catId, price = (double)p.Price, sort_order = p.SortOrder, barcode = p.Barcode, unit = p.Unit, brand_id = p.BrandId, supplier_id = p.SupplierId, pricing_type = p.PricingType };
                         await ApiHelper.PutAsync($"/api/products/{p.Id}", req);
                     }
                     Window.GetWindow(btnOk)?.Close();
