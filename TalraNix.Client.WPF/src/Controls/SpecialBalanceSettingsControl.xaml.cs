@@ -171,9 +171,11 @@ namespace TalraNix.Client.WPF.Controls
                 string settingJson = await ApiHelper.GetAsync("/api/special-balance-settings", 10000);
                 var setting = JObject.Parse(settingJson);
                 var checkedIds = new HashSet<int>();
-                // Saved ids are read only when success is true. Otherwise everything starts
-                // unticked.
-                if (setting["success"]?.Value<bool>() == true && setting["data"] != null)
+                // A failed read counts as a failed load, so Save stays disabled and the stored
+                // list can't be overwritten with nothing ticked.
+                if (setting["success"]?.Value<bool>() != true)
+                    throw new Exception(setting["error"]?.ToString() ?? "读取设置失败");
+                if (setting["data"] != null)
                 {
                     var arr = setting["data"]["categoryIds"] as JArray;
                     if (arr != null)
