@@ -299,7 +299,7 @@ namespace TalraNix.Client.WPF.Controls
             panel.Children.Add(viewRow);
             panel.Children.Add(orderRow);
             // This is not awaited. Existing permissions fill in when the request returns. If it
-            // fails, every box stays unchecked.
+            // fails, both panels are disabled and the save leaves the stored permissions alone.
             if (!isNew) _ = LoadStorePermissionsAsync(account.Id, viewPanel, orderPanel);
 
             var statusBox = new ComboBox { Width = 120, FontSize = 13, HorizontalAlignment = HorizontalAlignment.Left };
@@ -403,7 +403,7 @@ namespace TalraNix.Client.WPF.Controls
                     }
                     // A permission failure is reported on its own. The account save still counts
                     // and the tab still closes.
-                    if (savedId > 0)
+                    if (savedId > 0 && viewPanel.IsEnabled)
                     {
                         try
                         {
@@ -478,7 +478,11 @@ namespace TalraNix.Client.WPF.Controls
                 ApplyPermChecks(viewPanel, list);
                 ApplyPermChecks(orderPanel, list);
             }
-            catch { }
+            catch (Exception ex)
+            {
+                viewPanel.IsEnabled = orderPanel.IsEnabled = false;
+                ModernMessageBox.Show("门店权限读取失败：" + ex.Message + "\n本次保存不会修改该账号的门店权限。", "提示", ModernMessageBox.MsgBoxType.Warning);
+            }
         }
 
         private static void ApplyPermChecks(WrapPanel panel, JArray ids)
